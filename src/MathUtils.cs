@@ -287,7 +287,7 @@ namespace BendingDetails
         /// <param name="planeNorm"></param>
         /// <param name="planeOrigin"></param>
         /// <returns></returns>
-        public static XYZ projectVectorOnPlane(XYZ vec, XYZ planeNorm, XYZ planeOrigin)
+        public static XYZ projectVectorOnPlane(this XYZ vec, XYZ planeNorm, XYZ planeOrigin)
         {
             if (IsOrthogonalTo(planeNorm, vec))
             {
@@ -376,7 +376,7 @@ namespace BendingDetails
         /// <param name="curves"></param>
         /// <param name="view"></param>
         /// <returns></returns>
-        public static Outline GetCurvesOutline(this System.Collections.Generic.IList<Curve> curves, View view)
+        public static Outline GetCurvesOutline(this System.Collections.Generic.IList<Curve> curves, View view = null)
         {
             System.Collections.Generic.IList<GeometryObject> toListGeObj = new System.Collections.Generic.List<GeometryObject>();
             foreach (Curve cur in curves)
@@ -392,7 +392,7 @@ namespace BendingDetails
         /// <param name="nodes"></param>
         /// <param name="view"></param>
         /// <returns></returns>
-        public static Outline GetNodesOutline(this System.Collections.Generic.IList<GeometryObject> nodes, View view)
+        public static Outline GetNodesOutline(this System.Collections.Generic.IEnumerable<GeometryObject> nodes, View view)
         {
             Outline myOutlineRes = null;
 

@@ -149,7 +149,7 @@ namespace BendingDetails.Utils
             {
                 IsRealisticBendingDetailType = bendingDetailType.DisplayMode == BendingDetailDisplayMode._3D;
             }
-            SegmentCountWithoutHooks = BendingDetailsGeometryAugmentationUtils.ComputeNumberOfSegments(reinfSubelement, bendingDetailElem, excludeHooks: true);
+            SegmentCountWithoutHooks = BendingDetailsGeometryAugmentationUtils.ComputeNumberOfSegments(reinfSubelement, bendingDetailElem, suppressHooks: true);
             CoordinateSystemInRevit = BendingDetailInternals.GetAugmentedGeometryCoordinateSystem(bendingDetailElem, BendingDetailGeometryAugmentationServer.ServerId);
             ComputedCoordinateSystem = BendingDetailsGeometryAugmentationUtils.ComputeGeomeotryAugmentationCoordinateSystem(bendingDetailElem);
         }

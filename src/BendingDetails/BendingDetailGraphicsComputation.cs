@@ -23,6 +23,10 @@ namespace BendingDetails
 
         public void Execute(UpdaterData data)
         {
+            var document = data.GetDocument();
+            foreach (ElementId linkInstanceId in data.GetModifiedElementIds())
+                foreach (ElementId detailId in BendingDetailInternals.GetAssociatedBendingDetails(document, linkInstanceId))
+                    BendingDetailInternals.ResetAllAugmentedGeometryTransforms(document.GetElement(detailId), BendingDetailGeometryAugmentationServer.ServerId);
         }
 
         public string GetAdditionalInformation()

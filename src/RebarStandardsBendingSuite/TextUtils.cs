@@ -98,7 +98,7 @@ internal partial class TextUtils
                 hasHookAtStart = true;
             }
 
-            if (allSegments[^1].type == SegmentType.hookAtEnd)
+            if (allSegments[allSegments.Count - 1].type == SegmentType.hookAtEnd)
             {
                 hasHookAtEnd = true;
             }
@@ -210,18 +210,18 @@ internal partial class TextUtils
             var adjacentCurveToHook = m_curves[iEnd == 0 ? 1 : m_curves.Count - 2] as Arc;
             var lineIntersectingHook = m_curves[iEnd == 0 ? 0 : m_curves.Count - 1] as Line;
 
-            if (ReinforcementUtilities.MathUtils.IsParallelTo(refArc.Normal, adjacentCurveToHook.Normal))
+            if (MathUtils.IsParallelTo(refArc.Normal, adjacentCurveToHook.Normal))
             {
                 // the two curves are parallel
                 // in this case, the dimension goes towards the center of the circle that defines the hook,
                 // not its arc.
                 Line? lineDir = null;
                 var angle = Math.Abs(Math.PI - (adjacentCurveToHook.GetEndParameter(1) - adjacentCurveToHook.GetEndParameter(0)));
-                if (ReinforcementUtilities.MathUtils.isLessOrAlmostEqualThan(angle, Math.PI / 2))
+                if (MathUtils.isLessOrAlmostEqualThan(angle, Math.PI / 2))
                 {
                     var d = refArc.Center.DistanceTo(adjacentCurveToHook.Center);
 
-                    if (ReinforcementUtilities.MathUtils.isGreaterThanOrAlmostEqual(d, adjacentCurveToHook.Radius))
+                    if (MathUtils.isGreaterThanOrAlmostEqual(d, adjacentCurveToHook.Radius))
                     {
                         var angle2 = Math.Asin(adjacentCurveToHook.Radius / d);
                         Transform t = Transform.CreateRotationAtPoint(refArc.Normal, angle2, refArc.Center);
@@ -281,16 +281,16 @@ internal partial class TextUtils
                 // and intersect it with the arc.
                 var plane = Plane.CreateByNormalAndOrigin(refArc.Normal, refArc.Center);
 
-                var p0onPlane = ReinforcementUtilities.MathUtils.ProjectPoint(plane, lineIntersectingHook.GetEndPoint(0));
-                var p1onPlane = ReinforcementUtilities.MathUtils.ProjectPoint(plane, lineIntersectingHook.GetEndPoint(1));
+                var p0onPlane = MathUtils.ProjectPoint(plane, lineIntersectingHook.GetEndPoint(0));
+                var p1onPlane = MathUtils.ProjectPoint(plane, lineIntersectingHook.GetEndPoint(1));
 
                 var dir = (p1onPlane - p0onPlane).Normalize();
                 // the hook is inclined vs the plane of the arc it is attached to - we try to intersect with
                 // the other end of the arc it is attached to
                 if (dir.IsZeroLength())
                 {
-                    p0onPlane = ReinforcementUtilities.MathUtils.ProjectPoint(plane, adjacentCurveToHook.GetEndPoint(iEnd));
-                    p1onPlane = ReinforcementUtilities.MathUtils.ProjectPoint(plane, adjacentCurveToHook.GetEndPoint(1 - iEnd));
+                    p0onPlane = MathUtils.ProjectPoint(plane, adjacentCurveToHook.GetEndPoint(iEnd));
+                    p1onPlane = MathUtils.ProjectPoint(plane, adjacentCurveToHook.GetEndPoint(1 - iEnd));
 
                     dir = (p1onPlane - p0onPlane).Normalize();
 
@@ -362,7 +362,7 @@ internal partial class TextUtils
             return;
         }
 
-        var segments = computeAllSegments(rebar, subelementKey, includeFillets: true);
+        var segments = computeAllSegments(rebar, subelementKey, computeFillets: true);
 
         // find arcs
         for (int i = 0; i < segments.Count; ++i)

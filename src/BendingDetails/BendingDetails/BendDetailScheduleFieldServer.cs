@@ -1,9 +1,7 @@
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
 using BendingDetailsScheduleProperties;
 using ReinforcementUtilities;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Reinforcement.Common.Geometry;
-using Autodesk.Reinforcement.Utilities;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using BendingDetails;
@@ -118,7 +116,7 @@ namespace BendingDetails
               Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.REBAR_HOST_LINE_ORIGIN_ELEM)));
           
           bool needsTransformReset = (isTypeChanged ||
-                                      (collector.SegmentCountWithoutHooks != BendingDetailsGeometryAugmentationUtils.ComputeNumberOfSegments(reinfSubElement, indyTag, considerHooks: true)))
+                                      (collector.SegmentCountWithoutHooks != BendingDetailsGeometryAugmentationUtils.ComputeNumberOfSegments(reinfSubElement, indyTag, suppressHooks: true)))
                                       || isHostChanged;
           if (needsTransformReset) {
             // Number of segments changed for that realistic bending detail, internal cached transforms needs to be reset
@@ -175,7 +173,7 @@ namespace BendingDetails
           if (isTagTypeSelected && collector.IsRealisticBendingDetailType && type != null && type.RepresentaionOf3DShapes == BendingDetailFor3DShapesOptions.Represent3DShape) {
             // Check if there if the rebar that coordinate system refers to is 3D rebar or not.
             var hostElement = document.GetElement(reinfSubElement.ElementId);
-            if (hostElement != null && RebarUtils.Is3DReinforcement(hostElement, reinfSubElement.SubelementKey)) {
+            if (hostElement != null && RebarUtils.Is3DReinforcement(hostElement, reinfSubElement.SubelementKey, true)) {
               // If the host rebar changes from free form to 3D rebar, and vice versa
               // Then we need to change the offset of tag to cover 3D rebar correctly.
               handleBarRepresentationChange = true;

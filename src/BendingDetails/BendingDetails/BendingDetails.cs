@@ -2,7 +2,6 @@ using System.Linq;
 using BendingDetailsScheduleProperties;
 using ReinforcementUtilities;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.ExternalService;
@@ -65,6 +64,7 @@ namespace BendingDetails
             UpdaterRegistry.AddTrigger(updaterId, forSegDimScheduleFilter, Element.GetChangeTypeAny());
             ResetAugmentedGeometryTransformsUpdater resetAugmentedGeometryTransformsUpdater = new ResetAugmentedGeometryTransformsUpdater(application.ActiveAddInId, out UpdaterId updaterId2);
             UpdaterRegistry.RegisterUpdater(resetAugmentedGeometryTransformsUpdater);
+            UpdaterRegistry.AddTrigger(updaterId2, new ElementCategoryFilter(BuiltInCategory.OST_RvtLinks), Element.GetChangeTypeAny());
             return ExternalDBApplicationResult.Succeeded;
         }
 

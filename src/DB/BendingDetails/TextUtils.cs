@@ -185,15 +185,15 @@ namespace BendingDetails
           // to avoid that, we will swap offsets direction also
           double dot = upDir.DotProduct(m_viewYdir);
           // up direction normally orientated to the top in span [0;90>
-          if (ReinforcementUtilities.MathUtils.isStrictlyLessThan(dot, 0))
+          if (MathUtils.isStrictlyLessThan(dot, 0))
           {
             // span <90;180]
             upDir = upDir * -1;
           }
-          if (ReinforcementUtilities.MathUtils.AlmostEqual(dot, 0))
+          if (MathUtils.AlmostEqual(dot, 0))
           {
             dot = upDir.DotProduct(m_viewXdir);
-            if (ReinforcementUtilities.MathUtils.isStrictlyLessThan(dot, 0))
+            if (MathUtils.isStrictlyLessThan(dot, 0))
             {
               upDir = upDir * -1;
             }
@@ -209,7 +209,7 @@ namespace BendingDetails
         // up direction should point outside
         XYZ normalPtArc = tr.Origin - (curve as Arc).Center;
         double dot = upDir.DotProduct(normalPtArc);
-        if (ReinforcementUtilities.MathUtils.isStrictlyLessThan(dot, 0))
+        if (MathUtils.isStrictlyLessThan(dot, 0))
         {
           upDir = upDir * -1;
         }
@@ -223,7 +223,7 @@ namespace BendingDetails
           var trNeighbour = m_curves[idxNextArc].ComputeDerivatives(0.5, true);
           XYZ intoDirNeighbour = (trNeighbour.BasisX).projectVectorOnPlane(m_viewNorm, m_viewCenter);
           double dot = upDir.DotProduct(intoDirNeighbour);
-          if (ReinforcementUtilities.MathUtils.isStrictlyGreatherThan(dot, 0))
+          if (MathUtils.isStrictlyGreatherThan(dot, 0))
           {
             upDir = upDir * -1;
           }
@@ -234,7 +234,7 @@ namespace BendingDetails
           var trNeighbour = m_curves[idxPrevArc].ComputeDerivatives(0.5, true);
           XYZ intoDirNeighbour = (trNeighbour.BasisX).projectVectorOnPlane(m_viewNorm, m_viewCenter);
           double dot = upDir.DotProduct(intoDirNeighbour);
-          if (ReinforcementUtilities.MathUtils.isStrictlyLessThan(dot, 0))
+          if (MathUtils.isStrictlyLessThan(dot, 0))
           {
             upDir = upDir * -1;
           }
@@ -255,14 +255,14 @@ namespace BendingDetails
         // compute displacement out of the bar
         // compare if displacement changed direction againt this vector
         double dot = allSegments[ii - 1].upDirection.DotProduct(baseDir);
-        bool upDirGreater = ReinforcementUtilities.MathUtils.isStrictlyGreatherThan(dot, 0);
+        bool upDirGreater = MathUtils.isStrictlyGreatherThan(dot, 0);
         // get base direction for this segment
 
         var trPrev = allSegments[ii - 1].curve.ComputeDerivatives(0.5, true);
 
         XYZ vecPrev = (trPrev.BasisX).projectVectorOnPlane(m_viewNorm, m_viewCenter);
         dot = vecPrev.DotProduct(upDir);
-        bool upDir2gteater = ReinforcementUtilities.MathUtils.isStrictlyGreatherThan(dot, 0);
+        bool upDir2gteater = MathUtils.isStrictlyGreatherThan(dot, 0);
         if (upDirGreater)
         {
           if (upDir2gteater)
@@ -379,7 +379,7 @@ namespace BendingDetails
           var trNei = m_curves[1].ComputeDerivatives(0.5, true);
           XYZ intoDirNeighbour = (trNei.BasisX).projectVectorOnPlane(m_viewNorm, m_viewCenter);
           double dot = upDir.DotProduct(intoDirNeighbour);
-          if (ReinforcementUtilities.MathUtils.isStrictlyGreatherThan(dot, 0))
+          if (MathUtils.isStrictlyGreatherThan(dot, 0))
           {
             upDir = upDir * -1;
           }
@@ -389,7 +389,7 @@ namespace BendingDetails
           var trNei = m_curves[m_curves.Count - 2].ComputeDerivatives(0.5, true);
           XYZ intoDirNeighbour = (trNei.BasisX).projectVectorOnPlane(m_viewNorm, m_viewCenter);
           double dot = upDir.DotProduct(intoDirNeighbour);
-          if (ReinforcementUtilities.MathUtils.isStrictlyLessThan(dot, 0))
+          if (MathUtils.isStrictlyLessThan(dot, 0))
           {
             upDir = upDir * -1;
           }

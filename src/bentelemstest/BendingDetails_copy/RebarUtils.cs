@@ -429,7 +429,7 @@ namespace BendingDetails
             var viewDirection = view != null ? view.ViewDirection : XYZ.BasisZ;
 
             var fixedAngle = 26.0;
-            var finalAngle = ReinforcementUtilities.MathUtils.AlmostEqual(rotationAngleInDegrees, 0.0) ? 36.0 : rotationAngleInDegrees;
+            var finalAngle = MathUtils.AlmostEqual(rotationAngleInDegrees, 0.0) ? 36.0 : rotationAngleInDegrees;
 
             if (rebarShape.GetMultiplanarDefinition() != null)
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using MathUtils = ReinforcementUtilities.MathUtils;
+using MathUtils = BendingDetails.MathUtils;
 using ReinfUtilitiesWrapper = ReinforcementUtilities.ReinfUtilitiesWrapper;
 
 namespace BendingDetails

@@ -156,7 +156,9 @@ namespace BendingDetails
 
             fakeSegment, fakeSegmentOtherMultiplanar,
 
-            lappedCircleOverlap, customFillet, customFilletOtherMultiplanar, fillet
+            lappedCircleOverlap, customFillet, customFilletOtherMultiplanar, fillet,
+
+            straightSegment = hookAtStart, segmentParallToCenterlines
         }
 
         /// <summary>

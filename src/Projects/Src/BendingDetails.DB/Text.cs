@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using ReinforcementUtilities;
@@ -51,8 +50,8 @@ namespace BendingDetails
 
                 var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : viewIsometric;
                 var categ = justText 
-                    ? (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.FistSegmentLabel : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.LastSegmentLabel)
-                    : (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.FirstSegmentDimension : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookDimension : BendingDetailAnnotationGeometryCollector.Categories.LastSegmentDimension);
+                    ? (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarLabel)
+                    : (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.SegmentDimension : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookDimension : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarDimension);
                 IList<GeometryObject> allGraphics = new List<GeometryObject>();
                 generateLinearDimension(refStart,
                                         refEnd,
@@ -138,8 +137,8 @@ namespace BendingDetails
                 var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : viewIsometric;
 
                 var categ = justText
-                    ? (isForCrankAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.FistSegmentLabel : currentSeg.type == SegmentType.hookAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.LastSegmentLabel)
-                    : (isForCrankAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.FirstSegmentDimension : currentSeg.type == SegmentType.hookAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.HookDimension : BendingDetailAnnotationGeometryCollector.Categories.LastSegmentDimension);
+                    ? (isForCrankAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel : currentSeg.type == SegmentType.hookAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarLabel)
+                    : (isForCrankAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.SegmentDimension : currentSeg.type == SegmentType.hookAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.HookDimension : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarDimension);
                 IList<GeometryObject> allGraphics = new List<GeometryObject>();
                 generateLinearDimension(refStart,
                                         refEnd,
@@ -284,7 +283,7 @@ namespace BendingDetails
                 double curOffset = segmentLengthDimensionsOffsetFromSettings + offsetForNonLastConstraints;
                 if (kk != 0)
                     curOffset += kk * getTextHeightPlusOffset();  // special case: constraints that do not have segment ends as references to a fillet will have the text constraint expanded from the first one
-                var categ = justText ? BendingDetailAnnotationGeometryCollector.Categories.SegmentMidLabel : BendingDetailAnnotationGeometryCollector.Categories.GuideLine;
+                var categ = justText ? BendingDetailAnnotationGeometryCollector.Categories.NextToFakeOrCustomFillterLabel : BendingDetailAnnotationGeometryCollector.Categories.NextToFakeOrCustomFillterDimension;
                 var textStart = lengthConsWithValues[kk].Item3;
                 var textEnd = lengthConsWithValues[kk].Item4;
                 if (m_dimType != null && textEnd != "" && m_dimType.AlternateUnits == AlternateUnits.Right)

@@ -11,7 +11,7 @@ using RDBS = Autodesk.Revit.DB.Structure;
 using RU = ReinforcementUtilities;
 using RUR = ReinforcementUtilities.ReinfUtilitiesWrapper;
 using RUBD = ReinforcementUtilities.BendingDetailInternals;
-using MathUtils = ReinforcementUtilities.MathUtils;
+using MathUtils = BendingDetails.MathUtils;
 
 namespace BendingDetails.Utils
 {

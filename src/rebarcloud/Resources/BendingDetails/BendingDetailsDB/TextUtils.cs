@@ -374,7 +374,7 @@ namespace BendingDetails
 
           Transform transform = dimOptions.m_isometricTransformation.Inverse;
           generateOrthogonalDimensions(segmentInfo, num, dimOptions.m_keepTextOutside, dimOptions.m_segmentLengthDimensionsOffset, dimOptions.m_barRepresentedAsRibbon,
-            transform, dimOptions.m_refLinesGStyleId, dimOptions.m_rotAt90ToFitScheduleCell, dimOptions.m_familyToViewTrf, collector, m_curves);
+            transform, dimOptions.m_refLinesGStyleId, dimOptions.m_rotAt90ToFitScheduleCell, dimOptions.m_familyToViewTrf, collector, m_curves, false);
         }
       }
 
