@@ -1045,7 +1045,7 @@ namespace BendingDetails.Utils
 			Boolean showVaried = (type.MultipleValuesIndicatorOption == RDBS.BendingDetailTypeMultipleValuesIndicatorOptions.ShowVariesIfMultipleValues);
 
 			TextUtils.BendingDiameterDimOptions bddOptions = new TextUtils.BendingDiameterDimOptions(
-				type.BendDiameterDimensionType == RDBS.BendingDetailBendDiameterDimensionType.Diameter,
+				type.BendDiameterDimensionType == RDBS.BendingDetailBendDiameterDimensionType.Radial,
 				type.BendDiameterDimensionsForHooksEnabled,
 				type.BendDiameterDimensionsForSegmentsEnabled,
 				type.RadialDimensionTypeId, type.DiameterDimensionTypeId,
