@@ -448,7 +448,7 @@ namespace BendingDetails
 
           IList<GeometryObject> graphics = new List<GeometryObject>();
           BendingDetailAnnotationGeometryCollector.Categories dimArea = keepContentOutside ?
-              BendingDetailAnnotationGeometryCollector.Categories.OverallDimension :
+              BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel :
               BendingDetailAnnotationGeometryCollector.Categories.SegmentDimension;
           generateLinearDimension(l1, l2, segmentInfo.curve, segmentInfo.content, segmentInfo.alternateContent,
             collector.GetCorrectedLinearOffset(m_doc, dimArea, segmentInfo.upDirection,
