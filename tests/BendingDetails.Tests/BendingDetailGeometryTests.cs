@@ -41,12 +41,17 @@ namespace BendingDetails.Tests
             tag.RotationAngle = Math.PI / 2;
             var turn = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 2, head);
             Near(Ends(bar).Select(turn.OfPoint), Ends(Draw()));
-
-            // With a tag type, the drawing moves above the tag's box (position Top).
             tag.RotationAngle = 0;
+
+            // With a tag type, the drawing moves beside the tag's box, on the side of the tag's position option.
             type.TagTypeId = m.Linear.Id;
-            double boxTop = head.Y + tag.TagBoxHeight * view.Scale / 2;
-            Assert.All(Ends(Draw()), p => Assert.True(p.Y > boxTop, $"{p}"));
+            foreach (var (position, side) in new[] { (BendingDetailPositionOptions.Top, XYZ.BasisY), (BendingDetailPositionOptions.Bottom, -XYZ.BasisY),
+                (BendingDetailPositionOptions.Left, -XYZ.BasisX), (BendingDetailPositionOptions.Right, XYZ.BasisX) })
+            {
+                tag.BendingDetailPositionOption = position;
+                double boxEdge = tag.GetTagBoxMiddlePoints(view).Max(p => p.DotProduct(side));
+                Assert.All(Ends(Draw()), p => Assert.True(p.DotProduct(side) > boxEdge, $"{position}: {p}"));
+            }
 
             type.TagTypeId = ElementId.InvalidElementId;
             tag.AddReferences(new[] { new Reference(m.Bar(800, 0, m.Shape("I", (new UV(1, 0), m.A))), 0) });
