@@ -403,7 +403,10 @@ namespace ReinforcementUtilities
             return result;
         }
 
-        /// <summary>The arc of the given radius tangent to the two curves (lines), or null when it does not fit on them.</summary>
+        /// <summary>
+        /// The arc of the given radius tangent to the two curves (lines), or null when it does not fit on them. The lines are trimmed to the
+        /// arc's ends, so that line, arc, line make a chain (the callers put the arc between them and join or offset the chain).
+        /// </summary>
         public static Curve ComputeFilletBetweenCurves(Curve curve1, Curve curve2, double radius)
         {
             if (!(curve1 is Line l1) || !(curve2 is Line l2) || !(radius > 0))
@@ -420,7 +423,10 @@ namespace ReinforcementUtilities
                 return null;
             try
             {
-                return ArcThrough(vertex - a * t, vertex + b * t, a, b, radius);
+                Arc arc = ArcThrough(vertex - a * t, vertex + b * t, a, b, radius);
+                l1.MakeBound(l1.m_p0, l1.ProjectRaw(vertex - a * t));
+                l2.MakeBound(l2.ProjectRaw(vertex + b * t), l2.m_p1);
+                return arc;
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException)
             {
@@ -501,9 +507,9 @@ namespace ReinforcementUtilities
             if (curves.Count == 0) return curves;
             XYZ preferred = IsPathBar(bars) ? FamilyFrame(bars).BasisZ : XYZ.BasisZ;
             var data = GetBendDataAtIndex(bars, 0);
-            if (data.CrankAngle0 > 0 || data.CrankAngle1 > 0)
+            if (!suppressHooks && (data.CrankAngle0 > 0 || data.CrankAngle1 > 0))
             {
-                // the cranks take the end of the first and last segments
+                // the cranks take the end of the first and last segments (suppressed with the hooks: both are terminations)
                 var trimmed = curves.ToList();
                 if (data.CrankAngle0 > 0 && trimmed[0] is Line first)
                     trimmed[0] = Line.CreateBound(first.GetEndPoint(0) + first.Direction * (GetCrankLength(bars, 0) + data.CrankLength0), first.GetEndPoint(1));
