@@ -128,11 +128,11 @@ namespace ReinforcementUtilities
 
         static XYZ ViewNormal(View view) => view?.ViewDirection ?? XYZ.BasisZ;
 
-        static TextNode DimensionText(string content, View view, DimensionType type, XYZ middle, XYZ along, XYZ side)
+        /// <summary>A dimension's text: read along the dimension line, above it (on the side its up direction points to), whichever side the references are.</summary>
+        static TextNode DimensionText(string content, View view, DimensionType type, XYZ middle, XYZ along)
         {
             XYZ baseDir = ReadingDirection(along, view);
             XYZ up = ViewNormal(view).CrossProduct(baseDir).Normalize();
-            if (side != null && up.DotProduct(side) < 0) up = -up;
             double scale = view?.Scale ?? 1;
             return new TextNode
             {
@@ -172,7 +172,6 @@ namespace ReinforcementUtilities
             var line = Line.CreateBound(p0, p1);
             string content = segments != null && segments.Count > 0 && !string.IsNullOrEmpty(segments[0]) ? segments[0]
                 : FormatLength(view.Document, dimensionType, p0.DistanceTo(p1));
-            XYZ side = (p0 - references[0].Project(p0).XYZPoint);
             var others = new List<GeometryObject>();
             foreach (var (reference, end) in new[] { (references[0], p0), (references[references.Count - 1], p1) })
             {
@@ -181,7 +180,7 @@ namespace ReinforcementUtilities
                     others.Add(Line.CreateBound(foot, end));
                 others.Add(Tick(end, line.Direction, ViewNormal(view), TickSize(view, dimensionType)));
             }
-            TextNode text = DimensionText(content, view, dimensionType, (p0 + p1) / 2, line.Direction, side.IsZeroLength() ? null : side);
+            TextNode text = DimensionText(content, view, dimensionType, (p0 + p1) / 2, line.Direction);
             return new DimensionNode(DimensionKind.Linear, line, text, others);
         }
 
@@ -200,13 +199,12 @@ namespace ReinforcementUtilities
                 content = UnitFormatUtils.Format(view.Document.GetUnits(), SpecTypeId.Angle, angle, false, options);
             }
             XYZ middle = arc.Evaluate(0.5, true);
-            XYZ outward = middle - arc.Center;
             var ticks = new GeometryObject[]
             {
                 Tick(arc.GetEndPoint(0), arc.ComputeDerivatives(0, true).BasisX, arc.Normal, TickSize(view, dimensionType)),
                 Tick(arc.GetEndPoint(1), arc.ComputeDerivatives(1, true).BasisX, arc.Normal, TickSize(view, dimensionType)),
             };
-            TextNode node = DimensionText(content, view, dimensionType, middle, arc.ComputeDerivatives(0.5, true).BasisX, outward);
+            TextNode node = DimensionText(content, view, dimensionType, middle, arc.ComputeDerivatives(0.5, true).BasisX);
             return new DimensionNode(DimensionKind.Angular, arc, node, ticks);
         }
 
@@ -215,7 +213,7 @@ namespace ReinforcementUtilities
         {
             string content = string.IsNullOrEmpty(text) ? FormatLength(view.Document, dimensionType, measuredArc.Length) : text;
             XYZ middle = dimensionArc.Evaluate(0.5, true);
-            TextNode node = DimensionText(content, view, dimensionType, middle, dimensionArc.ComputeDerivatives(0.5, true).BasisX, middle - dimensionArc.Center);
+            TextNode node = DimensionText(content, view, dimensionType, middle, dimensionArc.ComputeDerivatives(0.5, true).BasisX);
             return new DimensionNode(DimensionKind.ArcLength, dimensionArc, node, new GeometryObject[] { reference0, reference1 });
         }
 
@@ -225,7 +223,7 @@ namespace ReinforcementUtilities
             XYZ onArc = arc.Center + (point - arc.Center).Normalize() * arc.Radius;
             var line = Line.CreateBound(arc.Center, onArc);
             string content = string.IsNullOrEmpty(text) ? FormatLength(view.Document, dimensionType, arc.Radius) : text;
-            TextNode node = DimensionText(content, view, dimensionType, (arc.Center + onArc) / 2, line.Direction, null);
+            TextNode node = DimensionText(content, view, dimensionType, (arc.Center + onArc) / 2, line.Direction);
             return new DimensionNode(DimensionKind.Radial, line, node, new GeometryObject[] { Tick(onArc, line.Direction, arc.Normal, TickSize(view, dimensionType)) });
         }
 
@@ -236,7 +234,7 @@ namespace ReinforcementUtilities
             XYZ a = arc.Center + dir * arc.Radius, b = arc.Center - dir * arc.Radius;
             var line = Line.CreateBound(b, a);
             string content = string.IsNullOrEmpty(text) ? FormatLength(view.Document, dimensionType, 2 * arc.Radius) : text;
-            TextNode node = DimensionText(content, view, dimensionType, arc.Center, line.Direction, null);
+            TextNode node = DimensionText(content, view, dimensionType, arc.Center, line.Direction);
             double tick = TickSize(view, dimensionType);
             return new DimensionNode(DimensionKind.Diameter, line, node, new GeometryObject[] { Tick(a, dir, arc.Normal, tick), Tick(b, dir, arc.Normal, tick) });
         }
