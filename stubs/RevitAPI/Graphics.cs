@@ -357,10 +357,11 @@ namespace ReinforcementUtilities
 
         #region Bending details in the document
 
-        /// <summary>The bending details (tags of a bending detail type) that tag the element.</summary>
+        /// <summary>The bending details (tags of a bending detail type) that tag the element, or tag bars of the shape that it is.</summary>
         public static IList<ElementId> GetAssociatedBendingDetails(Document document, ElementId elementId) =>
             new FilteredElementCollector(document).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
-                .Where(t => RebarBendingDetail.IsBendingDetail(t) && t.GetTaggedLocalElementIds().Contains(elementId)).Select(t => t.Id).ToList();
+                .Where(t => RebarBendingDetail.IsBendingDetail(t) && t.GetTaggedLocalElementIds().Any(id => id == elementId || (document.GetElement(id) as RebarBarSet)?.ShapeId == elementId))
+                .Select(t => t.Id).ToList();
 
         class AugmentedData
         {

@@ -50,7 +50,7 @@ namespace BendingDetails.Tests
         }
 
         [Fact]
-        public void ABarWhoseSegmentCountChangesLosesItsDetailsStoredOffsets()
+        public void ADetailKeepsItsStoredOffsetsUntilItsBarsSegmentCountChanges()
         {
             var m = new Model();
             var view = new ViewPlan(m.Doc) { Scale = 50 };
@@ -65,8 +65,9 @@ namespace BendingDetails.Tests
             Commit(m.Doc, bar.Id, Element.GetChangeTypeGeometry());
             Assert.True(BendingDetailInternals.GetAugmentedGeometryTransform(detail, Host.AugmentationServerId, Dragged).Origin.IsAlmostEqualTo(drag.Origin));
 
-            bar.ShapeId = m.Shape("U", (new UV(0, -1), m.A), (new UV(1, 0), m.B), (new UV(0, 1), m.A)).Id;
-            Commit(m.Doc, bar.Id, Element.GetChangeTypeGeometry());
+            // the shape is edited so that B runs along A: the bar loses its bend
+            ((RebarShapeDefinitionBySegments)m.LShape.GetRebarShapeDefinition()).GetSegment(1).FixedDirection = new UV(1, 0);
+            Commit(m.Doc, m.LShape.Id, Element.GetChangeTypeAny());
             Assert.True(BendingDetailInternals.GetAugmentedGeometryTransform(detail, Host.AugmentationServerId, Dragged).IsIdentity);
         }
 
