@@ -84,10 +84,21 @@ static class Program
         foreach (ExternalGeometryId id in geometry.GetExternalGeometryIds())
             foreach (GeometryObject g in geometry.GetGeometry(id)) Print(g, $"  [{id}] ");
 
-        // 5. Commit a change of the bar's segment B: the updaters run.
+        // 5. The user drags an annotation of the bending detail (5 mm on paper, along the way it may move), then changes the
+        //    bar's segment B; committing the change runs the updaters.
+        ExternalGeometryId dragged = geometry.GetExternalGeometryIds().First(augmentationServer.GetMovableReferences(doc, tag.Id).Contains);
+        var moveSettings = new MoveConstraintSettings();
+        augmentationServer.GetMoveConstraints(doc, view.Id, tag.Id, dragged, moveSettings);
+        XYZ drag = (moveSettings.LineDirection ?? view.UpDirection) * Mm(5 * view.Scale);
+        BendingDetailInternals.SetAugmentedGeometryTransform(tag, augmentationServer.GetServerId(), dragged, Transform.CreateTranslation(drag));
+        XYZ labelOffset = tag.GetTagHeadRelativeOffset();
         rebar.SetParameterValue(paramB.Id, Mm(b + 100));
         doc.CommitChanges(new[] { new KeyValuePair<ElementId, ChangeType>(rebar.Id, Element.GetChangeTypeGeometry()) });
-        Console.WriteLine($"After the change of B: tag label offset {tag.GetTagHeadRelativeOffset()}, posted failures {doc.GetPostedFailures().Count}, bending detail still there: {doc.GetElement(tag.Id) != null}");
+        XYZ storedDrag = BendingDetailInternals.GetAugmentedGeometryTransform(tag, augmentationServer.GetServerId(), dragged).Origin;
+        Console.WriteLine($"Annotation [{dragged}] dragged by {drag}; committed B = {b + 100} mm. The updaters:");
+        Console.WriteLine($"  geometry updater: the drag {(storedDrag.IsZeroLength() ? "was reset (the segment count changed)" : $"is kept, {storedDrag} (same segment count)")}; " +
+            $"tag label offset {labelOffset} -> {tag.GetTagHeadRelativeOffset()}{(tag.HasDefaultTagPosition() ? " (its default place above the bar)" : "")}");
+        Console.WriteLine($"  bending detail updater: the bending detail is {(doc.GetElement(tag.Id) != null ? "kept (its bar can be drawn)" : "deleted")}, failures posted: {doc.GetPostedFailures().Count}");
 
         // 6. Close the document and shut the add-in down.
         controlled.CloseDocument(doc);
