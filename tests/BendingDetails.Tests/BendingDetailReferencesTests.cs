@@ -51,11 +51,9 @@ namespace BendingDetails.Tests
             AssertAlmostEqual(BarDirection, cs.BasisX);
             AssertAlmostEqual(view.ViewDirection, cs.BasisZ);
             var section = new ViewSection(m.Doc) { Scale = 50, RightDirection = XYZ.BasisX, UpDirection = XYZ.BasisZ, ViewDirection = -XYZ.BasisY };
-            detail.OwnerViewId = section.Id;
-            cs = server.GetCoordinateSystem(m.Doc, detail.Id);
+            cs = server.GetCoordinateSystem(m.Doc, TurnedBarDetail(m, section).Id);
             Assert.Equal(1, Math.Abs(cs.BasisZ.DotProduct(section.ViewDirection)), 9);
             Assert.Equal(0, cs.BasisX.DotProduct(section.ViewDirection), 9);
-            detail.OwnerViewId = view.Id;
 
             // dragging the dimension of segment A moves it across the segment, away from the bar
             ExternallyTaggedNonBReps geometry = server.AugmentGeometry(m.Doc, view.Id, detail.Id);
