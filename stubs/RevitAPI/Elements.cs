@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory categoryId) { Value = (long)categoryId; }
 
         public static ElementId InvalidElementId => new ElementId(-1L);
-        public int IntegerValue => (int)Value;
 
         public override bool Equals(object obj) => obj is ElementId other && other.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
@@ -59,7 +58,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Centimeters => new ForgeTypeId("unit:centimeters");
         public static ForgeTypeId Meters => new ForgeTypeId("unit:meters");
         public static ForgeTypeId Degrees => new ForgeTypeId("unit:degrees");
-        public static ForgeTypeId Radians => new ForgeTypeId("unit:radians");
     }
 
     /// <summary>Parameters of dimension types, read by their ids.</summary>
@@ -124,14 +122,13 @@ namespace Autodesk.Revit.DB
         public double AsDouble() => m_value is double d ? d : Convert.ToDouble(m_value ?? 0.0);
         public int AsInteger() => m_value is int i ? i : Convert.ToInt32(m_value ?? 0);
         public string AsString() => m_value as string ?? m_value?.ToString() ?? "";
-        public ElementId AsElementId() => m_value as ElementId ?? ElementId.InvalidElementId;
         public bool Set(object value) { m_value = value; return true; }
     }
 
     /// <summary>What a change did to an element, or what a trigger waits for.</summary>
     public class ChangeType
     {
-        internal enum Kind { Any, ElementType, Geometry, Parameter, Addition, Deletion }
+        internal enum Kind { Any, ElementType, Geometry, Parameter, Deletion }
         internal Kind ChangeKind { get; }
         internal ElementId ParameterId { get; }
 
@@ -144,7 +141,7 @@ namespace Autodesk.Revit.DB
         internal bool Matches(ChangeType happened)
         {
             if (ChangeKind == Kind.Any)
-                return happened.ChangeKind != Kind.Addition && happened.ChangeKind != Kind.Deletion;
+                return happened.ChangeKind != Kind.Deletion;
             if (ChangeKind != happened.ChangeKind)
                 return false;
             return ChangeKind != Kind.Parameter || ParameterId == happened.ParameterId;
@@ -170,7 +167,6 @@ namespace Autodesk.Revit.DB
         public Category Category { get; set; }
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
-        public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 
         public ElementId GetTypeId() => TypeId;
 
@@ -179,8 +175,6 @@ namespace Autodesk.Revit.DB
 
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
             m_parameters.TryGetValue(parameterId.ToString(), out var p) ? p : null;
-
-        public Parameter LookupParameter(string name) => m_parameters.Values.FirstOrDefault(p => p.Name == name);
 
         /// <summary>Sets (or adds) a parameter of the element.</summary>
         public Parameter SetParameter(ForgeTypeId parameterTypeId, object value) =>
@@ -210,12 +204,9 @@ namespace Autodesk.Revit.DB
             m_entities[entity.Schema.GUID] = entity;
         }
 
-        public bool DeleteEntity(Schema schema) => m_entities.Remove(schema.GUID);
-
         public static ChangeType GetChangeTypeAny() => new ChangeType(ChangeType.Kind.Any);
         public static ChangeType GetChangeTypeElementType() => new ChangeType(ChangeType.Kind.ElementType);
         public static ChangeType GetChangeTypeGeometry() => new ChangeType(ChangeType.Kind.Geometry);
-        public static ChangeType GetChangeTypeElementAddition() => new ChangeType(ChangeType.Kind.Addition);
         public static ChangeType GetChangeTypeElementDeletion() => new ChangeType(ChangeType.Kind.Deletion);
         public static ChangeType GetChangeTypeParameter(ElementId parameterId) => new ChangeType(ChangeType.Kind.Parameter, parameterId);
         public static ChangeType GetChangeTypeParameter(Parameter parameter) => new ChangeType(ChangeType.Kind.Parameter, parameter?.Id);
@@ -334,12 +325,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document) { m_document = document; }
 
         public FilteredElementCollector OfClass(Type type) { m_filters.Add(type.IsInstanceOfType); return this; }
-        public FilteredElementCollector OfCategory(BuiltInCategory category) { var f = new ElementCategoryFilter(category); m_filters.Add(f.PassesElement); return this; }
-        public FilteredElementCollector WherePasses(ElementFilter filter) { m_filters.Add(filter.PassesElement); return this; }
 
         public IList<Element> ToElements() => this.ToList();
-        public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-        public Element FirstElement() => this.FirstOrDefault();
         public IEnumerator<Element> GetEnumerator() => m_document.GetAllElements().Where(e => m_filters.All(f => f(e))).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -423,9 +410,6 @@ namespace Autodesk.Revit.DB
 
         public Application Application { get; }
         public Guid CreationGUID { get; }
-        public string Title { get; set; } = "Project";
-        public bool IsLinked { get; set; }
-        public bool IsFamilyDocument => false;
 
         internal ElementId AddElement(Element element)
         {
@@ -507,8 +491,6 @@ namespace Autodesk.Revit.DB
                 m_deletedInScope = null;
             }
         }
-
-        public void CommitChanges(params KeyValuePair<ElementId, ChangeType>[] modified) => CommitChanges(modified, null);
     }
 
     public class RevitLinkInstance : Element

@@ -30,16 +30,10 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(double d, XYZ a) => a * d;
         public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
 
-        public XYZ Add(XYZ b) => this + b;
-        public XYZ Subtract(XYZ b) => this - b;
-        public XYZ Multiply(double d) => this * d;
-        public XYZ Divide(double d) => this / d;
-        public XYZ Negate() => -this;
         public double DotProduct(XYZ b) => X * b.X + Y * b.Y + Z * b.Z;
         public XYZ CrossProduct(XYZ b) => new XYZ(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public bool IsZeroLength() => GetLength() < Tolerance;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < Tolerance;
         public XYZ Normalize()
         {
             double l = GetLength();
@@ -148,9 +142,6 @@ namespace Autodesk.Revit.DB
             Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX) &&
             BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
-        public bool IsTranslation =>
-            BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-
         /// <summary>The scale of the basis (the length of BasisX).</summary>
         public double Scale => BasisX.GetLength();
 
@@ -217,7 +208,6 @@ namespace Autodesk.Revit.DB
         internal const double VertexTolerance = 1.0e-6;
 
         public bool IsBound => m_bound;
-        public bool IsCyclic => this is Arc;
 
         internal abstract XYZ EvalRaw(double t);
         internal abstract XYZ Derivative(double t, int order);
@@ -412,9 +402,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("The axes of the arc are not independent.");
             return new Arc { m_center = center, m_radius = radius, m_x = x, m_y = y, m_p0 = startAngle, m_p1 = endAngle };
         }
-
-        public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) =>
-            Create(plane.Origin, radius, startAngle, endAngle, plane.XVec, plane.YVec);
 
         /// <summary>The arc from end0 to end1 that passes through pointOnArc.</summary>
         public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
@@ -665,13 +652,6 @@ namespace Autodesk.Revit.DB
             XYZ helper = Math.Abs(n.X) < 0.9 ? XYZ.BasisX : XYZ.BasisY;
             XYZ x = (helper - n * helper.DotProduct(n)).Normalize();
             return new Plane { Origin = origin, Normal = n, XVec = x, YVec = n.CrossProduct(x) };
-        }
-
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY)
-        {
-            XYZ x = basisX.Normalize();
-            XYZ y = basisY.Normalize();
-            return new Plane { Origin = origin, Normal = x.CrossProduct(y).Normalize(), XVec = x, YVec = y };
         }
 
         public void Project(XYZ point, out UV uv, out double distance)

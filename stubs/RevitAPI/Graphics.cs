@@ -387,10 +387,6 @@ namespace ReinforcementUtilities
                 DataOf(element).Transforms.Remove(key);
         }
 
-        /// <summary>The ids of the pieces of an element's augmented geometry that have a stored transform.</summary>
-        public static IList<ExternalGeometryId> GetTransformedGeometryIds(Element element, Guid serverId) =>
-            element == null ? new List<ExternalGeometryId>() : DataOf(element).Transforms.Keys.Where(k => k.Item1 == serverId).Select(k => new ExternalGeometryId(k.Item2)).ToList();
-
         public static Transform GetAugmentedGeometryCoordinateSystem(Element element, Guid serverId) =>
             element != null && DataOf(element).CoordinateSystems.TryGetValue(serverId, out var t) ? new Transform(t) : Transform.Identity;
 

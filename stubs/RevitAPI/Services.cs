@@ -123,7 +123,6 @@ namespace Autodesk.Revit.DB.Events
         public Document GetDocument() => m_document;
         public ICollection<ElementId> GetModifiedElementIds() => m_modified;
         public ICollection<ElementId> GetDeletedElementIds() => m_deleted;
-        public ICollection<ElementId> GetAddedElementIds() => new List<ElementId>();
     }
 }
 
@@ -171,19 +170,16 @@ namespace Autodesk.Revit.DB
     public class UpdaterData
     {
         readonly Document m_document;
-        readonly ICollection<ElementId> m_modified, m_added, m_deleted;
+        readonly ICollection<ElementId> m_modified;
         readonly IList<KeyValuePair<ElementId, ChangeType>> m_changes;
 
-        internal UpdaterData(Document document, ICollection<ElementId> modified, ICollection<ElementId> added, ICollection<ElementId> deleted,
-            IList<KeyValuePair<ElementId, ChangeType>> changes)
+        internal UpdaterData(Document document, ICollection<ElementId> modified, IList<KeyValuePair<ElementId, ChangeType>> changes)
         {
-            m_document = document; m_modified = modified; m_added = added; m_deleted = deleted; m_changes = changes;
+            m_document = document; m_modified = modified; m_changes = changes;
         }
 
         public Document GetDocument() => m_document;
         public ICollection<ElementId> GetModifiedElementIds() => m_modified;
-        public ICollection<ElementId> GetAddedElementIds() => m_added;
-        public ICollection<ElementId> GetDeletedElementIds() => m_deleted;
 
         /// <summary>Whether the committed change did this kind of change to the element.</summary>
         public bool IsChangeTriggered(ElementId id, ChangeType changeType) =>
@@ -228,8 +224,6 @@ namespace Autodesk.Revit.DB
             r.Triggers.Add(new KeyValuePair<ElementFilter, ChangeType>(filter, change));
         }
 
-        public static void RemoveAllTriggers(UpdaterId id) => Find(id)?.Triggers.Clear();
-
         /// <summary>The registered updaters.</summary>
         public static IList<IUpdater> GetRegisteredUpdaters() => s_registrations.Select(r => r.Updater).ToList();
 
@@ -242,19 +236,17 @@ namespace Autodesk.Revit.DB
             foreach (Registration r in s_registrations.OrderBy(x => x.Updater.GetChangePriority()).ToList())
             {
                 var modified = new List<ElementId>();
-                var added = new List<ElementId>();
-                var deleted = new List<ElementId>();
+                bool triggered = false;
                 foreach (var change in changes)
                 {
                     Element element = document.GetElement(change.Key);
                     if (element == null) continue;
                     if (!r.Triggers.Any(t => t.Key.PassesElement(element) && t.Value.Matches(change.Value))) continue;
-                    var list = change.Value.ChangeKind == ChangeType.Kind.Deletion ? deleted
-                        : change.Value.ChangeKind == ChangeType.Kind.Addition ? added : modified;
-                    if (!list.Contains(change.Key)) list.Add(change.Key);
+                    triggered = true;
+                    if (change.Value.ChangeKind != ChangeType.Kind.Deletion && !modified.Contains(change.Key)) modified.Add(change.Key);
                 }
-                if (modified.Count + added.Count + deleted.Count > 0)
-                    r.Updater.Execute(new UpdaterData(document, modified, added, deleted, changes));
+                if (triggered)
+                    r.Updater.Execute(new UpdaterData(document, modified, changes));
             }
         }
     }
@@ -368,7 +360,6 @@ namespace Autodesk.Revit.DB.ExternalService
             m_servers.Add(server);
         }
 
-        public void RemoveServer(Guid serverId) => m_servers.RemoveAll(s => s.GetServerId() == serverId);
         public IList<Guid> GetRegisteredServerIds() => m_servers.Select(s => s.GetServerId()).ToList();
         public IExternalServer GetServer(Guid serverId) => m_servers.FirstOrDefault(s => s.GetServerId() == serverId);
     }
@@ -422,7 +413,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal static Schema Register(Schema schema) { s_schemas[schema.GUID] = schema; return schema; }
 
         public Field GetField(string name) => m_fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => m_fields.ToList();
         internal void AddField(Field field) => m_fields.Add(field);
     }
 

@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
         public bool UseDefault { get; set; }
         public double Accuracy { get; set; } = 1.0;
         public ForgeTypeId GetUnitTypeId() => m_unit;
-        public void SetUnitTypeId(ForgeTypeId unitTypeId) => m_unit = unitTypeId;
     }
 
     public class FormatValueOptions
@@ -124,17 +123,9 @@ namespace Autodesk.Revit.DB
             Category = Category.GetCategory(document, BuiltInCategory.OST_Schedules);
         }
 
-        readonly List<ScheduleField> m_fields = new List<ScheduleField>();
-
         /// <summary>Adds a field to the schedule; a custom field names its server.</summary>
-        public ScheduleField AddField(string name, Guid customServerId = default(Guid))
-        {
-            var field = new ScheduleField(this, name, customServerId);
-            m_fields.Add(field);
-            return field;
-        }
+        public ScheduleField AddField(string name, Guid customServerId = default(Guid)) => new ScheduleField(this, name, customServerId);
 
-        public IList<ScheduleField> GetFields() => m_fields;
     }
 
     public enum ScheduleFieldMultipleValuesDisplayType { UseProjectSettings, UseCustomText, UseProjectSettingsText }
@@ -194,7 +185,6 @@ namespace Autodesk.Revit.DB
     public class CustomFieldValue
     {
         public string StringFieldValue { get; set; } = "";
-        public double DoubleFieldValue { get; set; }
         public CustomFieldValueComputaionResult ValueComputationResult { get; set; } = CustomFieldValueComputaionResult.DoNothing;
     }
 
@@ -281,7 +271,6 @@ namespace Autodesk.Revit.DB
         public FormatOptions GetUnitsFormatOptions() => m_units;
         public void SetUnitsFormatOptions(FormatOptions options) => m_units = options;
         public FormatOptions GetAlternateUnitsFormatOptions() => m_alternateUnits;
-        public void SetAlternateUnitsFormatOptions(FormatOptions options) => m_alternateUnits = options;
     }
 
     public enum HorizontalTextAlignment { Left, Center, Right }
