@@ -35,7 +35,7 @@ static class Program
                 Console.WriteLine($"  {service.Name}: {service.GetServer(id).GetName()} ({id})");
         foreach (IUpdater updater in UpdaterRegistry.GetRegisteredUpdaters())
             Console.WriteLine($"  updater {updater.GetUpdaterName()}: " +
-                string.Join(", ", UpdaterRegistry.GetTriggers(updater.GetUpdaterId()).Select(t => $"{((ElementCategoryFilter)t.Key).CategoryId}/{t.Value}")));
+                string.Join(", ", UpdaterRegistry.GetTriggers(updater.GetUpdaterId()).Select(t => $"{(BuiltInCategory)((ElementCategoryFilter)t.Key).CategoryId.Value}/{t.Value}")));
 
         // 2. A document with a bar of two segments A and B.
         Document doc = controlled.NewProjectDocument();
