@@ -360,7 +360,13 @@ namespace ReinforcementUtilities
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("There are no curves to add hooks to.");
             if (bendData.HookBendRadius < bendData.BarModelDiameter / 2 - Tol)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The hook's bend radius cannot hold the bar.");
-            XYZ normal = CurvesNormal(curves, XYZ.BasisZ) ?? XYZ.BasisZ;
+            return AttachHooks(curves, bendData, XYZ.BasisZ);
+        }
+
+        /// <summary>The curves with the hooks of the bend data at their ends, turning with the bar's bends (in its plane, or the preferred one).</summary>
+        static IList<Curve> AttachHooks(IList<Curve> curves, RebarBendData bendData, XYZ preferredNormal)
+        {
+            XYZ normal = CurvesNormal(curves, preferredNormal) ?? preferredNormal;
             double radius = bendData.HookBendRadius + bendData.BarModelDiameter / 2;
             var result = new List<Curve>();
             if (bendData.HookAngle0 > 0)
@@ -518,19 +524,7 @@ namespace ReinforcementUtilities
                 curves = AddCrankToCurves(trimmed, data);
             }
             if (!suppressHooks && (data.HookAngle0 > 0 || data.HookAngle1 > 0))
-            {
-                XYZ normal = CurvesNormal(curves, preferred) ?? preferred;
-                double radius = data.HookBendRadius + d / 2;
-                var result = new List<Curve>();
-                if (data.HookAngle0 > 0)
-                    result.AddRange(Hook(curves[0].GetEndPoint(0), -curves[0].ComputeDerivatives(0, true).BasisX.Normalize(),
-                        normal * -TurnSense(curves, normal, true), radius, data.HookAngle0, data.HookLength0, data.HookRotation0, true));
-                result.AddRange(curves);
-                if (data.HookAngle1 > 0)
-                    result.AddRange(Hook(curves[curves.Count - 1].GetEndPoint(1), curves[curves.Count - 1].ComputeDerivatives(1, true).BasisX.Normalize(),
-                        normal * TurnSense(curves, normal, false), radius, data.HookAngle1, data.HookLength1, data.HookRotation1, false));
-                curves = result;
-            }
+                curves = AttachHooks(curves, data, preferred);
             return curves;
         }
 
@@ -586,7 +580,6 @@ namespace ReinforcementUtilities
         {
             var bars = Bars(element);
             if (bars == null) return (false, XYZ.Zero);
-            RebarShape shape = bars.Document.GetElement(bars.ShapeId) as RebarShape;
             if (IsPathBar(bars))
             {
                 Transform frame = FamilyFrame(bars);
@@ -594,8 +587,6 @@ namespace ReinforcementUtilities
                 XYZ n = curves.Count == 0 ? null : CurvesNormal(curves, frame.BasisZ);
                 return n == null ? (false, XYZ.Zero) : (true, n);
             }
-            if (shape?.GetRebarShapeDefinition() is RebarShapeDefinitionByArc arc && arc.Type == RebarShapeDefinitionByArcType.Spiral)
-                return (true, bars.Placement.BasisZ.Normalize());
             return (true, bars.Placement.BasisZ.Normalize());
         }
 
