@@ -331,6 +331,13 @@ namespace Autodesk.Revit.DB
             double length = endpoint1.DistanceTo(endpoint2);
             if (length < Autodesk.Revit.ApplicationServices.Application.ShortCurveToleranceValue)
                 throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
+            return CreateBoundWithoutTolerance(endpoint1, endpoint2);
+        }
+
+        /// <summary>A bound line of any length: Revit's own dimension graphics are not held to the short curve tolerance.</summary>
+        internal static Line CreateBoundWithoutTolerance(XYZ endpoint1, XYZ endpoint2)
+        {
+            double length = endpoint1.DistanceTo(endpoint2);
             return new Line { m_origin = endpoint1, m_direction = (endpoint2 - endpoint1) / length, m_p0 = 0, m_p1 = length };
         }
 

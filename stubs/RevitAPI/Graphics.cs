@@ -221,7 +221,7 @@ namespace ReinforcementUtilities
         public static GeometryObject CreateRadialDimension(View view, DimensionType dimensionType, Arc arc, XYZ point, string text)
         {
             XYZ onArc = arc.Center + (point - arc.Center).Normalize() * arc.Radius;
-            var line = Line.CreateBound(arc.Center, onArc);
+            var line = Line.CreateBoundWithoutTolerance(arc.Center, onArc);
             string content = string.IsNullOrEmpty(text) ? FormatLength(view.Document, dimensionType, arc.Radius) : text;
             TextNode node = DimensionText(content, view, dimensionType, (arc.Center + onArc) / 2, line.Direction);
             return new DimensionNode(DimensionKind.Radial, line, node, new GeometryObject[] { Tick(onArc, line.Direction, arc.Normal, TickSize(view, dimensionType)) });
@@ -232,7 +232,7 @@ namespace ReinforcementUtilities
         {
             XYZ dir = (point - arc.Center).Normalize();
             XYZ a = arc.Center + dir * arc.Radius, b = arc.Center - dir * arc.Radius;
-            var line = Line.CreateBound(b, a);
+            var line = Line.CreateBoundWithoutTolerance(b, a);
             string content = string.IsNullOrEmpty(text) ? FormatLength(view.Document, dimensionType, 2 * arc.Radius) : text;
             TextNode node = DimensionText(content, view, dimensionType, arc.Center, line.Direction);
             double tick = TickSize(view, dimensionType);

@@ -184,8 +184,8 @@ namespace BendingDetails.Tests
         [InlineData("names", "A", "B")]
         [InlineData("inside", "1500", "600", "135°")]
         [InlineData("outside", "1500", "600", "45°")]
-        [InlineData("diameter", "1500", "600", "⌀ 64")]
-        [InlineData("radius", "1500", "600", "R 32")]
+        [InlineData("diameter", "1500", "600", "⌀ 24")]
+        [InlineData("radius", "1500", "600", "R 30")]
         public void DimensionTextsShowTheBarsValuesAsThePropertiesChoose(string option, params string[] texts)
         {
             RebarShape v = m.Shape("V", (new UV(1, 0), m.A), (new UV(1, 1), m.B));
@@ -198,6 +198,9 @@ namespace BendingDetails.Tests
                 p.BendDiameterDimensionType = option == "radius" ? BendingDetailBendDiameterDimensionType.Radial : BendingDetailBendDiameterDimensionType.Diameter;
             });
             m.Linear.SetUnitsFormatOptions(option == "centimetres" ? new FormatOptions(UnitTypeId.Centimeters) : new FormatOptions());
+            // small bars: their bend arcs are drawn below the short curve tolerance
+            m.BarType.BarModelDiameter = m.BarType.BarNominalDiameter = Model.Mm(option == "diameter" ? 6 : 12);
+            m.BarType.StandardBendDiameter = Model.Mm(option == "diameter" ? 24 : 60);
 
             Assert.Equal(texts, Texts(Draw(m.Bar(1500, 600, v))));
         }
