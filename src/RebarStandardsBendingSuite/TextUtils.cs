@@ -517,7 +517,7 @@ internal partial class TextUtils
             }
 
             var arcOrigUnmoved = arc.Center;
-            var center = arc.Evaluate(options.m_avoidArcHeightDimension ? 0.25 : 0.5, true);
+            var center = pArc;
             adjustPointToBeOutsideOfShortCurveTolerance(center, ref arcOrigUnmoved);
             var Diameter = Line.CreateBound(center, arcOrigUnmoved);
             var dir = Diameter.Direction.Normalize().CrossProduct(arc.Normal.Normalize()) * -1;

@@ -118,6 +118,20 @@ namespace BendingDetails.Tests
             ExternallyTaggedNonBReps dragged = Draw();
             Near(ids.Select(id => TextAt(result, id) + (id.Id == labelOfB.Id ? drag : XYZ.Zero)), ids.Select(id => TextAt(dragged, id)));
             Near(Ends(result.GetGeometry(Body)), Ends(dragged.GetGeometry(Body)));
+
+            // A dragged bend diameter dimension turns about the bend's centre, and its text turns with its line.
+            var bendDimension = ids.First(id => int.Parse(id.Id) >= 2783);
+            XYZ TextFromLine(ExternallyTaggedNonBReps r)
+            {
+                var dimension = (DimensionNode)r.GetGeometry(bendDimension).Single();
+                var line = (Line)dimension.DimensionLine;
+                XYZ v = dimension.Text.Position - line.Evaluate(0.5, true);
+                return new XYZ(v.DotProduct(line.Direction), v.CrossProduct(line.Direction).Z, 0);
+            }
+            BendingDetailInternals.SetAugmentedGeometryTransform(tag, Host.AugmentationServerId, bendDimension, cs.Inverse * Transform.CreateTranslation(new XYZ(Model.Mm(10), Model.Mm(10), 0)));
+            ExternallyTaggedNonBReps turned = Draw();
+            Assert.False(((DimensionNode)turned.GetGeometry(bendDimension).Single()).DimensionLine.GetEndPoint(1).IsAlmostEqualTo(((DimensionNode)result.GetGeometry(bendDimension).Single()).DimensionLine.GetEndPoint(1)));
+            Near(TextFromLine(result), TextFromLine(turned));
         }
     }
 }
