@@ -72,6 +72,21 @@ namespace BendingDetails.Tests
         }
 
         [Fact]
+        public void ADetailsTypeChangeCommittedAloneResetsItsStoredOffsets()
+        {
+            var m = new Model();
+            var view = new ViewPlan(m.Doc) { Scale = 50 };
+            IndependentTag detail = Detail(m, view, m.Bar(), BendingDetailDisplayMode.Realistic);
+            m.Host.AugmentationServer.AugmentGeometry(m.Doc, view.Id, detail.Id);
+            BendingDetailInternals.SetAugmentedGeometryTransform(detail, Host.AugmentationServerId, Dragged, Transform.CreateTranslation(new XYZ(0, 0.3, 0)));
+
+            detail.TypeId = Detail(m, view, m.Bar(), BendingDetailDisplayMode.Realistic).TypeId;
+            Commit(m.Doc, detail.Id, Element.GetChangeTypeElementType());
+
+            Assert.True(BendingDetailInternals.GetAugmentedGeometryTransform(detail, Host.AugmentationServerId, Dragged).IsIdentity);
+        }
+
+        [Fact]
         public void AModifiedLinkInstanceResetsTheStoredOffsetsOfTheDetailsThatTagThroughIt()
         {
             var m = new Model();

@@ -62,6 +62,7 @@ namespace BendingDetails
             ElementCategoryFilter forSegDimScheduleFilter = new ElementCategoryFilter(BuiltInCategory.OST_RevitDimensions);
             UpdaterRegistry.AddTrigger(updaterId, forSegDimScheduleFilter, Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.DIM_IS_REINFORCING_SEGMENT_DIMENSION)));
             UpdaterRegistry.AddTrigger(updaterId, forSegDimScheduleFilter, Element.GetChangeTypeAny());
+            UpdaterRegistry.AddTrigger(updaterId, new ElementCategoryFilter(BuiltInCategory.OST_RebarTags), Element.GetChangeTypeAny());
             ResetAugmentedGeometryTransformsUpdater resetAugmentedGeometryTransformsUpdater = new ResetAugmentedGeometryTransformsUpdater(application.ActiveAddInId, out UpdaterId updaterId2);
             UpdaterRegistry.RegisterUpdater(resetAugmentedGeometryTransformsUpdater);
             UpdaterRegistry.AddTrigger(updaterId2, new ElementCategoryFilter(BuiltInCategory.OST_RvtLinks), Element.GetChangeTypeAny());
