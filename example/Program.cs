@@ -90,11 +90,12 @@ static class Program
         var moveSettings = new MoveConstraintSettings();
         augmentationServer.GetMoveConstraints(doc, view.Id, tag.Id, dragged, moveSettings);
         XYZ drag = (moveSettings.LineDirection ?? view.UpDirection) * Mm(5 * view.Scale);
-        BendingDetailInternals.SetAugmentedGeometryTransform(tag, augmentationServer.GetServerId(), dragged, Transform.CreateTranslation(drag));
+        Transform detailCs = BendingDetailInternals.GetAugmentedGeometryCoordinateSystem(tag, augmentationServer.GetServerId()); // drags are kept in it
+        BendingDetailInternals.SetAugmentedGeometryTransform(tag, augmentationServer.GetServerId(), dragged, detailCs.Inverse * Transform.CreateTranslation(drag));
         XYZ labelOffset = tag.GetTagHeadRelativeOffset();
         rebar.SetParameterValue(paramB.Id, Mm(b + 100));
         doc.CommitChanges(new[] { new KeyValuePair<ElementId, ChangeType>(rebar.Id, Element.GetChangeTypeGeometry()) });
-        XYZ storedDrag = BendingDetailInternals.GetAugmentedGeometryTransform(tag, augmentationServer.GetServerId(), dragged).Origin;
+        XYZ storedDrag = (detailCs * BendingDetailInternals.GetAugmentedGeometryTransform(tag, augmentationServer.GetServerId(), dragged)).Origin;
         Console.WriteLine($"Annotation [{dragged}] dragged by {drag}; committed B = {b + 100} mm. The updaters:");
         Console.WriteLine($"  geometry updater: the drag {(storedDrag.IsZeroLength() ? "was reset (the segment count changed)" : $"is kept, {storedDrag} (same segment count)")}; " +
             $"tag label offset {labelOffset} -> {tag.GetTagHeadRelativeOffset()}{(tag.HasDefaultTagPosition() ? " (its default place above the bar)" : "")}");

@@ -387,8 +387,12 @@ namespace ReinforcementUtilities
                 DataOf(element).Transforms.Remove(key);
         }
 
+        /// <summary>The coordinate system kept for the element's augmented geometry: the one last set, else the one the server gives for it.</summary>
         public static Transform GetAugmentedGeometryCoordinateSystem(Element element, Guid serverId) =>
-            element != null && DataOf(element).CoordinateSystems.TryGetValue(serverId, out var t) ? new Transform(t) : Transform.Identity;
+            element == null ? Transform.Identity
+            : DataOf(element).CoordinateSystems.TryGetValue(serverId, out var t) ? new Transform(t)
+            : Autodesk.Revit.DB.ExternalService.ExternalServiceRegistry.GetServices().Select(s => s.GetServer(serverId)).OfType<Autodesk.Revit.DB.ExternalService.IGeometryAugmentationServer>()
+                .FirstOrDefault()?.GetCoordinateSystem(element.Document, element.Id) ?? Transform.Identity;
 
         public static void SetAugmentedGeometryCoordinateSystem(Element element, Guid serverId, Transform coordinateSystem)
         {

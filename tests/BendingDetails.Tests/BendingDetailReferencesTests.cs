@@ -84,11 +84,12 @@ namespace BendingDetails.Tests
             Collector collector = Collector.CreateCollector(m.Doc, detail.Id);
             OffsetConstraintBase constraint = create(collector);
             var id = new ExternalGeometryId(collector.GetCurrentExternalId(category).ToString());
+            Transform cs = BendingDetailInternals.GetAugmentedGeometryCoordinateSystem(detail, Host.AugmentationServerId); // offsets are kept in the detail's coordinates
             return drags.Select(drag =>
             {
-                BendingDetailInternals.SetAugmentedGeometryTransform(detail, Host.AugmentationServerId, id, Transform.CreateTranslation(drag));
+                BendingDetailInternals.SetAugmentedGeometryTransform(detail, Host.AugmentationServerId, id, cs.Inverse * Transform.CreateTranslation(drag));
                 constraint.Execute(m.Doc);
-                return BendingDetailInternals.GetAugmentedGeometryTransform(detail, Host.AugmentationServerId, id).Origin;
+                return (cs * BendingDetailInternals.GetAugmentedGeometryTransform(detail, Host.AugmentationServerId, id)).Origin;
             }).ToArray();
         }
 

@@ -87,6 +87,24 @@ namespace BendingDetails.Tests
         }
 
         [Fact]
+        public void ALabelMovedOnABarLyingAt30DegreesStaysWhenOnlyASegmentLengthChangesWithIt()
+        {
+            var m = new Model();
+            var view = new ViewPlan(m.Doc) { Scale = 50 };
+            Rebar bar = m.Bar();
+            bar.Placement = Transform.CreateRotation(XYZ.BasisZ, Math.PI / 6);
+            IndependentTag detail = Detail(m, view, bar, BendingDetailDisplayMode.Realistic);
+            m.Host.AugmentationServer.AugmentGeometry(m.Doc, view.Id, detail.Id);
+            detail.SetTagHeadRelativeOffset(XYZ.BasisX);
+
+            bar.SetParameterValue(m.B.Id, Model.Mm(700));
+            m.Doc.CommitChanges(new[] { new KeyValuePair<ElementId, ChangeType>(bar.Id, Element.GetChangeTypeGeometry()), new KeyValuePair<ElementId, ChangeType>(detail.Id, Element.GetChangeTypeAny()) });
+
+            Assert.True(detail.GetTagHeadRelativeOffset().IsAlmostEqualTo(XYZ.BasisX), $"{detail.GetTagHeadRelativeOffset()}");
+            Assert.Equal(0, detail.GetTagHeadRelativeAngle(), 9);
+        }
+
+        [Fact]
         public void AModifiedLinkInstanceResetsTheStoredOffsetsOfTheDetailsThatTagThroughIt()
         {
             var m = new Model();
