@@ -391,8 +391,8 @@ namespace ReinforcementUtilities
         public static Transform GetAugmentedGeometryCoordinateSystem(Element element, Guid serverId) =>
             element == null ? Transform.Identity
             : DataOf(element).CoordinateSystems.TryGetValue(serverId, out var t) ? new Transform(t)
-            : Autodesk.Revit.DB.ExternalService.ExternalServiceRegistry.GetServices().Select(s => s.GetServer(serverId)).OfType<Autodesk.Revit.DB.ExternalService.IGeometryAugmentationServer>()
-                .FirstOrDefault()?.GetCoordinateSystem(element.Document, element.Id) ?? Transform.Identity;
+            : (Autodesk.Revit.DB.ExternalService.ExternalServiceRegistry.GetService(Autodesk.Revit.DB.ExternalService.ExternalServices.BuiltInExternalServices.GeometryAugmentationService)
+                .GetServer(serverId) as Autodesk.Revit.DB.ExternalService.IGeometryAugmentationServer)?.GetCoordinateSystem(element.Document, element.Id) ?? Transform.Identity;
 
         public static void SetAugmentedGeometryCoordinateSystem(Element element, Guid serverId, Transform coordinateSystem)
         {
