@@ -153,6 +153,10 @@ namespace BendingDetails.Tests
             var link = new RevitLinkInstance(model.Doc, linked);
             var linkedBar = new Rebar(linked, new RebarBarType(linked), model.LShape, Transform.Identity);
             Assert.Equal(CustomFieldValueComputaionResult.DoNothing, Value(model, field, new ScheduleItem(linkedBar.Id, -1, link.Id)).ValueComputationResult);
+
+            // a row of bars in a link that is not loaded cannot be computed
+            var unloaded = new RevitLinkInstance(model.Doc, null);
+            Assert.Equal(CustomFieldValueComputaionResult.CannotCompute, Value(model, field, new ScheduleItem(linkedBar.Id, -1, unloaded.Id), new ScheduleItem(linkedBar.Id, -1, unloaded.Id)).ValueComputationResult);
         }
     }
 }

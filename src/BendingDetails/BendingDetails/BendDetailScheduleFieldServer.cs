@@ -257,7 +257,7 @@ namespace BendingDetails
                 return scheduleDoc.GetElement(item.ElementId);
             }
             RevitLinkInstance linkInstance = scheduleDoc.GetElement(item.LinkInstanceId) as RevitLinkInstance;
-            if (linkInstance == null || linkInstance.Document == null)
+            if (linkInstance == null || linkInstance.GetLinkDocument() == null)
                 return null;
             return linkInstance.GetLinkDocument().GetElement(item.ElementId);
         }
