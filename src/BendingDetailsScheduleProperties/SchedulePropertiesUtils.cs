@@ -209,7 +209,8 @@ namespace BendingDetailsScheduleProperties
                 return;
 
             //Create the schema
-            CreateSchema(schedule.Document);
+            if (GetLatestSchema() == null)
+                CreateSchema(schedule.Document);
 
             Schema latestSchema = GetLatestSchema();
 
