@@ -116,6 +116,18 @@ namespace BendingDetails.Tests
             double apart = Line.CreateUnbound(first.Origin, first.Direction).Project(last.Evaluate(0.5, true)).Distance;
             Assert.Equal(representation != BendingDetailSegmentsRepresentation.Unfolded, parallel);
             Assert.Equal(representation == BendingDetailSegmentsRepresentation.Standard, apart < 1e-6);
+
+            // a last segment (E) that runs back over the whole first one (A) is moved off it by the offset representation
+            var c = new ParameterElement(m.Doc, "C", SpecTypeId.ReinforcementLength);
+            var e = new ParameterElement(m.Doc, "E", SpecTypeId.ReinforcementLength);
+            Rebar back = m.Bar(100, 300, m.Shape("Back", (new UV(1, 0), m.A), (new UV(1, 1), m.B), (new UV(1, -1), c), (new UV(-1, 0), e)));
+            back.SetParameterValue(c.Id, Model.Mm(300));
+            back.SetParameterValue(e.Id, Model.Mm(900));
+            body = Body(Draw(back));
+            first = (Line)body[0];
+            apart = Line.CreateUnbound(first.Origin, first.Direction).Project(body.Last().Evaluate(0.5, true)).Distance;
+            if (representation != BendingDetailSegmentsRepresentation.Unfolded)
+                Assert.Equal(representation == BendingDetailSegmentsRepresentation.Offset, apart > 1e-6);
         }
 
         [Theory]

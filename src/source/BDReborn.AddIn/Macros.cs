@@ -459,8 +459,8 @@ namespace BendingDetails
 
                     bool startIsOnTheSecond = isBetween(projectionStart.Parameter, projectionOnSecondStart.Parameter, projectionOnSecondEnd.Parameter);
                     bool endIsOnTheSecond = isBetween(projectionEnd.Parameter, projectionOnSecondStart.Parameter, projectionOnSecondEnd.Parameter);
-                    bool startOfSecondIsOnFirst = isBetween(projectionOnSecondStart.Parameter, projectionStart.Parameter, projectionEnd.Parameter);
-                    bool endOfSecondIsOnFirst = isBetween(projectionOnSecondEnd.Parameter, projectionStart.Parameter, projectionEnd.Parameter);
+                    bool startOfSecondIsOnFirst = isBetween(projectionOnSecondStart.Parameter, Math.Min(projectionStart.Parameter, projectionEnd.Parameter), Math.Max(projectionStart.Parameter, projectionEnd.Parameter));
+                    bool endOfSecondIsOnFirst = isBetween(projectionOnSecondEnd.Parameter, Math.Min(projectionStart.Parameter, projectionEnd.Parameter), Math.Max(projectionStart.Parameter, projectionEnd.Parameter));
 
                     if (startIsOnTheSecond || endIsOnTheSecond || startOfSecondIsOnFirst || endOfSecondIsOnFirst)
                         return true;
