@@ -286,6 +286,7 @@ namespace ReinforcementUtilities
         /// <summary>The hook at an end: its bend and its straight part, in the order of the bar.</summary>
         static IList<Curve> Hook(XYZ point, XYZ travel, XYZ axis, double centerRadius, double angle, double length, double rotation, bool atStart)
         {
+            axis = (axis - travel * axis.DotProduct(travel)).Normalize(); // a bend turns about an axis across the bar
             XYZ side = axis.CrossProduct(travel).Normalize();
             XYZ center = point + side * centerRadius;
             Transform bend = Transform.CreateRotationAtPoint(axis, angle, center);
