@@ -72,6 +72,26 @@ namespace BendingDetails.Tests
             m.Shape("untagged", (new UV(1, 0), new ParameterElement(m.Doc, "N", SpecTypeId.Number)));
             var severalBars = new IndependentTag(m.Doc, view, new[] { new Reference(bar, 0), new Reference(m.Bar(), 0), new Reference(m.Bar(shape: arcShape), 0) }, XYZ.Zero) { TypeId = type.Id };
             Assert.Equal(new[] { SpecTypeId.ReinforcementLength, SpecTypeId.Length }, server.GetExtraSpecTypeDependencies(m.Doc, severalBars.Id));
+
+            // the dimension of a 3D bar's end hook follows a drag along its move direction
+            Rebar bar3D = m.Bar(1000, 500);
+            bar3D.FreeForm = true;
+            bar3D.FreeFormPath = new[] { XYZ.Zero, new XYZ(3, 0, 0), new XYZ(3, 1.5, 0), new XYZ(4, 1.5, 1.3) };
+            bar3D.HookTypeIds[1] = new RebarHookType(m.Doc, Math.PI / 2, 12).Id;
+            m.LShape.FormulaParameters[RebarShapeFormula.HookLength1] = new[] { new ParameterElement(m.Doc, "H", SpecTypeId.ReinforcementLength).Id };
+            var hookType = new RebarBendingDetailType(m.Doc)
+            {
+                DisplayMode = BendingDetailDisplayMode.Realistic, SegmentLengthDimensionTypeId = m.Linear.Id, SegmentLengthDimensionsEnabled = true, SegmentLengthDimensionsForHooksEnabled = true,
+                SegmentLengthsDisplayOption = BendingDetailSegmentLengthsDisplayOptions.ShowSegmentsLengthsAsDimensions, RepresentaionOf3DShapes = BendingDetailFor3DShapesOptions.Represent3DShape,
+            };
+            var hooked = new IndependentTag(m.Doc, view, new[] { new Reference(bar3D, 0) }, XYZ.Zero) { TypeId = hookType.Id };
+            ExternallyTaggedNonBReps hookGeometry = server.AugmentGeometry(m.Doc, view.Id, hooked.Id);
+            ExternalGeometryId hookDimension = hookGeometry.GetExternalGeometryIds().Single(id => hookGeometry.GetGeometry(id).OfType<DimensionNode>().Any(d => d.Text.Content == "192"));
+            XYZ Middle(ExternallyTaggedNonBReps r) => ((DimensionNode)r.GetGeometry(hookDimension).Single()).DimensionLine.Evaluate(0.5, true);
+            server.GetMoveConstraints(m.Doc, view.Id, hooked.Id, hookDimension, settings);
+            Transform hookedCs = BendingDetailInternals.GetAugmentedGeometryCoordinateSystem(hooked, Host.AugmentationServerId);
+            BendingDetailInternals.SetAugmentedGeometryTransform(hooked, Host.AugmentationServerId, hookDimension, hookedCs.Inverse * Transform.CreateTranslation(0.5 * settings.LineDirection));
+            Assert.Equal(0.5, Middle(server.AugmentGeometry(m.Doc, view.Id, hooked.Id)).DistanceTo(Middle(hookGeometry)), 9);
         }
 
         static readonly XYZ Across = new XYZ(-BarDirection.Y, BarDirection.X, 0);

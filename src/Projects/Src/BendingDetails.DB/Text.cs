@@ -178,7 +178,7 @@ namespace BendingDetails
                 if (justText)
                     collector.AppendLabel(m_doc, categ, allGraphics);
                 else
-                    collector.AppendDimension(categ, viewIsometric, allGraphics);
+                    collector.AppendDimension(categ, dimLineDir, allGraphics);
             }
         }
 
