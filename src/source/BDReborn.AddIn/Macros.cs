@@ -452,15 +452,15 @@ namespace BendingDetails
 
                     Func<double, double, double, bool> isBetween = (paramBetween, paramMin, paramMax) =>
                     {
-                        if (MathUtils.isLessOrAlmostEqualThan(paramBetween, paramMax) && MathUtils.isGreaterThanOrAlmostEqual(paramBetween, paramMin))
+                        if (MathUtils.isLessOrAlmostEqualThan(paramBetween, Math.Max(paramMin, paramMax)) && MathUtils.isGreaterThanOrAlmostEqual(paramBetween, Math.Min(paramMin, paramMax)))
                             return true;
                         return false;
                     };
 
                     bool startIsOnTheSecond = isBetween(projectionStart.Parameter, projectionOnSecondStart.Parameter, projectionOnSecondEnd.Parameter);
                     bool endIsOnTheSecond = isBetween(projectionEnd.Parameter, projectionOnSecondStart.Parameter, projectionOnSecondEnd.Parameter);
-                    bool startOfSecondIsOnFirst = isBetween(projectionOnSecondStart.Parameter, Math.Min(projectionStart.Parameter, projectionEnd.Parameter), Math.Max(projectionStart.Parameter, projectionEnd.Parameter));
-                    bool endOfSecondIsOnFirst = isBetween(projectionOnSecondEnd.Parameter, Math.Min(projectionStart.Parameter, projectionEnd.Parameter), Math.Max(projectionStart.Parameter, projectionEnd.Parameter));
+                    bool startOfSecondIsOnFirst = isBetween(projectionOnSecondStart.Parameter, projectionStart.Parameter, projectionEnd.Parameter);
+                    bool endOfSecondIsOnFirst = isBetween(projectionOnSecondEnd.Parameter, projectionStart.Parameter, projectionEnd.Parameter);
 
                     if (startIsOnTheSecond || endIsOnTheSecond || startOfSecondIsOnFirst || endOfSecondIsOnFirst)
                         return true;
