@@ -284,9 +284,11 @@ namespace ReinforcementUtilities
         }
 
         /// <summary>The hook at an end: its bend and its straight part, in the order of the bar.</summary>
-        static IList<Curve> Hook(XYZ point, XYZ travel, XYZ axis, double centerRadius, double angle, double length, double rotation, bool atStart)
+        static IList<Curve> Hook(XYZ point, XYZ travel, XYZ axis, XYZ before, double centerRadius, double angle, double length, double rotation, bool atStart)
         {
-            axis = (axis - travel * axis.DotProduct(travel)).Normalize(); // a bend turns about an axis across the bar
+            XYZ across = axis - travel * axis.DotProduct(travel); // a bend turns about an axis across the bar
+            if (across.GetLength() < 1e-9) across = before.CrossProduct(travel); // the end segment runs along the axis: turn on in the plane of its bend
+            axis = across.Normalize();
             XYZ side = axis.CrossProduct(travel).Normalize();
             XYZ center = point + side * centerRadius;
             Transform bend = Transform.CreateRotationAtPoint(axis, angle, center);
@@ -374,7 +376,8 @@ namespace ReinforcementUtilities
             {
                 XYZ travel = -curves[0].ComputeDerivatives(0, true).BasisX.Normalize();
                 double sense = -TurnSense(curves, normal, true);
-                result.AddRange(Hook(curves[0].GetEndPoint(0), travel, normal * sense, radius, bendData.HookAngle0, bendData.HookLength0, bendData.HookRotation0, true));
+                XYZ before = curves.Count > 1 ? -curves[1].ComputeDerivatives(0, true).BasisX : travel;
+                result.AddRange(Hook(curves[0].GetEndPoint(0), travel, normal * sense, before, radius, bendData.HookAngle0, bendData.HookLength0, bendData.HookRotation0, true));
             }
             result.AddRange(curves);
             if (bendData.HookAngle1 > 0)
@@ -382,7 +385,8 @@ namespace ReinforcementUtilities
                 Curve last = curves[curves.Count - 1];
                 XYZ travel = last.ComputeDerivatives(1, true).BasisX.Normalize();
                 double sense = TurnSense(curves, normal, false);
-                result.AddRange(Hook(last.GetEndPoint(1), travel, normal * sense, radius, bendData.HookAngle1, bendData.HookLength1, bendData.HookRotation1, false));
+                XYZ before = curves.Count > 1 ? curves[curves.Count - 2].ComputeDerivatives(1, true).BasisX : travel;
+                result.AddRange(Hook(last.GetEndPoint(1), travel, normal * sense, before, radius, bendData.HookAngle1, bendData.HookLength1, bendData.HookRotation1, false));
             }
             return result;
         }
