@@ -154,7 +154,7 @@ namespace BendingDetails
         }
 
         // check complex structures to decide if rebar object is rebarfreeform with instructions for keeping bends straight
-        public static bool isRebarFreeFromKeepStraight(Element elem) 
+        public static bool isRebarFreeFormKeepStraight(Element elem) 
         {
             Rebar reinforcementElement = elem as Rebar;
             if (reinforcementElement == null) { return false; }
@@ -452,7 +452,7 @@ namespace BendingDetails
             return identityTransformation;
         }
 
-        internal static bool isRebarFreeFrom(Element reinfElem)
+        internal static bool isRebarFreeForm(Element reinfElem)
         {
             Rebar reinforcementElement = reinfElem as Rebar;
             if (reinforcementElement == null) { return false; }

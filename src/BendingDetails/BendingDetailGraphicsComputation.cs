@@ -340,10 +340,10 @@ namespace BendingDetails
                 else
                 {
                     double h = RebarUtils.GetBarDiameter(elem) * totalScale;
-                    ElementId idHookStart = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetHookId(elem, elemKey, 0);
-                    ElementId idHookEnd = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetHookId(elem, elemKey, 1);
-                    ElementId idCrankStart = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetCrankId(elem, elemKey, 0);
-                    ElementId idCrankEnd = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetCrankId(elem, elemKey, 1);
+                    ElementId idHookStart = RebarUtils.isRebarFreeFormKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetHookId(elem, elemKey, 0);
+                    ElementId idHookEnd = RebarUtils.isRebarFreeFormKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetHookId(elem, elemKey, 1);
+                    ElementId idCrankStart = RebarUtils.isRebarFreeFormKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetCrankId(elem, elemKey, 0);
+                    ElementId idCrankEnd = RebarUtils.isRebarFreeFormKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetCrankId(elem, elemKey, 1);
                     XYZ planeNormal = (boxTransform * rotTr).OfVector(XYZ.BasisZ);
                     int firstPointOutsideTheCellIndex = -1;
 

@@ -607,7 +607,7 @@ namespace BendingDetails
 					//https://forums.autodesk.com/t5/revit-api-forum/creating-a-dimension-of-a-rebar-that-has-curvature-and-hook-throws/m-p/10445566
 					//multiplnar wont have a lapped circle bar
 					bool bLappedCircle = RebarUtils.isLappedCircleBar(m_rebarShape);
-					bool b2D = RebarUtils.isRebarFreeFrom(elem);
+					bool b2D = RebarUtils.isRebarFreeForm(elem);
 					if (bLappedCircle && b2D)
 					{
 						if (m_curves.Count == paramIndependentCenterLines.Count + 1)

@@ -61,7 +61,7 @@ namespace BendingDetails
             bool hasCrankAtEnd = ReinfUtilitiesWrapper.GetCrankAtIndexAtEnd(reinforcementElement, barIndex, 1) !=
                                  ElementId.InvalidElementId;
 
-            if (RebarUtils.isRebarFreeFromKeepStraight(reinforcementElement))
+            if (RebarUtils.isRebarFreeFormKeepStraight(reinforcementElement))
             {
                 hasHookAtStart = false;
                 hasHookAtEnd = false;

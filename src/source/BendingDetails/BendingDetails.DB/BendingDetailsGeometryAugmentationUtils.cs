@@ -652,7 +652,7 @@ namespace BendingDetails.Utils
 				return; // Schematic bending detail - Revit no longer has any representation for it.
 			}
 
-			if (RebarUtils.isRebarFreeFromKeepStraight(reinforcement))
+			if (RebarUtils.isRebarFreeFormKeepStraight(reinforcement))
 				return; // Check if there are no hooks for a straight bar
 
 			Boolean isDetailed = bbdType.DetailLevel == RDBS.BendingDetailLevelOfDetail.Detailed;

@@ -29,7 +29,7 @@ namespace BendingDetails
       bool hasHookAtStart = ReinfUtilitiesWrapper.GetHookAtIndexAtEnd(reinforcementElement, subelemKey, 0) != ElementId.InvalidElementId;
       bool hasHookAtEnd = ReinfUtilitiesWrapper.GetHookAtIndexAtEnd(reinforcementElement, subelemKey, 1) != ElementId.InvalidElementId;
 
-      if(RebarUtils.isRebarFreeFromKeepStraight(reinforcementElement))
+      if(RebarUtils.isRebarFreeFormKeepStraight(reinforcementElement))
       {
         hasHookAtStart = false;
         hasHookAtEnd = false;
