@@ -31,13 +31,13 @@ namespace BendingDetails
             application.DocumentClosing += Application_DocumentClosing;
             application.DocumentChanged += Application_DocumentChanged;
 
-            ExternalService externalService = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.CustomFieldService);
-            if (externalService != null)
-                externalService.AddServer(m_BBDScheduleServer);
+            ExternalService customFieldService = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.CustomFieldService);
+            if (customFieldService != null)
+                customFieldService.AddServer(m_BBDScheduleServer);
 
-            ExternalService externalService2 = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.GeometryAugmentationService);
-            if (externalService2 != null)
-                externalService2.AddServer(m_BBDGeometryAugmentationServer);
+            ExternalService geometryAugmentationService = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.GeometryAugmentationService);
+            if (geometryAugmentationService != null)
+                geometryAugmentationService.AddServer(m_BBDGeometryAugmentationServer);
 
             // Register updaters
             m_DeleteBBDUpdater = new BendingDetailUpdater(application.ActiveAddInId, out m_DeleteBBDUpdaterId);
@@ -63,9 +63,9 @@ namespace BendingDetails
             UpdaterRegistry.AddTrigger(updaterId, forSegDimScheduleFilter, Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.DIM_IS_REINFORCING_SEGMENT_DIMENSION)));
             UpdaterRegistry.AddTrigger(updaterId, forSegDimScheduleFilter, Element.GetChangeTypeAny());
             UpdaterRegistry.AddTrigger(updaterId, new ElementCategoryFilter(BuiltInCategory.OST_RebarTags), Element.GetChangeTypeAny());
-            ResetAugmentedGeometryTransformsUpdater resetAugmentedGeometryTransformsUpdater = new ResetAugmentedGeometryTransformsUpdater(application.ActiveAddInId, out UpdaterId updaterId2);
+            ResetAugmentedGeometryTransformsUpdater resetAugmentedGeometryTransformsUpdater = new ResetAugmentedGeometryTransformsUpdater(application.ActiveAddInId, out UpdaterId resetTransformsUpdaterId);
             UpdaterRegistry.RegisterUpdater(resetAugmentedGeometryTransformsUpdater);
-            UpdaterRegistry.AddTrigger(updaterId2, new ElementCategoryFilter(BuiltInCategory.OST_RvtLinks), Element.GetChangeTypeAny());
+            UpdaterRegistry.AddTrigger(resetTransformsUpdaterId, new ElementCategoryFilter(BuiltInCategory.OST_RvtLinks), Element.GetChangeTypeAny());
             return ExternalDBApplicationResult.Succeeded;
         }
 
