@@ -52,8 +52,7 @@ namespace BendingDetails
             m_BendingDetailGeometryUpdater = new BendingDetailGeometryUpdater(application.ActiveAddInId, out UpdaterId updaterId);
             UpdaterRegistry.RegisterUpdater(m_BendingDetailGeometryUpdater);
 
-            ElementId paramId1 = new ElementId(BuiltInParameter.REBAR_PARAM_LEADER_LENGTH);
-            UpdaterRegistry.AddTrigger(updaterId, forRebarFilter, Element.GetChangeTypeParameter(paramId1));
+            UpdaterRegistry.AddTrigger(updaterId, forRebarFilter, Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.REBAR_PARAM_LEADER_LENGTH)));
             UpdaterRegistry.AddTrigger(updaterId, forRebarFilter, Element.GetChangeTypeGeometry());
             UpdaterRegistry.AddTrigger(updaterId, forRebarShapeFilter, Element.GetChangeTypeElementType());
             UpdaterRegistry.AddTrigger(updaterId, forRebarShapeFilter, Element.GetChangeTypeParameter(new ElementId(BuiltInParameter.REBAR_SHAPE_HOOK_ORIENT_PERPENDICULAR)));
