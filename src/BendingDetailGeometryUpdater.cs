@@ -74,9 +74,7 @@ namespace BendingDetails
         }
       }
       
-      return result.Select((IndependentTag elm) => {
-        return elm;
-      }).ToArray();
+      return result.ToArray();
     }
 
     /// <summary>
