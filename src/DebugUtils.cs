@@ -9,16 +9,16 @@ namespace BendingDetails
         public static bool FailIfCannotCreateHookOrCrank()
         {
             double loadedvalue = 0;
-            string text = "failIfCannotCreateHook";
-            return LoadValue(text, out loadedvalue) && loadedvalue.AlmostEqual(1);
+            string key = "failIfCannotCreateHook";
+            return LoadValue(key, out loadedvalue) && loadedvalue.AlmostEqual(1);
         }
 
 
         public static double GetFilletRatioFromBarDiameter()
         {
             var loadedvalue = 0.0;
-            string text = "filletRatioFromBarDiameter";
-            if (LoadValue(text, out loadedvalue))
+            string key = "filletRatioFromBarDiameter";
+            if (LoadValue(key, out loadedvalue))
             {
                 return loadedvalue;
             }
@@ -27,9 +27,9 @@ namespace BendingDetails
 
         public static double GetMinSegLength()
         {
-            string text = "minseg";
+            string key = "minseg";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return MmToFeet(loadedvalue);
             }
@@ -38,9 +38,9 @@ namespace BendingDetails
 
         public static double GetClosedContourTolerance()
         {
-            string text = "ClosedContourTol";
+            string key = "ClosedContourTol";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return MmToFeet(loadedvalue);
             }
@@ -49,9 +49,9 @@ namespace BendingDetails
 
         public static double GetHookTextRatio()
         {
-            string text = "HookTextRatio";
+            string key = "HookTextRatio";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return loadedvalue;
             }
@@ -60,9 +60,9 @@ namespace BendingDetails
 
         internal static int GetNumberOfScalingIterations()
         {
-            string text = "ScaleItarations";
+            string key = "ScaleItarations";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return Convert.ToInt32(loadedvalue);
             }
@@ -71,13 +71,13 @@ namespace BendingDetails
 
         public static double GetCellFactorWidth(bool bFor3dBar, bool bForUnfoldOffsetBar = false)
         {
-            string text = bFor3dBar ? "CellFactorWidthFor3dBar" : "CellFactorWidthForUsualBars";
+            string key = bFor3dBar ? "CellFactorWidthFor3dBar" : "CellFactorWidthForUsualBars";
             if (bForUnfoldOffsetBar)
             {
-                text = "CellFactorWidthForUnfoldOffset";
+                key = "CellFactorWidthForUnfoldOffset";
             }
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return loadedvalue;
             }
@@ -92,13 +92,13 @@ namespace BendingDetails
 
         public static double GetCellFactorHeight(bool bFor3dBar, bool bForUnfoldOffsetBar = false)
         {
-            string text = bFor3dBar ? "CellFactorHeightFor3dBar" : "CellFactorHeightForUsualBars";
+            string key = bFor3dBar ? "CellFactorHeightFor3dBar" : "CellFactorHeightForUsualBars";
             if (bForUnfoldOffsetBar)
             {
-                text = "CellFactorHeightForUnfoldOffset";
+                key = "CellFactorHeightForUnfoldOffset";
             }
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return loadedvalue;
             }
@@ -113,9 +113,9 @@ namespace BendingDetails
 
         public static string GetDefaultArcDimRadius()
         {
-            string text = "ArcDimRadius";
+            string key = "ArcDimRadius";
             string loadedvalue = "";
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return loadedvalue ;
             }
@@ -124,9 +124,9 @@ namespace BendingDetails
 
         internal static int GetUnfoldDegreeToAdd()
         {
-            string text = "unfold";
+            string key = "unfold";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return Convert.ToInt32(loadedvalue);
             }
@@ -135,9 +135,9 @@ namespace BendingDetails
 
         internal static int GetOffsetNumberOfDiameters()
         {
-            string text = "offset";
+            string key = "offset";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return Convert.ToInt32(loadedvalue);
             }
@@ -147,16 +147,16 @@ namespace BendingDetails
 
         internal static double GetCloseToEndFactor()
         {
-            string text = "CloseToEndFactor";
+            string key = "CloseToEndFactor";
             double loadedvalue = 0;
-            if (LoadValue(text, out loadedvalue))
+            if (LoadValue(key, out loadedvalue))
             {
                 return Convert.ToInt32(loadedvalue);
             }
             return 5;
         }
 
-        public static bool LoadValue(string str, out string value)
+        public static bool LoadValue(string key, out string value)
         {
             value = "";
             if (!BendingDetailInternals.IsDebugModeSet("BendingDetailEnableToolsFile"))
@@ -174,11 +174,11 @@ namespace BendingDetails
 
             foreach (var line in lines)
             {
-                if (line.ToLower().Contains(str.ToLower()))
+                if (line.ToLower().Contains(key.ToLower()))
                 {
-                    if (line.Length >= str.Length)
+                    if (line.Length >= key.Length)
                     {
-                        value = line.Substring(str.Length).Trim();
+                        value = line.Substring(key.Length).Trim();
                     }
                     return true;
                 }
@@ -186,7 +186,7 @@ namespace BendingDetails
             return false;
         }
 
-        public static bool LoadValue(string str, out double value)
+        public static bool LoadValue(string key, out double value)
         {
             value = 0;
             if (!BendingDetailInternals.IsDebugModeSet("BendingDetailEnableToolsFile"))
@@ -203,9 +203,9 @@ namespace BendingDetails
 
             foreach (var line in lines)
             {
-                if (line.ToLower().Contains(str.ToLower()))
+                if (line.ToLower().Contains(key.ToLower()))
                 {                
-                    double.TryParse(line.Substring(str.Length).Trim(), out value);
+                    double.TryParse(line.Substring(key.Length).Trim(), out value);
                     return true;
                 }
             }
