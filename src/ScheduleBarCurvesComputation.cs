@@ -1121,11 +1121,11 @@ namespace BendingDetails
             var curvesLinesOutline = MathUtils.GetCurvesOutline(curvesToRefit);
 
             //compute scaling factors
-            var curvesHeight = curvesLinesOutline == null ? 0 : curvesLinesOutline.getWidthInXY();
-            var curvesWidth = curvesLinesOutline == null ? 0 : curvesLinesOutline.getHeightInXY();
+            var curvesWidth = curvesLinesOutline == null ? 0 : curvesLinesOutline.getWidthInXY();
+            var curvesHeight = curvesLinesOutline == null ? 0 : curvesLinesOutline.getHeightInXY();
 
-            double widthScaling = MathUtils.AlmostEqual(curvesHeight, 0) ? 1.0 : cellWidth/curvesHeight;
-            double heightScaling = MathUtils.AlmostEqual(curvesWidth, 0) ? 1.0 : cellHeight/curvesWidth;
+            double widthScaling = MathUtils.AlmostEqual(curvesWidth, 0) ? 1.0 : cellWidth/curvesWidth;
+            double heightScaling = MathUtils.AlmostEqual(curvesHeight, 0) ? 1.0 : cellHeight/curvesHeight;
 
             //we cannot ensure the fitting because of hooks, but we can ensure the lines fits
             Transform scalingTrf = Transform.Identity;
