@@ -258,14 +258,14 @@ namespace BendingDetails
                 }
             }
 
-            var viewRightView = view.RightDirection.Normalize();
-            var viewRightUp = view.UpDirection.Normalize();
-            var viewRightInto = view.ViewDirection.Normalize();
+            var viewRight = view.RightDirection.Normalize();
+            var viewUp = view.UpDirection.Normalize();
+            var viewInto = view.ViewDirection.Normalize();
 
             var viewTrf = Transform.Identity;
-            viewTrf.BasisX = viewRightView;
-            viewTrf.BasisY = viewRightUp;
-            viewTrf.BasisZ = viewRightInto;
+            viewTrf.BasisX = viewRight;
+            viewTrf.BasisY = viewUp;
+            viewTrf.BasisZ = viewInto;
 
             //It could be designed without the if, but we would apply a no rotation on top of the current transform
             //So it could be the case that there would be a small rotation of Identity Transform + error and, so not really identity.
