@@ -880,9 +880,7 @@ namespace BendingDetails
         private static IList<Curve> CalculateFillets(Element reinfElem, int barIndex,
             IList<Curve> scaledCurves, double scalingFactor, double viewScale)
         {
-            IList<Curve> ret = new List<Curve>();
-
-            ret = scaledCurves;
+            IList<Curve> ret = scaledCurves;
 
             if (scaledCurves.Count < 2)
             {
