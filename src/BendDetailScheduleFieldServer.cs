@@ -144,11 +144,11 @@ namespace BendingDetails
                 ReinforcementSettings.GetReinforcementSettings(elem.Document).RebarShapeDefinesHooks;
             bool reinfSettingRebarShapeDefinesEndTreatments =
                 ReinforcementSettings.GetReinforcementSettings(elem.Document).RebarShapeDefinesEndTreatments;
-            bool isOneOfItemsRebar = RebarUtils.IsRebarOrRebarInSystem(elem);
+            bool isFirstItemRebar = RebarUtils.IsRebarOrRebarInSystem(elem);
             ElementId firstItemRebarShapeTypeId = ElementId.InvalidElementId;
             RebarShape firstItemRebarShape = null;
             ItemCompareData firstItemData = null;
-            if(isOneOfItemsRebar)
+            if(isFirstItemRebar)
             {
                 firstItemRebarShapeTypeId = ReinfUtilitiesWrapper.GetRebarShapeIdAtIndex(elem,
                     RebarUtils.getValidSubelementKey(items.First().SubelementKey, elem));
@@ -167,12 +167,12 @@ namespace BendingDetails
                 {
                     return false;
                 }
-                bool isOther = RebarUtils.IsRebarOrRebarInSystem(elemCompared);
-                if (isOneOfItemsRebar != isOther)
+                bool isOtherItemRebar = RebarUtils.IsRebarOrRebarInSystem(elemCompared);
+                if (isFirstItemRebar != isOtherItemRebar)
                 {
                     return false;
                 }
-                if (isOneOfItemsRebar != isOther || isOneOfItemsRebar)
+                if (isFirstItemRebar != isOtherItemRebar || isFirstItemRebar)
                 {
                     if (items.First().LinkInstanceId != items.ElementAt(i).LinkInstanceId)
                     {
