@@ -7,7 +7,7 @@ namespace BendingDetails
 {
     internal class ItemCompareData
     {
-        private const double TwoPi = 6.28318530717958;
+        private const double TwoPi = MathUtils.DOUBLE_PI;
 
         private ElementId _hookAtStart = ElementId.InvalidElementId;
         private ElementId _hookAtEnd = ElementId.InvalidElementId;
