@@ -118,7 +118,7 @@ namespace BendingDetails
 
             // align curve to OX;
             // the new curve will be ribbon-shaped (line-fillet-line) but with different length and orientation
-            System.Func<RibbonCurve, IList<XYZ>> curve2XOY2 = (curve) =>
+            System.Func<RibbonCurve, IList<XYZ>> outlineCornersOnXOY = (curve) =>
             {
                 Transform curve2XOY = Transform.Identity;
                 Transform derivativesCurve = curve.Curve.ComputeDerivatives(0, true);
@@ -131,28 +131,28 @@ namespace BendingDetails
 
                 Outline oulineOfRibbonCurve = ribbonCurve.ComputeOutline();
 
-                IList<XYZ> finalTransformation = new List<XYZ>();
-                finalTransformation.Add(oulineOfRibbonCurve.MinimumPoint);
-                finalTransformation.Add(new XYZ(oulineOfRibbonCurve.MaximumPoint.X,
-                                               oulineOfRibbonCurve.MinimumPoint.Y, 0));
-                finalTransformation.Add(oulineOfRibbonCurve.MaximumPoint);
-                finalTransformation.Add(new XYZ(oulineOfRibbonCurve.MinimumPoint.X,
-                                               oulineOfRibbonCurve.MaximumPoint.Y, 0));
+                IList<XYZ> outlineCorners = new List<XYZ>();
+                outlineCorners.Add(oulineOfRibbonCurve.MinimumPoint);
+                outlineCorners.Add(new XYZ(oulineOfRibbonCurve.MaximumPoint.X,
+                                          oulineOfRibbonCurve.MinimumPoint.Y, 0));
+                outlineCorners.Add(oulineOfRibbonCurve.MaximumPoint);
+                outlineCorners.Add(new XYZ(oulineOfRibbonCurve.MinimumPoint.X,
+                                          oulineOfRibbonCurve.MaximumPoint.Y, 0));
                 
                 for (int i = 0; i < 4; i++)
                 {
-                    finalTransformation[i] = curve2XOY.OfPoint(finalTransformation[i]);
-                    finalTransformation[i] = XoY2alignedCurve.Inverse.OfPoint(finalTransformation[i]);
+                    outlineCorners[i] = curve2XOY.OfPoint(outlineCorners[i]);
+                    outlineCorners[i] = XoY2alignedCurve.Inverse.OfPoint(outlineCorners[i]);
                 };
 
-                return finalTransformation;
+                return outlineCorners;
             };
 
             // now the curves are aligned with OX so we only need to intersect a vertical segment with another
             // in order to get the offset distance
 
-            IList<XYZ> curveToAvoidPointsOnXOY = curve2XOY2(curveThatShouldBeAvoided);
-            IList<XYZ> curveToTranslatePointsOnXOY = curve2XOY2(curveThatWillBeTranslated);
+            IList<XYZ> curveToAvoidPointsOnXOY = outlineCornersOnXOY(curveThatShouldBeAvoided);
+            IList<XYZ> curveToTranslatePointsOnXOY = outlineCornersOnXOY(curveThatWillBeTranslated);
 
             Line verticalLine = Line.CreateUnbound(curveToTranslatePointsOnXOY[2],
                                                   (curveToTranslatePointsOnXOY[2] - curveToTranslatePointsOnXOY[3]).Normalize());
