@@ -169,13 +169,13 @@ namespace BendingDetails
             if (resultIntersectOXfourthPoint == null || resultIntersectOXfourthPoint.Size != 1)
                 return 0;
 
-            double offsetIfTooCloseWithSecondPoint = System.Math.Abs(curveToAvoidPointsOnXOY[0].X -
+            double offsetIfTooCloseWithFirstPoint = System.Math.Abs(curveToAvoidPointsOnXOY[0].X -
                                                      resultIntersectOX.get_Item(0).XYZPoint.X);
 
             double offsetIfTooCloseWithFourthPoint = System.Math.Abs(curveToAvoidPointsOnXOY[3].X -
                                                      resultIntersectOXfourthPoint.get_Item(0).XYZPoint.X);
-            if (offsetIfTooCloseWithSecondPoint > offsetIfTooCloseWithFourthPoint)
-                return offsetIfTooCloseWithSecondPoint;
+            if (offsetIfTooCloseWithFirstPoint > offsetIfTooCloseWithFourthPoint)
+                return offsetIfTooCloseWithFirstPoint;
 
             return offsetIfTooCloseWithFourthPoint;
         }
