@@ -258,14 +258,14 @@ namespace BendingDetails
                 }
             }
 
-            var viewRightView = view.RightDirection.Normalize();
-            var viewRightUp = view.UpDirection.Normalize();
-            var viewRightInto = view.ViewDirection.Normalize();
+            var viewRight = view.RightDirection.Normalize();
+            var viewUp = view.UpDirection.Normalize();
+            var viewInto = view.ViewDirection.Normalize();
 
             var viewTrf = Transform.Identity;
-            viewTrf.BasisX = viewRightView;
-            viewTrf.BasisY = viewRightUp;
-            viewTrf.BasisZ = viewRightInto;
+            viewTrf.BasisX = viewRight;
+            viewTrf.BasisY = viewUp;
+            viewTrf.BasisZ = viewInto;
 
             //It could be designed without the if, but we would apply a no rotation on top of the current transform
             //So it could be the case that there would be a small rotation of Identity Transform + error and, so not really identity.
@@ -880,9 +880,7 @@ namespace BendingDetails
         private static IList<Curve> CalculateFillets(Element reinfElem, int barIndex,
             IList<Curve> scaledCurves, double scalingFactor, double viewScale)
         {
-            IList<Curve> ret = new List<Curve>();
-
-            ret = scaledCurves;
+            IList<Curve> ret = scaledCurves;
 
             if (scaledCurves.Count < 2)
             {
@@ -1121,11 +1119,11 @@ namespace BendingDetails
             var curvesLinesOutline = MathUtils.GetCurvesOutline(curvesToRefit);
 
             //compute scaling factors
-            var curvesHeight = curvesLinesOutline == null ? 0 : curvesLinesOutline.getWidthInXY();
-            var curvesWidth = curvesLinesOutline == null ? 0 : curvesLinesOutline.getHeightInXY();
+            var curvesWidth = curvesLinesOutline == null ? 0 : curvesLinesOutline.getWidthInXY();
+            var curvesHeight = curvesLinesOutline == null ? 0 : curvesLinesOutline.getHeightInXY();
 
-            double widthScaling = MathUtils.AlmostEqual(curvesHeight, 0) ? 1.0 : cellWidth/curvesHeight;
-            double heightScaling = MathUtils.AlmostEqual(curvesWidth, 0) ? 1.0 : cellHeight/curvesWidth;
+            double widthScaling = MathUtils.AlmostEqual(curvesWidth, 0) ? 1.0 : cellWidth/curvesWidth;
+            double heightScaling = MathUtils.AlmostEqual(curvesHeight, 0) ? 1.0 : cellHeight/curvesHeight;
 
             //we cannot ensure the fitting because of hooks, but we can ensure the lines fits
             Transform scalingTrf = Transform.Identity;
