@@ -132,7 +132,7 @@ namespace BendingDetails.Utils
             }
             ReinfSubelement reinfSubelement = BendingDetailsGeometryAugmentationUtils.CreateReinfSubelement(elem);
             var bendingDetailType = document.GetElement(elem.GetTypeId()) as RebarBendingDetailType;
-            var host = document.GetElement(reinfSubelement.ElementId) as Element;
+            var host = document.GetElement(reinfSubelement.ElementId);
             if (host is null)
             {
                 return;

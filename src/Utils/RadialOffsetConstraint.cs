@@ -10,7 +10,7 @@ public class RadialOffsetConstraint : OffsetConstraintBase
     public RadialOffsetConstraint(BendingDetailAnnotationGeometryCollector collector, ExternalGeometryId geometryId, ElementId targetId, Arc path, XYZ originalPt)
         : base(collector, geometryId, targetId)
     {
-        this.LocalPath = (path as Curve)
+        this.LocalPath = path
             .CreateTransformed(collector.ComputedCoordinateSystem.Inverse) as Arc;
         this.LocalOriginalPoint = collector.ComputedCoordinateSystem.Inverse.OfPoint(originalPt);
     }
@@ -30,7 +30,7 @@ public class RadialOffsetConstraint : OffsetConstraintBase
             return
                 XYZ.Zero;
         }
-        var path = (this.LocalPath as Curve)?.CreateTransformed(this.Collector.ComputedCoordinateSystem) as Arc;
+        var path = this.LocalPath?.CreateTransformed(this.Collector.ComputedCoordinateSystem) as Arc;
         var originalPt = this.Collector.ComputedCoordinateSystem.OfPoint(this.LocalOriginalPoint);
         if (path == default
             || originalPt == null)
@@ -43,7 +43,7 @@ public class RadialOffsetConstraint : OffsetConstraintBase
         var endPt = startPt + (movedPoint - path.Center).Normalize() * path.Radius * 2;
         var crossLine = Line.CreateBound(startPt, endPt);
         XYZ constPt = null;
-        if ((path as Curve).Intersect(crossLine, out IntersectionResultArray results) == SetComparisonResult.Overlap)
+        if (path.Intersect(crossLine, out IntersectionResultArray results) == SetComparisonResult.Overlap)
         {
             constPt = results.Cast<IntersectionResult>()
                 .OrderBy(inter => { return inter.XYZPoint.DistanceTo(movedPoint); })
@@ -53,8 +53,8 @@ public class RadialOffsetConstraint : OffsetConstraintBase
         {
             XYZ[] prefPts = new[]
             {
-                    (path as Curve).GetEndPoint(0),
-                    (path as Curve).GetEndPoint(1),
+                    path.GetEndPoint(0),
+                    path.GetEndPoint(1),
                     originalPt,
                 };
             constPt = prefPts
