@@ -189,14 +189,14 @@ namespace BendingDetails
             bool is3DRebar = RebarUtils.Is3DReinforcement(elem, elemKey, true);
 
             bool displayParameters = options.ParametersDisplayOption == BendingDetailDisplayParametersOptions.Yes;
-            bool xRotation = options.RepresentationOf3DShapes == BendingDetailFor3DShapesOptions.PerspectiveView;
-            bool xMultipleValuesIndicatorOption = options.MultipleValuesIndicatorOption == BendingDetailCustomFieldMultipleValuesIndicatorOptions.Custom;
+            bool show3dBarsAsIsometric = options.RepresentationOf3DShapes == BendingDetailFor3DShapesOptions.PerspectiveView;
+            bool showMinimumMaximum = options.MultipleValuesIndicatorOption == BendingDetailCustomFieldMultipleValuesIndicatorOptions.Custom;
 
-            bool bDimByM = (options.SegmentsRepresentation == BendingDetailSegmentsRepresentation.ApproximateLinearDimensions && !is3DRebar);
-            bool bDimByMX = (options.SegmentsRepresentation == BendingDetailSegmentsRepresentation.AccurateLinearDimensions && !is3DRebar);
+            bool unfoldCenterlines = (options.SegmentsRepresentation == BendingDetailSegmentsRepresentation.ApproximateLinearDimensions && !is3DRebar);
+            bool offsetCenterlines = (options.SegmentsRepresentation == BendingDetailSegmentsRepresentation.AccurateLinearDimensions && !is3DRebar);
 
             DimensionType linearDimType = options.Document.GetElement(options.SegmentLengthDimensionTypeId) as DimensionType;
-            DimensionType radialDimType = options.Document.GetElement(options.AngularDimensionTypeId) as DimensionType;
+            DimensionType angularDimType = options.Document.GetElement(options.AngularDimensionTypeId) as DimensionType;
 
             double h3 = options.CellHeight * options.ViewScale;
             double w3 = options.CellWidth * options.ViewScale;
@@ -208,7 +208,7 @@ namespace BendingDetails
             rotTr.BasisZ = scheduleView.ViewDirection;
 
             double rotationAngleIsometric = 0;
-            if (is3DRebar && xRotation && options.RotationAngleFor3DBarsInIsometricModeInDegrees.HasValue)
+            if (is3DRebar && show3dBarsAsIsometric && options.RotationAngleFor3DBarsInIsometricModeInDegrees.HasValue)
             {
                 rotationAngleIsometric = options.RotationAngleFor3DBarsInIsometricModeInDegrees.Value;
             }
@@ -237,7 +237,7 @@ namespace BendingDetails
 
                 IList<GeometryObject> spGeoms = TextUtils.ComputeScheduleSpiralDimensions(
                     options.ReinfSubelements, options.Document, options.ScheduleFieldScheduleId, null, linearDimType,
-                    options.StrVaries, displayParameters, xMultipleValuesIndicatorOption,
+                    options.StrVaries, displayParameters, showMinimumMaximum,
                     spDimOptions, w3, h3, rotTr);
 
                 return new Result()
@@ -306,7 +306,7 @@ namespace BendingDetails
                 Transform boxTransform = Transform.Identity;
                 Transform originTransform;
                 IList<Curve> crvs = ScheduleBarCurvesComputation.ComputeScaledCurves(
-                    elem, elemKey, options.Document, w2, h2, options.ViewScale, xRotation, rotationAngleIsometric,
+                    elem, elemKey, options.Document, w2, h2, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
                     scheduleView, options.OffsetInView, rotationAngleViewPlane,
                     out returnToOriginsNecessary, out totalScale, out boxTransform, out originTransform);
 
@@ -314,12 +314,12 @@ namespace BendingDetails
                 {
                     nbOfIterActual = nbOfIter;
                     crvs = ScheduleBarCurvesComputation.ComputeScaledCurves(
-                        elem, elemKey, options.Document, w2, h2, options.ViewScale, xRotation, rotationAngleIsometric,
+                        elem, elemKey, options.Document, w2, h2, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
                         scheduleView, options.OffsetInView, rotationAngleViewPlane,
                         out returnToOriginsNecessary, out totalScale, out boxTransform, out originTransform);
                 }
 
-                if (!xRotation)
+                if (!show3dBarsAsIsometric)
                 {
                     boxTransform = Transform.Identity;
                 }
@@ -348,7 +348,7 @@ namespace BendingDetails
                     int firstPointOutsideTheCellIndex = -1;
 
 
-                    if (bDimByM && returnToOriginsNecessary && (rebarShape.GetRebarShapeDefinition() as RebarShapeDefinitionBySegments) != null)
+                    if (unfoldCenterlines && returnToOriginsNecessary && (rebarShape.GetRebarShapeDefinition() as RebarShapeDefinitionBySegments) != null)
                     {
                         bool wentOutside = UnfoldAlgorithm.UnfoldCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, h, out firstPointOutsideTheCellIndex);
                         returnToOriginsNecessary = false;
@@ -359,7 +359,7 @@ namespace BendingDetails
                         }
                     }
 
-                    if (bDimByMX && (rebarShape.GetRebarShapeDefinition() as RebarShapeDefinitionBySegments) != null)
+                    if (offsetCenterlines && (rebarShape.GetRebarShapeDefinition() as RebarShapeDefinitionBySegments) != null)
                     {
                         OffsetAlgorithm.OffsetCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, h);
                         returnToOriginsNecessary = false;
@@ -424,7 +424,7 @@ namespace BendingDetails
 
                         TextUtils.computeDimensions(
                             options.ReinfSubelements, options.Document, options.ScheduleFieldScheduleId, bData,
-                            linearDimType, options.StrVaries, displayParameters, xRotation, xMultipleValuesIndicatorOption, dimOptions, bdAnnotationGeometryCollector);
+                            linearDimType, options.StrVaries, displayParameters, show3dBarsAsIsometric, showMinimumMaximum, dimOptions, bdAnnotationGeometryCollector);
                     }
 
                     if (options.AngularDimensionsEnabled)
@@ -440,7 +440,7 @@ namespace BendingDetails
 
                         TextUtils.ComputeAngularDimensions(
                             options.ReinfSubelements, options.Document, options.ScheduleFieldScheduleId, bData,
-                            radialDimType, options.StrVaries, displayParameters, xRotation, xMultipleValuesIndicatorOption, angOptions, bdAnnotationGeometryCollector);
+                            angularDimType, options.StrVaries, displayParameters, show3dBarsAsIsometric, showMinimumMaximum, angOptions, bdAnnotationGeometryCollector);
                     }
 
                     if (options.BendDiameterDimensionsEnabled)
@@ -457,7 +457,7 @@ namespace BendingDetails
 
                         TextUtils.ComputeBendingDiameterDimensions(
                             options.ReinfSubelements, options.Document, options.ScheduleFieldScheduleId, bData,
-                            options.StrVaries, displayParameters, xRotation, xMultipleValuesIndicatorOption, diamOptions, bdAnnotationGeometryCollector);
+                            options.StrVaries, displayParameters, show3dBarsAsIsometric, showMinimumMaximum, diamOptions, bdAnnotationGeometryCollector);
                     }
 
                     foreach (GeometryObject annGeom in bdAnnotationGeometryCollector.GetAllGeometryObjects())
@@ -535,7 +535,7 @@ namespace BendingDetails
             Transform boxTransform2 = Transform.Identity;
             Transform originTransform2;
             IList<Curve> crvs2 = ScheduleBarCurvesComputation.ComputeScaledCurves(
-                elem, elemKey, options.Document, w3, h3, options.ViewScale, xRotation, rotationAngleIsometric,
+                elem, elemKey, options.Document, w3, h3, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
                 scheduleView, options.OffsetInView, rotationAngleViewPlane,
                 out returnToOriginsNecessary2, out totalScale2, out boxTransform2, out originTransform2);
 
