@@ -198,8 +198,8 @@ namespace BendingDetails
             DimensionType linearDimType = options.Document.GetElement(options.SegmentLengthDimensionTypeId) as DimensionType;
             DimensionType angularDimType = options.Document.GetElement(options.AngularDimensionTypeId) as DimensionType;
 
-            double h3 = options.CellHeight * options.ViewScale;
-            double w3 = options.CellWidth * options.ViewScale;
+            double cellHeight = options.CellHeight * options.ViewScale;
+            double cellWidth = options.CellWidth * options.ViewScale;
 
             View scheduleView = (View)options.Document.GetElement(options.ScheduleFieldScheduleId);
             Transform rotTr = Transform.Identity;
@@ -238,14 +238,14 @@ namespace BendingDetails
                 IList<GeometryObject> spGeoms = TextUtils.ComputeScheduleSpiralDimensions(
                     options.ReinfSubelements, options.Document, options.ScheduleFieldScheduleId, null, linearDimType,
                     options.StrVaries, displayParameters, showMinimumMaximum,
-                    spDimOptions, w3, h3, rotTr);
+                    spDimOptions, cellWidth, cellHeight, rotTr);
 
                 return new Result()
                 {
                     BodyGeometry = spGeoms,
                     AnnotationGeometry = Array.Empty<GeometryObject>(),
-                    CurvesBoxHeight = h3,
-                    CurvesBoxWidth = w3
+                    CurvesBoxHeight = cellHeight,
+                    CurvesBoxWidth = cellWidth
                 };
             }
 
@@ -259,29 +259,29 @@ namespace BendingDetails
                 options.SegmentLengthDimensionsOffset * options.ViewScale,
                 rebarShape,
                 out considerDimsOnAllParts);
-            double w2 = w3 - (considerDimsOnAllParts ? offsetDims : 0.1 * w3);
-            double h2 = h3 - (considerDimsOnAllParts ? offsetDims : 0.1 * h3);
-            double sw2 = DebugUtils.GetCellFactorWidth(is3DRebar, false);
-            double sh2 = DebugUtils.GetCellFactorHeight(is3DRebar, false);
+            double curvesBoxWidth = cellWidth - (considerDimsOnAllParts ? offsetDims : 0.1 * cellWidth);
+            double curvesBoxHeight = cellHeight - (considerDimsOnAllParts ? offsetDims : 0.1 * cellHeight);
+            double cellFactorWidth = DebugUtils.GetCellFactorWidth(is3DRebar, false);
+            double cellFactorHeight = DebugUtils.GetCellFactorHeight(is3DRebar, false);
             bool increaseW = true;
             bool increaseH = true;
 
-            if (w2.isStrictlyLessThan(w3 * sw2))
+            if (curvesBoxWidth.isStrictlyLessThan(cellWidth * cellFactorWidth))
             {
-                w2 = w3 * sw2;
+                curvesBoxWidth = cellWidth * cellFactorWidth;
                 increaseW = false;
             }
 
-            if (h2.isStrictlyLessThan(h3 * sh2))
+            if (curvesBoxHeight.isStrictlyLessThan(cellHeight * cellFactorHeight))
             {
-                h2 = h3 * sh2;
+                curvesBoxHeight = cellHeight * cellFactorHeight;
                 increaseH = false;
             }
 
             if (options.ConsiderOnlyTheInitialCurvesBox)
             {
-                w2 = options.CurvesBoxWidth;
-                h2 = options.CurvesBoxHeight;
+                curvesBoxWidth = options.CurvesBoxWidth;
+                curvesBoxHeight = options.CurvesBoxHeight;
                 increaseW = false;
                 increaseH = false;
             }
@@ -306,7 +306,7 @@ namespace BendingDetails
                 Transform boxTransform = Transform.Identity;
                 Transform originTransform;
                 IList<Curve> crvs = ScheduleBarCurvesComputation.ComputeScaledCurves(
-                    elem, elemKey, options.Document, w2, h2, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
+                    elem, elemKey, options.Document, curvesBoxWidth, curvesBoxHeight, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
                     scheduleView, options.OffsetInView, rotationAngleViewPlane,
                     out returnToOriginsNecessary, out totalScale, out boxTransform, out originTransform);
 
@@ -314,7 +314,7 @@ namespace BendingDetails
                 {
                     nbOfIterActual = nbOfIter;
                     crvs = ScheduleBarCurvesComputation.ComputeScaledCurves(
-                        elem, elemKey, options.Document, w2, h2, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
+                        elem, elemKey, options.Document, curvesBoxWidth, curvesBoxHeight, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
                         scheduleView, options.OffsetInView, rotationAngleViewPlane,
                         out returnToOriginsNecessary, out totalScale, out boxTransform, out originTransform);
                 }
@@ -332,8 +332,8 @@ namespace BendingDetails
                         {
                             BodyGeometry = lastBodyGeometry,
                             AnnotationGeometry = lastAnnotationGeometry,
-                            CurvesBoxWidth = w2,
-                            CurvesBoxHeight = h2
+                            CurvesBoxWidth = curvesBoxWidth,
+                            CurvesBoxHeight = curvesBoxHeight
                         };
                     }
                 }
@@ -354,8 +354,8 @@ namespace BendingDetails
                         returnToOriginsNecessary = false;
                         if (wentOutside)
                         {
-                            sw2 = DebugUtils.GetCellFactorWidth(false, true);
-                            sh2 = DebugUtils.GetCellFactorHeight(false, true);
+                            cellFactorWidth = DebugUtils.GetCellFactorWidth(false, true);
+                            cellFactorHeight = DebugUtils.GetCellFactorHeight(false, true);
                         }
                     }
 
@@ -363,8 +363,8 @@ namespace BendingDetails
                     {
                         OffsetAlgorithm.OffsetCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, h);
                         returnToOriginsNecessary = false;
-                        sw2 = DebugUtils.GetCellFactorWidth(false, true);
-                        sh2 = DebugUtils.GetCellFactorHeight(false, true);
+                        cellFactorWidth = DebugUtils.GetCellFactorWidth(false, true);
+                        cellFactorHeight = DebugUtils.GetCellFactorHeight(false, true);
                     }
 
                     foreach (Curve crv in crvs)
@@ -470,15 +470,15 @@ namespace BendingDetails
                     bool widthOK = false;
                     bool heightOK = false;
                     if (options.ConsiderOnlyTheInitialCurvesBox || BendingDetailsUtils.IsComputedGraphicsFittingIntoCell(
-                            w3, h3, rotTr, bodyGraphics, annotationGraphics,
+                            cellWidth, cellHeight, rotTr, bodyGraphics, annotationGraphics,
                             out outline, out widthOK, out heightOK))
                     {
                         return new Result()
                         {
                             BodyGeometry = bodyGraphics,
                             AnnotationGeometry = annotationGraphics,
-                            CurvesBoxWidth = w2,
-                            CurvesBoxHeight = h2
+                            CurvesBoxWidth = curvesBoxWidth,
+                            CurvesBoxHeight = curvesBoxHeight
                         };
                     }
                     else if (nbOfIterActual == nbOfIter || (!widthOK && heightOK && !increaseW) || (widthOK && !heightOK && !increaseH))
@@ -487,8 +487,8 @@ namespace BendingDetails
                         {
                             BodyGeometry = bodyGraphics,
                             AnnotationGeometry = annotationGraphics,
-                            CurvesBoxWidth = w2,
-                            CurvesBoxHeight = h2
+                            CurvesBoxWidth = curvesBoxWidth,
+                            CurvesBoxHeight = curvesBoxHeight
                         };
                     }
                     else
@@ -503,27 +503,27 @@ namespace BendingDetails
                             lastAnnotationGeometry = annotationGraphics;
                         }
 
-                        double diffWidth = outline.getWidthInXY() - w3;
+                        double diffWidth = outline.getWidthInXY() - cellWidth;
                         if (diffWidth.isStrictlyGreatherThan(0))
                         {
-                            w2 -= (diffWidth + diffWidth / 10);
+                            curvesBoxWidth -= (diffWidth + diffWidth / 10);
                         }
 
-                        double diffHeight = outline.getHeightInXY() - h3;
+                        double diffHeight = outline.getHeightInXY() - cellHeight;
                         if (diffHeight.isStrictlyGreatherThan(0))
                         {
-                            h2 -= (diffHeight + diffHeight / 10);
+                            curvesBoxHeight -= (diffHeight + diffHeight / 10);
                         }
 
-                        if (w2.isStrictlyLessThan(w3 * sw2))
+                        if (curvesBoxWidth.isStrictlyLessThan(cellWidth * cellFactorWidth))
                         {
-                            w2 = w3 * sw2;
+                            curvesBoxWidth = cellWidth * cellFactorWidth;
                             increaseW = false;
                         }
 
-                        if (h2.isStrictlyLessThan(h3 * sh2))
+                        if (curvesBoxHeight.isStrictlyLessThan(cellHeight * cellFactorHeight))
                         {
-                            h2 = h3 * sh2;
+                            curvesBoxHeight = cellHeight * cellFactorHeight;
                             increaseH = false;
                         }
                     }
@@ -535,7 +535,7 @@ namespace BendingDetails
             Transform boxTransform2 = Transform.Identity;
             Transform originTransform2;
             IList<Curve> crvs2 = ScheduleBarCurvesComputation.ComputeScaledCurves(
-                elem, elemKey, options.Document, w3, h3, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
+                elem, elemKey, options.Document, cellWidth, cellHeight, options.ViewScale, show3dBarsAsIsometric, rotationAngleIsometric,
                 scheduleView, options.OffsetInView, rotationAngleViewPlane,
                 out returnToOriginsNecessary2, out totalScale2, out boxTransform2, out originTransform2);
 
@@ -547,8 +547,8 @@ namespace BendingDetails
                     {
                         BodyGeometry = lastBodyGeometry,
                         AnnotationGeometry = lastAnnotationGeometry,
-                        CurvesBoxWidth = w2,
-                        CurvesBoxHeight = h2
+                        CurvesBoxWidth = curvesBoxWidth,
+                        CurvesBoxHeight = curvesBoxHeight
                     };
                 }
 
@@ -556,8 +556,8 @@ namespace BendingDetails
                 {
                     BodyGeometry = Array.Empty<GeometryObject>(),
                     AnnotationGeometry = Array.Empty<GeometryObject>(),
-                    CurvesBoxWidth = w2,
-                    CurvesBoxHeight = h2
+                    CurvesBoxWidth = curvesBoxWidth,
+                    CurvesBoxHeight = curvesBoxHeight
                 };
             }
             else
@@ -574,8 +574,8 @@ namespace BendingDetails
                 {
                     BodyGeometry = bodyGraphics,
                     AnnotationGeometry = Array.Empty<GeometryObject>(),
-                    CurvesBoxWidth = w2,
-                    CurvesBoxHeight = h2
+                    CurvesBoxWidth = curvesBoxWidth,
+                    CurvesBoxHeight = curvesBoxHeight
                 };
             }
         }
