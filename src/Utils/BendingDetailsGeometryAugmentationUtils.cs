@@ -172,12 +172,12 @@ namespace BendingDetails.Utils
 
 			XYZ viewAlignmentNorm = ComputeViewAlignmentNorm(view, barNormal);
 
-			XYZ acrossFlats = viewAlignmentNorm.CrossProduct(barNormal).Normalize();
+			XYZ rotationAxis = viewAlignmentNorm.CrossProduct(barNormal).Normalize();
 
 			Transform rotation = RDB.Transform.Identity;
-			if (!acrossFlats.IsZeroLength())
+			if (!rotationAxis.IsZeroLength())
 			{
-				Double angle = MathUtils.VecAngle(barNormal, viewAlignmentNorm, acrossFlats);
+				Double angle = MathUtils.VecAngle(barNormal, viewAlignmentNorm, rotationAxis);
 
 				// Keep the angle between [0.0, Pi]
 				if (MathUtils.isStrictlyLessThan(barNormal.DotProduct(viewAlignmentNorm), 0.0))
@@ -187,7 +187,7 @@ namespace BendingDetails.Utils
 					}
 
 				if (!MathUtils.AlmostEqual(angle, 0.0))
-					rotation = RDB.Transform.CreateRotationAtPoint(acrossFlats, angle, position);
+					rotation = RDB.Transform.CreateRotationAtPoint(rotationAxis, angle, position);
 			}
 
 			return rotation;
@@ -951,17 +951,17 @@ namespace BendingDetails.Utils
 				return;
 
 			//bring into xoy plane only hooks and cranks that are rotated around Z axis of independent tag
-			Boolean barHasStart = RebarUtils.GetHookId(reinfElem, RebarUtils.getValidSubelementKey(subElemKey, reinfElem), 0) != RDB.ElementId.InvalidElementId; // from begining of curve
-			Boolean barHasEnd = RebarUtils.GetHookId(reinfElem, RebarUtils.getValidSubelementKey(subElemKey, reinfElem), 1) != RDB.ElementId.InvalidElementId; // from end of curve
+			Boolean barHasHookStart = RebarUtils.GetHookId(reinfElem, RebarUtils.getValidSubelementKey(subElemKey, reinfElem), 0) != RDB.ElementId.InvalidElementId; // from begining of curve
+			Boolean barHasHookEnd = RebarUtils.GetHookId(reinfElem, RebarUtils.getValidSubelementKey(subElemKey, reinfElem), 1) != RDB.ElementId.InvalidElementId; // from end of curve
 			Boolean barHasCrankStart = RebarUtils.GetCrankId(reinfElem, RebarUtils.getValidSubelementKey(subElemKey, reinfElem), 0) != RDB.ElementId.InvalidElementId;    // from start of curve
 			Boolean barHasCrankEnd = RebarUtils.GetCrankId(reinfElem, RebarUtils.getValidSubelementKey(subElemKey, reinfElem), 1) != RDB.ElementId.InvalidElementId;		// from end of curve
 
-			if (barHasStart || barHasEnd || barHasCrankStart || barHasCrankEnd)
+			if (barHasHookStart || barHasHookEnd || barHasCrankStart || barHasCrankEnd)
 			{
-				Boolean barStart = barHasStart | barHasCrankStart;
-				Boolean barEnd = barHasEnd | barHasCrankEnd;
+				Boolean barStart = barHasHookStart | barHasCrankStart;
+				Boolean barEnd = barHasHookEnd | barHasCrankEnd;
 
-				Int32 idxNextToFittingCurve = barHasStart ? 2 : barHasCrankStart ? 4 : 0;
+				Int32 idxNextToFittingCurve = barHasHookStart ? 2 : barHasCrankStart ? 4 : 0;
 
 				Transform tr_fitting = bbdCenterlines[idxNextToFittingCurve].ComputeDerivatives(0.0, true);
 
@@ -985,14 +985,14 @@ namespace BendingDetails.Utils
 				if (barStart && !barEnd)
 				{
 					// Termination is either Line (and angle < PI / 2) or Arc (and angle of termination Fillet > 3 * PI / 4)
-					rotateBackToViewPlaneAngle = angle(bbdCenterlines[barHasStart ? 0 : 2] as Line, bbdCenterlines[barHasStart ? 1 : 3] as Arc);
+					rotateBackToViewPlaneAngle = angle(bbdCenterlines[barHasHookStart ? 0 : 2] as Line, bbdCenterlines[barHasHookStart ? 1 : 3] as Arc);
 				}
 				if (!barStart && barEnd)
 				{
 					segDir *= -1;
 
-					rotateBackToViewPlaneAngle = angle(bbdCenterlines[barHasEnd ? bbdCenterlines.Count - 1 : bbdCenterlines.Count - 3] as Line,
-						bbdCenterlines[barHasEnd ? bbdCenterlines.Count - 2 : bbdCenterlines.Count - 4] as Arc);
+					rotateBackToViewPlaneAngle = angle(bbdCenterlines[barHasHookEnd ? bbdCenterlines.Count - 1 : bbdCenterlines.Count - 3] as Line,
+						bbdCenterlines[barHasHookEnd ? bbdCenterlines.Count - 2 : bbdCenterlines.Count - 4] as Arc);
 				}
 				if (barStart && barEnd)
 				{
@@ -1000,7 +1000,7 @@ namespace BendingDetails.Utils
 					if (MathUtils.IsParallelApproxTo((bbdCenterlines[1] as Arc).Normal.Normalize(), 
 						(bbdCenterlines[bbdCenterlines.Count - 2] as Arc).Normal.Normalize()) == 0)
 						return;
-					rotateBackToViewPlaneAngle = angle(bbdCenterlines[barHasStart ? 0 : 2] as Line, bbdCenterlines[barHasStart ? 1 : 3] as Arc);
+					rotateBackToViewPlaneAngle = angle(bbdCenterlines[barHasHookStart ? 0 : 2] as Line, bbdCenterlines[barHasHookStart ? 1 : 3] as Arc);
 				}
 
 				if (MathUtils.AlmostEqual(rotateBackToViewPlaneAngle, 0.0))
@@ -1060,7 +1060,7 @@ namespace BendingDetails.Utils
 		private static void ComputeAngularDimensionGeometies(Document document, IList<ReinfSubelement> allReinfSubElem, View view, RDBS.RebarBendingDetailType type,
 			TextUtils.BarData bendingDetailsBarData, Int32 idxUnfolded, BendingDetailAnnotationGeometryCollector collector)
 		{
-			DimensionType type2 = document.GetElement(type.AngularDimensionTypeId) as DimensionType;
+			DimensionType angularDimType = document.GetElement(type.AngularDimensionTypeId) as DimensionType;
 
 			Boolean shouldCreate3DDimension = (type.RepresentaionOf3DShapes == RDBS.BendingDetailFor3DShapesOptions.Display3DShapes);
 			Boolean showVaried = (type.MultipleValuesIndicatorOption == RDBS.BendingDetailTypeMultipleValuesIndicatorOptions.ShowVariesIfMultipleValues);
@@ -1074,7 +1074,7 @@ namespace BendingDetails.Utils
 				idxUnfolded, type.AngularDimensionsForCranksEnabled
 				);
 
-			TextUtils.ComputeAngularDimensions(allReinfSubElem, document, view.Id, bendingDetailsBarData, type2, BendingDetailsUtils.GetVariesValue(document),
+			TextUtils.ComputeAngularDimensions(allReinfSubElem, document, view.Id, bendingDetailsBarData, angularDimType, BendingDetailsUtils.GetVariesValue(document),
 				false, shouldCreate3DDimension, showVaried, angularOptions,
 				collector);
 		}
