@@ -718,10 +718,6 @@ namespace BendingDetails.Utils
 				ComputeBendingDiameterDimensionGeometies(doc, reinfSubelements, view, bbdType, barData, collector);
 			}
 
-			Boolean bDtl = bbdType.DetailLevel == RDBS.BendingDetailLevelOfDetail.InheritedFromView
-				? view.DetailLevel != RDB.ViewDetailLevel.Coarse
-				: bbdType.DetailLevel == RDBS.BendingDetailLevelOfDetail.Detailed;
-
 			var fullGeometryOfView = ReinforcementUtils.GetFullGeometryForCenterlinesForView(
 				barCenterlineCurves,
 				view,
@@ -730,7 +726,7 @@ namespace BendingDetails.Utils
 				graphicsStyleElement,
 				graphicsStyleElement,
 				false, // Draw whole segments always.
-				bDtl);
+				isDetailed);
 
 			collector.AppendBodyGeometry(fullGeometryOfView);
 		}
