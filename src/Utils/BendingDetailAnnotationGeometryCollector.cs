@@ -225,12 +225,12 @@ namespace BendingDetails.Utils
             {
                 return;
             }
-            Transform labelCenteringOffsetSetting = Transform.CreateTranslation(GetCurrentDragVector(document, category));
-            if (!labelCenteringOffsetSetting.IsIdentity)
+            Transform labelDragTranslation = Transform.CreateTranslation(GetCurrentDragVector(document, category));
+            if (!labelDragTranslation.IsIdentity)
             {
                 foreach (var geometry in geometryObjects)
                 {
-                    BendingDetailInternals.TransformGNode(labelCenteringOffsetSetting, geometry);
+                    BendingDetailInternals.TransformGNode(labelDragTranslation, geometry);
                 }
             }
             Append(category, null, null, geometryObjects);

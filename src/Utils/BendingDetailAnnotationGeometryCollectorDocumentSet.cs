@@ -13,7 +13,7 @@ namespace BendingDetails.Utils
         /// Instances which implements line manipulation are not static, we have to build them at the runtime
         /// so it can create connections based on the document they're in
         /// </summary>
-        Dictionary<ElementId, BendingDetailAnnotationGeometryCollector> AnnotationGeometryCollector { get; set; } = new Dictionary<ElementId, BendingDetailAnnotationGeometryCollector>();
+        Dictionary<ElementId, BendingDetailAnnotationGeometryCollector> AnnotationGeometryCollectors { get; set; } = new Dictionary<ElementId, BendingDetailAnnotationGeometryCollector>();
 
         public BendingDetailAnnotationGeometryCollectorDocumentSet(Guid documentCreationId)
         {
@@ -31,10 +31,10 @@ namespace BendingDetails.Utils
         public BendingDetailAnnotationGeometryCollector GetOrCreateCollector(Document document,
                                                                              ElementId targetId)
         {
-            if (!AnnotationGeometryCollector.TryGetValue(targetId, out BendingDetailAnnotationGeometryCollector collector))
+            if (!AnnotationGeometryCollectors.TryGetValue(targetId, out BendingDetailAnnotationGeometryCollector collector))
             {
                 collector = BendingDetailAnnotationGeometryCollector.CreateCollector(document, targetId);
-                AnnotationGeometryCollector.Add(targetId, collector);
+                AnnotationGeometryCollectors.Add(targetId, collector);
             }
 
             return collector;
@@ -42,7 +42,7 @@ namespace BendingDetails.Utils
 
         public void RemoveCollector(ElementId targetId)
         {
-            AnnotationGeometryCollector.Remove(targetId);
+            AnnotationGeometryCollectors.Remove(targetId);
         }
     }
 }
