@@ -3,7 +3,7 @@ using Autodesk.Revit.DB;
 namespace BendingDetails.Utils
 {
     /// <summary>
-    /// Position and size of line that is on the corner of view box
+    /// Keeps the offset of a dragged angular dimension along its positive direction, at least the minimal offset
     /// </summary>
     public class AngleOffsetConstraint : OffsetConstraintBase
     {
