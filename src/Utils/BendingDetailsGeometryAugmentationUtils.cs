@@ -194,23 +194,23 @@ namespace BendingDetails.Utils
 		}
 
 		private static Transform ComputeBarToBendingGlobalTransformAt(
-			IndependentTag hostElement, XYZ barNormal, XYZ position)
+			IndependentTag bendingDetail, XYZ barNormal, XYZ position)
 		{
 			Transform result = RDB.Transform.Identity;
 
-			if (hostElement is null)
+			if (bendingDetail is null)
 				return result;
 
-			var doc = hostElement.Document;
+			var doc = bendingDetail.Document;
 
-			RDB.View view = doc.GetElement(hostElement.OwnerViewId) as RDB.View;
+			RDB.View view = doc.GetElement(bendingDetail.OwnerViewId) as RDB.View;
 
 			// Add transform for tag position. It is always to view xoy plane translation.
-			RDB.Transform translation = RDB.Transform.CreateTranslation(hostElement.TagHeadPosition);
+			RDB.Transform translation = RDB.Transform.CreateTranslation(bendingDetail.TagHeadPosition);
 
 			// Add transform rotation for bending detail cs.
 			RDB.Transform detailTagRotation = RDB.Transform.CreateRotation(
-				view.ViewDirection, hostElement.RotationAngle);
+				view.ViewDirection, bendingDetail.RotationAngle);
 
 			RDB.Transform barViewAlignment = ComputeBarToBendingLocalTransformAt(view, barNormal, position);
 
