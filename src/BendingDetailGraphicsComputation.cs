@@ -339,7 +339,7 @@ namespace BendingDetails
                 }
                 else
                 {
-                    double h = RebarUtils.GetBarDiameter(elem) * totalScale;
+                    double barDiameter = RebarUtils.GetBarDiameter(elem) * totalScale;
                     ElementId idHookStart = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetHookId(elem, elemKey, 0);
                     ElementId idHookEnd = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetHookId(elem, elemKey, 1);
                     ElementId idCrankStart = RebarUtils.isRebarFreeFromKeepStraight(elem) ? ElementId.InvalidElementId : RebarUtils.GetCrankId(elem, elemKey, 0);
@@ -350,7 +350,7 @@ namespace BendingDetails
 
                     if (unfoldCenterlines && returnToOriginsNecessary && (rebarShape.GetRebarShapeDefinition() as RebarShapeDefinitionBySegments) != null)
                     {
-                        bool wentOutside = UnfoldAlgorithm.UnfoldCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, h, out firstPointOutsideTheCellIndex);
+                        bool wentOutside = UnfoldAlgorithm.UnfoldCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, barDiameter, out firstPointOutsideTheCellIndex);
                         returnToOriginsNecessary = false;
                         if (wentOutside)
                         {
@@ -361,7 +361,7 @@ namespace BendingDetails
 
                     if (offsetCenterlines && (rebarShape.GetRebarShapeDefinition() as RebarShapeDefinitionBySegments) != null)
                     {
-                        OffsetAlgorithm.OffsetCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, h);
+                        OffsetAlgorithm.OffsetCenterlines(ref crvs, planeNormal, idHookStart != ElementId.InvalidElementId, idHookEnd != ElementId.InvalidElementId, barDiameter);
                         returnToOriginsNecessary = false;
                         cellFactorWidth = DebugUtils.GetCellFactorWidth(false, true);
                         cellFactorHeight = DebugUtils.GetCellFactorHeight(false, true);
@@ -381,7 +381,7 @@ namespace BendingDetails
                             {
                                 try
                                 {
-                                    double h1 = h / 2.0;
+                                    double h1 = barDiameter / 2.0;
                                     if (i == 0)
                                     {
                                         h1 *= -1;
@@ -409,7 +409,7 @@ namespace BendingDetails
                         idHookEnd,
                         idCrankStart,
                         idCrankEnd,
-                        h);
+                        barDiameter);
 
                     if (options.SegmentLengthDimensionsEnabled)
                     {
