@@ -132,7 +132,7 @@ namespace BendingDetails.Utils
             }
             ReinfSubelement reinfSubelement = BendingDetailsGeometryAugmentationUtils.CreateReinfSubelement(elem);
             var bendingDetailType = document.GetElement(elem.GetTypeId()) as RebarBendingDetailType;
-            var host = document.GetElement(reinfSubelement.ElementId) as Element;
+            var host = document.GetElement(reinfSubelement.ElementId);
             if (host is null)
             {
                 return;
@@ -225,12 +225,12 @@ namespace BendingDetails.Utils
             {
                 return;
             }
-            Transform labelCenteringOffsetSetting = Transform.CreateTranslation(GetCurrentDragVector(document, category));
-            if (!labelCenteringOffsetSetting.IsIdentity)
+            Transform labelDragTranslation = Transform.CreateTranslation(GetCurrentDragVector(document, category));
+            if (!labelDragTranslation.IsIdentity)
             {
                 foreach (var geometry in geometryObjects)
                 {
-                    BendingDetailInternals.TransformGNode(labelCenteringOffsetSetting, geometry);
+                    BendingDetailInternals.TransformGNode(labelDragTranslation, geometry);
                 }
             }
             Append(category, null, null, geometryObjects);
