@@ -93,7 +93,7 @@ internal partial class TextUtils
             var hasHookAtStart = false;
             var hasHookAtEnd = false;
 
-            if (allSegments[0].type == SegmentType.straightSegment)
+            if (allSegments[0].type == SegmentType.hookAtStart)
             {
                 hasHookAtStart = true;
             }
@@ -373,7 +373,7 @@ internal partial class TextUtils
                 return; // for now, we don't generate radii for multiplanar bars.
             }
 
-            var isFirstSegment = (segments[i].type == SegmentType.straightSegment ||
+            var isFirstSegment = (segments[i].type == SegmentType.hookAtStart ||
                             (m_crankAtStart != ElementId.InvalidElementId) && (i == 0 || i == 1));
 
             var isLastSegment = i + 1 == (segments.Count - 1) && segments[i + 1].type == SegmentType.hookAtEnd ||
@@ -432,7 +432,7 @@ internal partial class TextUtils
             }
 
             // hooks are only dimensioned when requested.
-            if (i > 0 && segments[i - 1].type == SegmentType.straightSegment && !options.m_dimHooks)
+            if (i > 0 && segments[i - 1].type == SegmentType.hookAtStart && !options.m_dimHooks)
             {
                 // this is the first portion of the stirrups. The length dimensions account for it.
                 continue;
@@ -444,7 +444,7 @@ internal partial class TextUtils
             }
 
             var isArcBendingRadius = currentSegment.type == SegmentType.fillet &&
-                (segments[i - 1].type == SegmentType.straightSegment || segments[i + 1].type == SegmentType.hookAtEnd);
+                (segments[i - 1].type == SegmentType.hookAtStart || segments[i + 1].type == SegmentType.hookAtEnd);
 
             if (currentSegment.type == SegmentType.fillet && !options.m_dimFillets && !isArcBendingRadius)
             {
@@ -606,7 +606,7 @@ internal partial class TextUtils
             IList<Curve> barCurves = new List<Curve>();
             var offsetCurveIdx = allSegments[segIdx].curveIdx;
             barCurves.Add(m_curves[offsetCurveIdx]);
-            if (segIdx != 0 && allSegments[segIdx - 1].type == SegmentType.straightSegment)
+            if (segIdx != 0 && allSegments[segIdx - 1].type == SegmentType.hookAtStart)
             {
                 barCurves.Add(m_curves[offsetCurveIdx - 1]);
                 barCurves.Add(m_curves[offsetCurveIdx - 2]);

@@ -158,7 +158,7 @@ namespace BendingDetails
 
             lappedCircleOverlap, customFillet, customFilletOtherMultiplanar, fillet,
 
-            straightSegment = hookAtStart, segmentParallToCenterlines
+            segmentParallToCenterlines = hookAtEnd
         }
 
         /// <summary>
