@@ -474,10 +474,10 @@ internal partial class TextUtils
                 }
             }
 
-            bool isArcLength;
+            bool obtainedFromRadiusConstraint;
             string dimensionText;
             string dimensionText2;
-            this.getArcRadiusFromShapeParamFormatted(currentSegment, !options.m_radial, out isArcLength, out dimensionText, out dimensionText2);
+            this.getArcRadiusFromShapeParamFormatted(currentSegment, !options.m_radial, out obtainedFromRadiusConstraint, out dimensionText, out dimensionText2);
             if (dimensionText == "")
             {
                 return;
@@ -493,7 +493,7 @@ internal partial class TextUtils
 
             if (m_showParametersName)
             {
-                if (isArcLength)
+                if (obtainedFromRadiusConstraint)
                 {
                     dim = ReinforcementUtilities.BendingDetailInternals.CreateRadialDimension(
                         m_view, m_doc.GetElement(options.m_radialDimTypeId) as DimensionType, arc, pArc, dimensionText);
@@ -549,16 +549,16 @@ internal partial class TextUtils
           Arc arc, IList<SegmentInfo> allSegments, int segIdx, BendingDiameterDimOptions options,
         BendingDetailAnnotationGeometryCollector collector)
     {
-        bool isArcLength;
+        bool obtainedFromRadiusConstraint;
         string content;
         string content2;
         getArcRadiusFromShapeParamFormatted(allSegments[segIdx],
-            !options.m_radial, out isArcLength, out content, out content2);
+            !options.m_radial, out obtainedFromRadiusConstraint, out content, out content2);
 
         var radial = options.m_radial;
         if (m_showParametersName)
         {
-            radial = isArcLength;
+            radial = obtainedFromRadiusConstraint;
         }
 
         var width = arc.Radius;
@@ -644,13 +644,13 @@ internal partial class TextUtils
 
         var p = arc.Evaluate(options.m_avoidArcHeightDimension ? 0.25 : 0.5, true); // 25 % of the arc
 
-        var centralProjectionCategory = BendingDetailAnnotationGeometryCollector.Categories.DiameterDimensionForArcBar;
+        var dimCategory = BendingDetailAnnotationGeometryCollector.Categories.DiameterDimensionForArcBar;
 
         var pOriginal = p;
-        collector.GetCorrectedRadialPtAndArc(m_doc, centralProjectionCategory,
+        collector.GetCorrectedRadialPtAndArc(m_doc, dimCategory,
             false, ref p, ref arc);
 
-        var diameterConstraint = collector.CreateRadialOffsetConstraint(centralProjectionCategory, arc, pOriginal);
+        var diameterConstraint = collector.CreateRadialOffsetConstraint(dimCategory, arc, pOriginal);
 
         var dirMove = (p - arc.Center).Normalize();
         var pMove = p - dirMove * width;
@@ -738,7 +738,7 @@ internal partial class TextUtils
         Diameter.SetGraphicsStyleId(textGeo1.GraphicsStyleId);
         lines.Add(Diameter);
 
-        collector.AppendDimension(centralProjectionCategory, null,
+        collector.AppendDimension(dimCategory, null,
                 diameterConstraint, new GeometryObject[]
             {
     ReinforcementUtilities.BendingDetailInternals.GroupGeometryObjects(lines)
