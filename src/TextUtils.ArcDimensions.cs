@@ -400,13 +400,11 @@ internal partial class TextUtils
                 continue;
             }
 
-            var isArc = currentSegment.curve as Arc;
-            if (isArc == null)
+            var arc = currentSegment.curve as Arc;
+            if (arc == null)
             {
                 continue; // not an arc? too bad!
             }
-
-            var arc = currentSegment.curve as Arc;
 
             if (!options.m_dimOnCenterline)
             {
