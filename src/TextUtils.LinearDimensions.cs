@@ -12,8 +12,8 @@ namespace BendingDetails
     {
         void generateLinearDimensionForCurvesOutsideOfBarPlaneAtStart(SegmentInfo currentSeg, bool keepTextOutside, bool justText, double dimOffsetFromSettings, bool addHalfOfDiameterToOffset, bool hookOverlappedWithSegment, bool isA3dBar, bool curvesAreScaled, bool isForCrankAtStart, ElementId refLinesGStyleId, BendingDetailAnnotationGeometryCollector collector)
         {
-            bool bercAtStart = currentSeg.type == SegmentType.multiplanarStart || (currentSeg.type == SegmentType.hookAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true)) || (isForCrankAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
-            if (!m_show3dBarsAsIsometric && bercAtStart)
+            bool outOfPlaneAtStart = currentSeg.type == SegmentType.multiplanarStart || (currentSeg.type == SegmentType.hookAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true)) || (isForCrankAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
+            if (!m_show3dBarsAsIsometric && outOfPlaneAtStart)
             {
                 IList<GeometryObject> geoms = new List<GeometryObject>();
                 generateTextForOutOfPlaneCurve(currentSeg, ref geoms);
@@ -98,8 +98,8 @@ namespace BendingDetails
 
         void generateLinearDimensionForCurvesOutsideOfBarPlaneAtEnd(SegmentInfo currentSeg, bool keepTextOutside, bool justText, double dimOffsetFromSettings, bool addHalfOfDiameterToOffset, bool hookOverlappedWithSegment, bool isA3dBar, bool curvesAreScaled, bool isForCrankAtEnd, ElementId refLinesGStyleId, BendingDetailAnnotationGeometryCollector collector)
         {
-            bool bercAtEnd = currentSeg.type == SegmentType.multiplanarEnd || currentSeg.type == SegmentType.multiplanarConnector || (currentSeg.type == SegmentType.hookAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false)) || (isForCrankAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
-            if (!m_show3dBarsAsIsometric && bercAtEnd)
+            bool outOfPlaneAtEnd = currentSeg.type == SegmentType.multiplanarEnd || currentSeg.type == SegmentType.multiplanarConnector || (currentSeg.type == SegmentType.hookAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false)) || (isForCrankAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
+            if (!m_show3dBarsAsIsometric && outOfPlaneAtEnd)
             {
                 IList<GeometryObject> geoms = new List<GeometryObject>();
                 generateTextForOutOfPlaneCurve(currentSeg, ref geoms);
