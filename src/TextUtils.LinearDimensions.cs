@@ -392,7 +392,7 @@ namespace BendingDetails
 
                 string textStart = ""; // first text
                 string textEnd = ""; // second text is the alternative measure units (case when document has both)
-                getParameterValueFormated(out textStart, out textEnd, paramId, false /*isarea*/, false /*omitZeroes*/, false /*omit zero inches*/, false /*fix dot*/);
+                getParameterValueFormated(out textStart, out textEnd, paramId, false /*double the value*/, false /*half the value*/, false /*radius symbol*/, false /*diameter symbol*/);
 
                 // now order by length values
                 bool bInsertedInList = false;
