@@ -283,11 +283,11 @@ namespace BendingDetails
     void computeOneSegmentDimension(IList<SegmentInfo> allSegments, int ii, bool hasStartConnector, SegmentLengthDimOptions dimOptions, BendingDetailAnnotationGeometryCollector collector)
     {
       SegmentInfo segmentInfo = allSegments[ii];
-      bool skipForCircleRebar = (segmentInfo.type == SegmentType.segmentOtherMultiplanar ||
+      bool isOnOtherPlane = (segmentInfo.type == SegmentType.segmentOtherMultiplanar ||
        segmentInfo.type == SegmentType.arcOtherMultiplanar ||
        segmentInfo.type == SegmentType.fakeSegmentOtherMultiplanar ||
        segmentInfo.type == SegmentType.customFilletOtherMultiplanar);
-      if(skipForCircleRebar)
+      if(isOnOtherPlane)
       {
         // This curves will be placed on another plane, skip them
         return;
@@ -341,16 +341,16 @@ namespace BendingDetails
       bool is3DRebar = RebarUtils.Is3DReinforcement(m_doc.GetElement(m_subElems[0].ElementId), m_subElems[0].SubelementKey, true);
       bool isFirstSegmentAndInside3DRebarAndHasCrank = is3DRebar && m_crankAtStart != ElementId.InvalidElementId &&
         (segmentInfo.segmentNumber == 1 || segmentInfo.segmentNumber == 0);
-      bool isInside3DRebarAndHasFake = allSegments.Count > 3 && segmentInfo.segmentNumber == allSegments[allSegments.Count - 2].segmentNumber ||
+      bool isOneOfLastTwoSegments = allSegments.Count > 3 && segmentInfo.segmentNumber == allSegments[allSegments.Count - 2].segmentNumber ||
         allSegments.Count > 2 && segmentInfo.segmentNumber == allSegments[allSegments.Count - 1].segmentNumber;
-      bool is3DRebarAndFirstSegmentAndHasCrank = is3DRebar && isInside3DRebarAndHasFake && m_crankAtEnd != ElementId.InvalidElementId;
+      bool is3DRebarAndLastSegmentAndHasCrank = is3DRebar && isOneOfLastTwoSegments && m_crankAtEnd != ElementId.InvalidElementId;
       
       bool orthogonalDimsAreNeeded = dimOptions.m_otherDimsEnabled && segmentInfo.orthogonalConstraintInfos != null &&
         segmentInfo.orthogonalConstraintInfos.Count > 0;
       if (orthogonalDimsAreNeeded)
       {
         if (is3DRebar && (isFirstSegmentAndInside3DRebarAndHasCrank && (segmentInfo.segmentNumber == 1) ||
-          is3DRebarAndFirstSegmentAndHasCrank && segmentInfo.segmentNumber == allSegments.Count - 2))
+          is3DRebarAndLastSegmentAndHasCrank && segmentInfo.segmentNumber == allSegments.Count - 2))
         {
           generateOrthogonalDimensionsForCrankOutsideOfPlane(segmentInfo, segmentInfo.segmentNumber, dimOptions.m_keepTextOutside,
             dimOptions.m_segmentLengthDimensionsOffset, dimOptions.m_barRepresentedAsRibbon, dimOptions.m_refLinesGStyleId,
@@ -398,11 +398,11 @@ namespace BendingDetails
           collector);
       }
       else if (segmentInfo.type == SegmentType.hookAtEnd || segmentInfo.type == SegmentType.multiplanarConnector || segmentInfo.type == SegmentType.multiplanarEnd ||
-        is3DRebarAndFirstSegmentAndHasCrank)
+        is3DRebarAndLastSegmentAndHasCrank)
       {
         // curves at the end that lie outside of the bar plane, or a crank at end
         generateLinearDimensionForCurvesOutsideOfBarPlaneAtEnd(segmentInfo, dimOptions.m_keepTextOutside, keepContentOutside, segmentInfo.additinalOffset + (keepContentOutside ? 0 : dimOptions.m_segmentLengthDimensionsOffset), content3D,
-          innerSegmentInfo.hookOverlappedWithSegment, is3DRebar, dimOptions.m_curvesAreScaled, is3DRebarAndFirstSegmentAndHasCrank, dimOptions.m_refLinesGStyleId,
+          innerSegmentInfo.hookOverlappedWithSegment, is3DRebar, dimOptions.m_curvesAreScaled, is3DRebarAndLastSegmentAndHasCrank, dimOptions.m_refLinesGStyleId,
           collector);
       }
       else if ((segmentInfo.curve as Line) != null && segmentInfo.type == SegmentType.segment)
