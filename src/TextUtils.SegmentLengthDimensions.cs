@@ -595,10 +595,10 @@ namespace BendingDetails
       IList<RebarShapeConstraint> rbs = rbd.GetConstraints();
       foreach(RebarShapeConstraint constraint in rbs)
       {
-        RebarShapeConstraintSagittaLength imp = constraint as RebarShapeConstraintSagittaLength;
-        if (imp != null)
+        RebarShapeConstraintSagittaLength sagittaConstraint = constraint as RebarShapeConstraintSagittaLength;
+        if (sagittaConstraint != null)
         {
-          ElementId id = imp.GetParamId();
+          ElementId id = sagittaConstraint.GetParamId();
           // find the value we need
           getParameterValueFormated(out content, out alternateContent, id, false, false);
           break;
@@ -662,10 +662,10 @@ namespace BendingDetails
       IList<RebarShapeConstraint> rbs = rbd.GetConstraints();
       foreach(RebarShapeConstraint constraint in rbs)
       {
-        RebarShapeConstraintChordLength imp = constraint as RebarShapeConstraintChordLength;
-        if (imp != null)
+        RebarShapeConstraintChordLength chordConstraint = constraint as RebarShapeConstraintChordLength;
+        if (chordConstraint != null)
         {
-          ElementId id = imp.GetParamId();
+          ElementId id = chordConstraint.GetParamId();
           // find the value we need
           getParameterValueFormated(out content, out alternateContent, id, false, false);
           break;
