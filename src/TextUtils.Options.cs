@@ -367,19 +367,19 @@ namespace BendingDetails
                 {
                     // add option to consider intersection only if close ot end 
                     // (original = near to end of rebar)
-                    bool fcirOnlyIfCloseToFirstCurveEnd = false;
-                    bool fcirOnlyIfCloseToSecondCurveEnd = false;
+                    bool onlyIfCloseToFirstCurveEnd = false;
+                    bool onlyIfCloseToSecondCurveEnd = false;
                     // for curveend enlarged
-                    bool fcirOnFirstDiameter = false; // boolean for considering intersection on diameter of the first segment
-                    bool fcirOnSecondDiameter = false; // boolean for considering intersection on diameter of the second segment
+                    bool onFirstDiameter = false; // boolean for considering intersection on diameter of the first segment
+                    bool onSecondDiameter = false; // boolean for considering intersection on diameter of the second segment
 
-                    fcirOnlyIfCloseToFirstCurveEnd = considerIntersectionOnlyIfNearToEnd && first.Item2 == CurveType.segment;
-                    fcirOnlyIfCloseToSecondCurveEnd = considerIntersectionOnlyIfNearToEnd && second.Item2 == CurveType.segment;
-                    fcirOnFirstDiameter = first.Item2 == CurveType.curvePerpOnSegmentEnlarged;
-                    fcirOnSecondDiameter = second.Item2 == CurveType.curvePerpOnSegmentEnlarged;
+                    onlyIfCloseToFirstCurveEnd = considerIntersectionOnlyIfNearToEnd && first.Item2 == CurveType.segment;
+                    onlyIfCloseToSecondCurveEnd = considerIntersectionOnlyIfNearToEnd && second.Item2 == CurveType.segment;
+                    onFirstDiameter = first.Item2 == CurveType.curvePerpOnSegmentEnlarged;
+                    onSecondDiameter = second.Item2 == CurveType.curvePerpOnSegmentEnlarged;
 
                     if (areCurvesIntersectingNearEndOrOverlapped(first.Item1, second.Item1,
-                        fcirOnlyIfCloseToFirstCurveEnd, fcirOnlyIfCloseToSecondCurveEnd, fcirOnFirstDiameter, fcirOnSecondDiameter))
+                        onlyIfCloseToFirstCurveEnd, onlyIfCloseToSecondCurveEnd, onFirstDiameter, onSecondDiameter))
                         return true;
                 }
             }
