@@ -421,7 +421,7 @@ namespace BendingDetails
             var line2 = curve2 as Line;
             if (line1 != null && line2 != null && line1.Direction.Normalize().IsParallelApproxTo(line2.Direction) != 0)
             {
-                Func<Curve, Curve, int, bool, IntersectionResult> arePerpToSameLine = (curveToProjectOn, curveToGetPointToProject, iEnd, useTheHalfDimaterEnd) =>
+                Func<Curve, Curve, int, bool, IntersectionResult> projectEndOnLine = (curveToProjectOn, curveToGetPointToProject, iEnd, useTheHalfDimaterEnd) =>
                 {
                     IntersectionResult projection = null;
                     if (useTheHalfDimaterEnd)
@@ -440,12 +440,12 @@ namespace BendingDetails
                 };
 
                 Line unboundLine = Line.CreateUnbound(curve2.GetEndPoint(0), line2.Direction.Normalize());
-                IntersectionResult projectionStart = arePerpToSameLine(unboundLine, line1, 0, considerIntersectionOnFirstDiameter);
+                IntersectionResult projectionStart = projectEndOnLine(unboundLine, line1, 0, considerIntersectionOnFirstDiameter);
                 if (projectionStart != null && MathUtils.isLessOrAlmostEqualThan(projectionStart.Distance, m_barDiameter))
                 {
-                    IntersectionResult projectionEnd = arePerpToSameLine(unboundLine, line1, 1, considerIntersectionOnFirstDiameter);
-                    IntersectionResult projectionOnSecondStart = arePerpToSameLine(unboundLine, line2, 0, considerIntersectionOnSecondDiameter);
-                    IntersectionResult projectionOnSecondEnd = arePerpToSameLine(unboundLine, line2, 1, considerIntersectionOnSecondDiameter);
+                    IntersectionResult projectionEnd = projectEndOnLine(unboundLine, line1, 1, considerIntersectionOnFirstDiameter);
+                    IntersectionResult projectionOnSecondStart = projectEndOnLine(unboundLine, line2, 0, considerIntersectionOnSecondDiameter);
+                    IntersectionResult projectionOnSecondEnd = projectEndOnLine(unboundLine, line2, 1, considerIntersectionOnSecondDiameter);
 
                     if (projectionEnd == null || projectionOnSecondStart == null || projectionOnSecondEnd == null)
                         return false;
