@@ -717,11 +717,11 @@ namespace BendingDetails
 			if (isA3dBar)
 			{
 				normal = m_viewYdir;
-				Transform another = Transform.Identity;
-				another.BasisX = m_viewXdir;
-				another.BasisY = m_viewYdir;
-				another.BasisZ = m_viewNorm;
-				another.Origin = new XYZ();
+				Transform viewBasis = Transform.Identity;
+				viewBasis.BasisX = m_viewXdir;
+				viewBasis.BasisY = m_viewYdir;
+				viewBasis.BasisZ = m_viewNorm;
+				viewBasis.Origin = new XYZ();
 
 				Transform transform = subCurves[atStart ? 0 : subCurves.Count - 1].ComputeDerivatives(atStart ? 0 : 1, true);
 				XYZ curveTangentAtCurrentPoint = transform.BasisX.Normalize();
@@ -747,7 +747,7 @@ namespace BendingDetails
 				}
 
 				miniTransform.Origin = transform.Origin;
-				modelToView = MathUtils.findTransformTo(miniTransform, another);
+				modelToView = MathUtils.findTransformTo(miniTransform, viewBasis);
 			}
 			return (modelToView, subCurves, normal);
 		}
