@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using BendingDetails.Utils;
 using ReinforcementUtilities;
-using ReinfPDS = ReinforcementUtilities.BendingDetailInternals;
 using RebarShape = Autodesk.Revit.DB.Structure.RebarShape;
 using RebarShapeDefinitionByArc = Autodesk.Revit.DB.Structure.RebarShapeDefinitionByArc;
 using RebarShapeDefinitionBySegments = Autodesk.Revit.DB.Structure.RebarShapeDefinitionBySegments;
@@ -49,8 +48,8 @@ namespace BendingDetails
 
       for (int iDir = 0; iDir < 2; iDir++)
       {
-        ElementId parameter = iDir == 0 ? (ReinfPDS.GetParamsDefinedByCrankOffsetLengthFormulas(m_rebarShape, iEnd)).FirstOrDefault() :
-            (ReinfPDS.GetParamsDefinedByCrankStraightLengthFormulas(m_rebarShape, iEnd)).FirstOrDefault();
+        ElementId parameter = iDir == 0 ? (BendingDetailInternals.GetParamsDefinedByCrankOffsetLengthFormulas(m_rebarShape, iEnd)).FirstOrDefault() :
+            (BendingDetailInternals.GetParamsDefinedByCrankStraightLengthFormulas(m_rebarShape, iEnd)).FirstOrDefault();
 
         if ((parameter == null) || parameter == ElementId.InvalidElementId)
           continue;
@@ -361,7 +360,7 @@ namespace BendingDetails
         if (dimRes != null)
         {
           if (outOfPlane != null)
-            ReinfPDS.TransformGNode(outOfPlane, dimRes[0]);
+            BendingDetailInternals.TransformGNode(outOfPlane, dimRes[0]);
           manager.AppendDimension(BendingDetailAnnotationGeometryCollector.Categories.OrthoDimension,
                 dimOriginalDirection, dimRes);
         }
