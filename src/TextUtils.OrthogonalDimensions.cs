@@ -456,7 +456,7 @@ namespace BendingDetails
       Transform frene = segment.ComputeDerivatives(0.5, true);
       XYZ exterior = frene.BasisX.CrossProduct(m_view.ViewDirection).Normalize();
       if (neigbor == null) { return exterior; }
-      Transform neighborFrene = neigbor.ComputeDerivatives((double)((useNext) ? 0 : 1), true);
+      Transform neighborFrene = neigbor.ComputeDerivatives((useNext) ? 0 : 1, true);
       XYZ neigborDir = useNext ? -neighborFrene.BasisX : neighborFrene.BasisX;
       if (MathUtils.isStrictlyLessThan(exterior.DotProduct(neigborDir), 0))
       {
