@@ -39,7 +39,6 @@ namespace BendingDetails
         {
             var subElem = m_doc.GetElement(m_subElems[0].ElementId);
             var subElemKey = RebarUtils.getValidSubelementKey(m_subElems[0].SubelementKey, subElem);
-            IList<GeometryObject> textGeom = new List<GeometryObject>();
             if (RebarUtils.isRebarFreeFromKeepStraight(subElem))
                 return;
 
