@@ -22,7 +22,7 @@ namespace BendingDetails
         /// <param name="pntEnd">The end of the curve</param>
         private void adjustPointToBeOutsideOfShortCurveTolerance(XYZ pntStart, ref XYZ pntEnd)
         {
-            double minLength = m_view.Scale * 0.0025602645572916664;
+            double minLength = m_view.Scale * m_doc.Application.ShortCurveTolerance;
             if (MathUtils.isStrictlyLessThan(pntStart.DistanceTo(pntEnd), minLength))
             {
                 var dirEnd = (pntEnd - pntStart).Normalize();
