@@ -499,8 +499,8 @@ namespace BendingDetails
             // special case: the start or end of the bar is not a vertex, we simply return the corresponding centerline
             if ((dimInfo.vertexIdAtStart == -1 && segmentAtStart) || (dimInfo.vertexIdAtEnd == -1 && !segmentAtStart))
             {
-                var expoDir = getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1);
-                return centerlinesNonIsometric[centerlineIndex].CreateTransformed(Transform.CreateTranslation(expoDir * (m_barDiameter / 2.0))) as Line;
+                var exteriorDir = getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1);
+                return centerlinesNonIsometric[centerlineIndex].CreateTransformed(Transform.CreateTranslation(exteriorDir * (m_barDiameter / 2.0))) as Line;
             }
 
             Line baseLine = ReinfUtilitiesWrapper.GetReferenceLineForMeasuringSegment(segmentNumber, segEnd == 0, centerlinesNonIsometric,
@@ -510,10 +510,10 @@ namespace BendingDetails
             var t = Transform.CreateRotationAtPoint(m_view.ViewDirection, angle, baseLine.Evaluate(0.5, true));
             var rotatedLine = baseLine.CreateTransformed(t) as Line;
             // set translation to put the base line at the extremity of the expo
-            int translationSignForParralelCenterlines = MathUtils.isStrictlyGreatherThan(getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1).DotProduct(baseLine.Direction), 0.0) ? 1 : 0;
-            var endPointProj = MathUtils.isStrictlyLessThan(baseLine.GetEndPoint(translationSignForParralelCenterlines).DistanceTo(rotatedLine.GetEndPoint(0)), baseLine.GetEndPoint(translationSignForParralelCenterlines).DistanceTo(rotatedLine.GetEndPoint(1))) ? rotatedLine.GetEndPoint(0) : rotatedLine.GetEndPoint(1);
+            int toTranslateEnd = MathUtils.isStrictlyGreatherThan(getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1).DotProduct(baseLine.Direction), 0.0) ? 1 : 0;
+            var endPointProj = MathUtils.isStrictlyLessThan(baseLine.GetEndPoint(toTranslateEnd).DistanceTo(rotatedLine.GetEndPoint(0)), baseLine.GetEndPoint(toTranslateEnd).DistanceTo(rotatedLine.GetEndPoint(1))) ? rotatedLine.GetEndPoint(0) : rotatedLine.GetEndPoint(1);
             // transform the line at the good outside 3d-location.
-            return rotatedLine.CreateTransformed(Transform.CreateTranslation(baseLine.GetEndPoint(translationSignForParralelCenterlines) - endPointProj)) as Line;
+            return rotatedLine.CreateTransformed(Transform.CreateTranslation(baseLine.GetEndPoint(toTranslateEnd) - endPointProj)) as Line;
         }
     }
 }
