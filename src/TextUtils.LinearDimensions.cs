@@ -23,8 +23,8 @@ namespace BendingDetails
             IList<Curve> curves = new List<Curve>();
             Transform viewPlaneToSegmentIsometricTransform = Transform.Identity;
             {
-                XYZ viewIsometric;
-                (viewPlaneToSegmentIsometricTransform, curves, viewIsometric) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtStart, true, isA3dBar);
+                XYZ upDir;
+                (viewPlaneToSegmentIsometricTransform, curves, upDir) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtStart, true, isA3dBar);
 
                 for (int ii = 0; ii < curves.Count; ii++)
                     curves[ii] = curves[ii].CreateTransformed(viewPlaneToSegmentIsometricTransform);
@@ -48,7 +48,7 @@ namespace BendingDetails
                     ElementId.InvalidElementId,
                     ElementId.InvalidElementId) as Line;
 
-                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : viewIsometric;
+                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : upDir;
                 var categ = justText 
                     ? (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarLabel)
                     : (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.SegmentDimension : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookDimension : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarDimension);
@@ -62,7 +62,7 @@ namespace BendingDetails
                                         addHalfOfDiameterToOffset,
                                         keepTextOutside,
                                         justText,
-                                        viewIsometric,
+                                        upDir,
                                         Transform.Identity,
                                         refLinesGStyleId,
                                         ref allGraphics);
@@ -109,8 +109,8 @@ namespace BendingDetails
             IList<Curve> curves = new List<Curve>();
             Transform viewPlaneToSegmentIsometricTransform = Transform.Identity;
             {
-                XYZ viewIsometric;
-                (viewPlaneToSegmentIsometricTransform, curves, viewIsometric) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtEnd, false, isA3dBar);
+                XYZ upDir;
+                (viewPlaneToSegmentIsometricTransform, curves, upDir) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtEnd, false, isA3dBar);
 
                 for (int ii = 0; ii < curves.Count; ii++)
                     curves[ii] = curves[ii].CreateTransformed(viewPlaneToSegmentIsometricTransform);
@@ -134,7 +134,7 @@ namespace BendingDetails
                     ElementId.InvalidElementId,
                     ElementId.InvalidElementId) as Line;
 
-                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : viewIsometric;
+                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : upDir;
 
                 var categ = justText
                     ? (isForCrankAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel : currentSeg.type == SegmentType.hookAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarLabel)
@@ -149,7 +149,7 @@ namespace BendingDetails
                                         addHalfOfDiameterToOffset,
                                         keepTextOutside,
                                         justText,
-                                        viewIsometric,
+                                        upDir,
                                         Transform.Identity,
                                         refLinesGStyleId,
                                         ref allGraphics);
