@@ -452,9 +452,9 @@ namespace BendingDetails
                             else
                                 lin = Line.CreateUnbound(startSegCurveFamily.GetEndPoint(offsetAtStartVertex), (project0 - startSegCurveFamily.GetEndPoint(offsetAtStartVertex)).Normalize());
                         }
-                        string name="";
-                        string val="";
-                        getParameterValueFormated(out name, out val, listeningDim.paramId, false, false, false, false);
+                        string content="";
+                        string alternateContent="";
+                        getParameterValueFormated(out content, out alternateContent, listeningDim.paramId, false, false, false, false);
 
                         XYZ segUpDir = null;
                         var segOutline = MathUtils.GetCurvesOutline(notIsometricCurves, m_view);
@@ -481,7 +481,7 @@ namespace BendingDetails
                         }
                         IList<GeometryObject> textGeom = new List<GeometryObject>();
                         var category = BendingDetailAnnotationGeometryCollector.Categories.ListeningDimension;
-                        generateLinearDimension(refLineAtStart, refLineAtEnd, lin, name, val, collector.GetCorrectedLinearOffset(m_doc, category, segUpDir, offset),
+                        generateLinearDimension(refLineAtStart, refLineAtEnd, lin, content, alternateContent, collector.GetCorrectedLinearOffset(m_doc, category, segUpDir, offset),
                             false, dimOptions.m_keepTextOutside, false, segUpDir, trfIsometric, dimOptions.m_refLinesGStyleId, ref textGeom);
                         collector.AppendDimension(category, segUpDir, textGeom.ToArray());
                     }
