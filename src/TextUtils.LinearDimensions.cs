@@ -318,8 +318,8 @@ namespace BendingDetails
         {
             var der = allSegments[ii].curve.ComputeDerivatives((!bAtStart ? 1.0 : 0.0), true);
             var pos = der.Origin;
-            var der10 = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
-            var lnDir = der10.CrossProduct(m_centerlinesPlaneNormal).Normalize();
+            var outwardTangent = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
+            var lnDir = outwardTangent.CrossProduct(m_centerlinesPlaneNormal).Normalize();
             if (MathUtils.isLessOrAlmostEqualThan(lnDir.DotProduct(offsetDir), 0.0))
                 lnDir *= -1.0;
             var actualBarDiameter = m_barDiameter;
@@ -331,7 +331,7 @@ namespace BendingDetails
             }
             // offset the position with the corresponding fillet radius and half of dimater
             var offsetForReference = ((allSegments[bAtStart ? ii - 1 : ii + 1].curve as Arc).Radius);
-            pos = pos + der10 * offsetForReference + der10 * m_barDiameter / 2.0;
+            pos = pos + outwardTangent * offsetForReference + outwardTangent * m_barDiameter / 2.0;
             return Line.CreateBound(pos + lnDir * actualBarDiameter / 2.0, pos - lnDir * actualBarDiameter / 2.0);
         }
 
@@ -339,8 +339,8 @@ namespace BendingDetails
         {
             var der = allSegments[ii].curve.ComputeDerivatives((!bAtStart ? 1.0 : 0.0), true);
             var pos = der.Origin;
-            var der10 = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
-            var lnDir = der10.CrossProduct(m_centerlinesPlaneNormal).Normalize();
+            var outwardTangent = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
+            var lnDir = outwardTangent.CrossProduct(m_centerlinesPlaneNormal).Normalize();
             if (MathUtils.isLessOrAlmostEqualThan(lnDir.DotProduct(offsetDir), 0.0))
                 lnDir *= -1.0;
             var actualBarDiameter = m_barDiameter;
