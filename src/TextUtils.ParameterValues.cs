@@ -388,10 +388,10 @@ namespace BendingDetails
 
 				Parameter colorParam = inputDimType.GetParameter(ParameterTypeId.LineColor);
 				int intColor = colorParam != null ? colorParam.AsInteger() : 0;
-				Byte red = Convert.ToByte((intColor >> 16) & 0xFF);
+				Byte blue = Convert.ToByte((intColor >> 16) & 0xFF);
 				Byte green = Convert.ToByte((intColor >> 8) & 0xFF);
-				Byte blue = Convert.ToByte((intColor >> 0) & 0xFF);
-				color = new Color(blue, green, red);
+				Byte red = Convert.ToByte((intColor >> 0) & 0xFF);
+				color = new Color(red, green, blue);
 			}
 			if (strFontName.CompareTo("") == 0 || MathUtils.isLessOrAlmostEqualThan(textSize, 0.0))
 			{
