@@ -158,7 +158,7 @@ namespace BendingDetails
 
             lappedCircleOverlap, customFillet, customFilletOtherMultiplanar, fillet,
 
-            segmentParallToCenterlines = hookAtEnd
+            straightSegment = hookAtStart, segmentParallToCenterlines
         }
 
         /// <summary>
