@@ -22,7 +22,7 @@ namespace BendingDetails
         /// <param name="pntEnd">The end of the curve</param>
         private void adjustPointToBeOutsideOfShortCurveTolerance(XYZ pntStart, ref XYZ pntEnd)
         {
-            double minLength = m_view.Scale * 0.0025602645572916664;
+            double minLength = m_view.Scale * m_doc.Application.ShortCurveTolerance;
             if (MathUtils.isStrictlyLessThan(pntStart.DistanceTo(pntEnd), minLength))
             {
                 var dirEnd = (pntEnd - pntStart).Normalize();
@@ -39,7 +39,6 @@ namespace BendingDetails
         {
             var subElem = m_doc.GetElement(m_subElems[0].ElementId);
             var subElemKey = RebarUtils.getValidSubelementKey(m_subElems[0].SubelementKey, subElem);
-            IList<GeometryObject> textGeom = new List<GeometryObject>();
             if (RebarUtils.isRebarFreeFormKeepStraight(subElem))
                 return;
 
@@ -453,9 +452,9 @@ namespace BendingDetails
                             else
                                 lin = Line.CreateUnbound(startSegCurveFamily.GetEndPoint(offsetAtStartVertex), (project0 - startSegCurveFamily.GetEndPoint(offsetAtStartVertex)).Normalize());
                         }
-                        string name="";
-                        string val="";
-                        getParameterValueFormated(out name, out val, listeningDim.paramId, false, false, false, false);
+                        string content="";
+                        string alternateContent="";
+                        getParameterValueFormated(out content, out alternateContent, listeningDim.paramId, false, false, false, false);
 
                         XYZ segUpDir = null;
                         var segOutline = MathUtils.GetCurvesOutline(notIsometricCurves, m_view);
@@ -482,7 +481,7 @@ namespace BendingDetails
                         }
                         IList<GeometryObject> textGeom = new List<GeometryObject>();
                         var category = BendingDetailAnnotationGeometryCollector.Categories.ListeningDimension;
-                        generateLinearDimension(refLineAtStart, refLineAtEnd, lin, name, val, collector.GetCorrectedLinearOffset(m_doc, category, segUpDir, offset),
+                        generateLinearDimension(refLineAtStart, refLineAtEnd, lin, content, alternateContent, collector.GetCorrectedLinearOffset(m_doc, category, segUpDir, offset),
                             false, dimOptions.m_keepTextOutside, false, segUpDir, trfIsometric, dimOptions.m_refLinesGStyleId, ref textGeom);
                         collector.AppendDimension(category, segUpDir, textGeom.ToArray());
                     }
@@ -500,8 +499,8 @@ namespace BendingDetails
             // special case: the start or end of the bar is not a vertex, we simply return the corresponding centerline
             if ((dimInfo.vertexIdAtStart == -1 && segmentAtStart) || (dimInfo.vertexIdAtEnd == -1 && !segmentAtStart))
             {
-                var expoDir = getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1);
-                return centerlinesNonIsometric[centerlineIndex].CreateTransformed(Transform.CreateTranslation(expoDir * (m_barDiameter / 2.0))) as Line;
+                var exteriorDir = getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1);
+                return centerlinesNonIsometric[centerlineIndex].CreateTransformed(Transform.CreateTranslation(exteriorDir * (m_barDiameter / 2.0))) as Line;
             }
 
             Line baseLine = ReinfUtilitiesWrapper.GetReferenceLineForMeasuringSegment(segmentNumber, segEnd == 0, centerlinesNonIsometric,
@@ -511,10 +510,10 @@ namespace BendingDetails
             var t = Transform.CreateRotationAtPoint(m_view.ViewDirection, angle, baseLine.Evaluate(0.5, true));
             var rotatedLine = baseLine.CreateTransformed(t) as Line;
             // set translation to put the base line at the extremity of the expo
-            int translationSignForParralelCenterlines = MathUtils.isStrictlyGreatherThan(getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1).DotProduct(baseLine.Direction), 0.0) ? 1 : 0;
-            var endPointProj = MathUtils.isStrictlyLessThan(baseLine.GetEndPoint(translationSignForParralelCenterlines).DistanceTo(rotatedLine.GetEndPoint(0)), baseLine.GetEndPoint(translationSignForParralelCenterlines).DistanceTo(rotatedLine.GetEndPoint(1))) ? rotatedLine.GetEndPoint(0) : rotatedLine.GetEndPoint(1);
+            int toTranslateEnd = MathUtils.isStrictlyGreatherThan(getSegExteriorDir(centerlinesNonIsometric, segmentNumber, segEnd == 1).DotProduct(baseLine.Direction), 0.0) ? 1 : 0;
+            var endPointProj = MathUtils.isStrictlyLessThan(baseLine.GetEndPoint(toTranslateEnd).DistanceTo(rotatedLine.GetEndPoint(0)), baseLine.GetEndPoint(toTranslateEnd).DistanceTo(rotatedLine.GetEndPoint(1))) ? rotatedLine.GetEndPoint(0) : rotatedLine.GetEndPoint(1);
             // transform the line at the good outside 3d-location.
-            return rotatedLine.CreateTransformed(Transform.CreateTranslation(baseLine.GetEndPoint(translationSignForParralelCenterlines) - endPointProj)) as Line;
+            return rotatedLine.CreateTransformed(Transform.CreateTranslation(baseLine.GetEndPoint(toTranslateEnd) - endPointProj)) as Line;
         }
     }
 }

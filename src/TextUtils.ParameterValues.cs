@@ -388,10 +388,10 @@ namespace BendingDetails
 
 				Parameter colorParam = inputDimType.GetParameter(ParameterTypeId.LineColor);
 				int intColor = colorParam != null ? colorParam.AsInteger() : 0;
-				Byte red = Convert.ToByte((intColor >> 16) & 0xFF);
+				Byte blue = Convert.ToByte((intColor >> 16) & 0xFF);
 				Byte green = Convert.ToByte((intColor >> 8) & 0xFF);
-				Byte blue = Convert.ToByte((intColor >> 0) & 0xFF);
-				color = new Color(blue, green, red);
+				Byte red = Convert.ToByte((intColor >> 0) & 0xFF);
+				color = new Color(red, green, blue);
 			}
 			if (strFontName.CompareTo("") == 0 || MathUtils.isLessOrAlmostEqualThan(textSize, 0.0))
 			{
@@ -717,11 +717,11 @@ namespace BendingDetails
 			if (isA3dBar)
 			{
 				normal = m_viewYdir;
-				Transform another = Transform.Identity;
-				another.BasisX = m_viewXdir;
-				another.BasisY = m_viewYdir;
-				another.BasisZ = m_viewNorm;
-				another.Origin = new XYZ();
+				Transform viewBasis = Transform.Identity;
+				viewBasis.BasisX = m_viewXdir;
+				viewBasis.BasisY = m_viewYdir;
+				viewBasis.BasisZ = m_viewNorm;
+				viewBasis.Origin = new XYZ();
 
 				Transform transform = subCurves[atStart ? 0 : subCurves.Count - 1].ComputeDerivatives(atStart ? 0 : 1, true);
 				XYZ curveTangentAtCurrentPoint = transform.BasisX.Normalize();
@@ -747,7 +747,7 @@ namespace BendingDetails
 				}
 
 				miniTransform.Origin = transform.Origin;
-				modelToView = MathUtils.findTransformTo(miniTransform, another);
+				modelToView = MathUtils.findTransformTo(miniTransform, viewBasis);
 			}
 			return (modelToView, subCurves, normal);
 		}

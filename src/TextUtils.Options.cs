@@ -367,19 +367,19 @@ namespace BendingDetails
                 {
                     // add option to consider intersection only if close ot end 
                     // (original = near to end of rebar)
-                    bool fcirOnlyIfCloseToFirstCurveEnd = false;
-                    bool fcirOnlyIfCloseToSecondCurveEnd = false;
+                    bool onlyIfCloseToFirstCurveEnd = false;
+                    bool onlyIfCloseToSecondCurveEnd = false;
                     // for curveend enlarged
-                    bool fcirOnFirstDiameter = false; // boolean for considering intersection on diameter of the first segment
-                    bool fcirOnSecondDiameter = false; // boolean for considering intersection on diameter of the second segment
+                    bool onFirstDiameter = false; // boolean for considering intersection on diameter of the first segment
+                    bool onSecondDiameter = false; // boolean for considering intersection on diameter of the second segment
 
-                    fcirOnlyIfCloseToFirstCurveEnd = considerIntersectionOnlyIfNearToEnd && first.Item2 == CurveType.segment;
-                    fcirOnlyIfCloseToSecondCurveEnd = considerIntersectionOnlyIfNearToEnd && second.Item2 == CurveType.segment;
-                    fcirOnFirstDiameter = first.Item2 == CurveType.curvePerpOnSegmentEnlarged;
-                    fcirOnSecondDiameter = second.Item2 == CurveType.curvePerpOnSegmentEnlarged;
+                    onlyIfCloseToFirstCurveEnd = considerIntersectionOnlyIfNearToEnd && first.Item2 == CurveType.segment;
+                    onlyIfCloseToSecondCurveEnd = considerIntersectionOnlyIfNearToEnd && second.Item2 == CurveType.segment;
+                    onFirstDiameter = first.Item2 == CurveType.curvePerpOnSegmentEnlarged;
+                    onSecondDiameter = second.Item2 == CurveType.curvePerpOnSegmentEnlarged;
 
                     if (areCurvesIntersectingNearEndOrOverlapped(first.Item1, second.Item1,
-                        fcirOnlyIfCloseToFirstCurveEnd, fcirOnlyIfCloseToSecondCurveEnd, fcirOnFirstDiameter, fcirOnSecondDiameter))
+                        onlyIfCloseToFirstCurveEnd, onlyIfCloseToSecondCurveEnd, onFirstDiameter, onSecondDiameter))
                         return true;
                 }
             }
@@ -421,7 +421,7 @@ namespace BendingDetails
             var line2 = curve2 as Line;
             if (line1 != null && line2 != null && line1.Direction.Normalize().IsParallelApproxTo(line2.Direction) != 0)
             {
-                Func<Curve, Curve, int, bool, IntersectionResult> arePerpToSameLine = (curveToProjectOn, curveToGetPointToProject, iEnd, useTheHalfDimaterEnd) =>
+                Func<Curve, Curve, int, bool, IntersectionResult> projectEndOnLine = (curveToProjectOn, curveToGetPointToProject, iEnd, useTheHalfDimaterEnd) =>
                 {
                     IntersectionResult projection = null;
                     if (useTheHalfDimaterEnd)
@@ -440,12 +440,12 @@ namespace BendingDetails
                 };
 
                 Line unboundLine = Line.CreateUnbound(curve2.GetEndPoint(0), line2.Direction.Normalize());
-                IntersectionResult projectionStart = arePerpToSameLine(unboundLine, line1, 0, considerIntersectionOnFirstDiameter);
+                IntersectionResult projectionStart = projectEndOnLine(unboundLine, line1, 0, considerIntersectionOnFirstDiameter);
                 if (projectionStart != null && MathUtils.isLessOrAlmostEqualThan(projectionStart.Distance, m_barDiameter))
                 {
-                    IntersectionResult projectionEnd = arePerpToSameLine(unboundLine, line1, 1, considerIntersectionOnFirstDiameter);
-                    IntersectionResult projectionOnSecondStart = arePerpToSameLine(unboundLine, line2, 0, considerIntersectionOnSecondDiameter);
-                    IntersectionResult projectionOnSecondEnd = arePerpToSameLine(unboundLine, line2, 1, considerIntersectionOnSecondDiameter);
+                    IntersectionResult projectionEnd = projectEndOnLine(unboundLine, line1, 1, considerIntersectionOnFirstDiameter);
+                    IntersectionResult projectionOnSecondStart = projectEndOnLine(unboundLine, line2, 0, considerIntersectionOnSecondDiameter);
+                    IntersectionResult projectionOnSecondEnd = projectEndOnLine(unboundLine, line2, 1, considerIntersectionOnSecondDiameter);
 
                     if (projectionEnd == null || projectionOnSecondStart == null || projectionOnSecondEnd == null)
                         return false;

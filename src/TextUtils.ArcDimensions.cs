@@ -93,7 +93,7 @@ internal partial class TextUtils
             var hasHookAtStart = false;
             var hasHookAtEnd = false;
 
-            if (allSegments[0].type == SegmentType.straightSegment)
+            if (allSegments[0].type == SegmentType.hookAtStart)
             {
                 hasHookAtStart = true;
             }
@@ -373,7 +373,7 @@ internal partial class TextUtils
                 return; // for now, we don't generate radii for multiplanar bars.
             }
 
-            var isFirstSegment = (segments[i].type == SegmentType.straightSegment ||
+            var isFirstSegment = (segments[i].type == SegmentType.hookAtStart ||
                             (m_crankAtStart != ElementId.InvalidElementId) && (i == 0 || i == 1));
 
             var isLastSegment = i + 1 == (segments.Count - 1) && segments[i + 1].type == SegmentType.hookAtEnd ||
@@ -400,13 +400,11 @@ internal partial class TextUtils
                 continue;
             }
 
-            var isArc = currentSegment.curve as Arc;
-            if (isArc == null)
+            var arc = currentSegment.curve as Arc;
+            if (arc == null)
             {
                 continue; // not an arc? too bad!
             }
-
-            var arc = currentSegment.curve as Arc;
 
             if (!options.m_dimOnCenterline)
             {
@@ -432,7 +430,7 @@ internal partial class TextUtils
             }
 
             // hooks are only dimensioned when requested.
-            if (i > 0 && segments[i - 1].type == SegmentType.straightSegment && !options.m_dimHooks)
+            if (i > 0 && segments[i - 1].type == SegmentType.hookAtStart && !options.m_dimHooks)
             {
                 // this is the first portion of the stirrups. The length dimensions account for it.
                 continue;
@@ -444,7 +442,7 @@ internal partial class TextUtils
             }
 
             var isArcBendingRadius = currentSegment.type == SegmentType.fillet &&
-                (segments[i - 1].type == SegmentType.straightSegment || segments[i + 1].type == SegmentType.hookAtEnd);
+                (segments[i - 1].type == SegmentType.hookAtStart || segments[i + 1].type == SegmentType.hookAtEnd);
 
             if (currentSegment.type == SegmentType.fillet && !options.m_dimFillets && !isArcBendingRadius)
             {
@@ -474,10 +472,10 @@ internal partial class TextUtils
                 }
             }
 
-            bool isArcLength;
+            bool obtainedFromRadiusConstraint;
             string dimensionText;
             string dimensionText2;
-            this.getArcRadiusFromShapeParamFormatted(currentSegment, !options.m_radial, out isArcLength, out dimensionText, out dimensionText2);
+            this.getArcRadiusFromShapeParamFormatted(currentSegment, !options.m_radial, out obtainedFromRadiusConstraint, out dimensionText, out dimensionText2);
             if (dimensionText == "")
             {
                 return;
@@ -493,7 +491,7 @@ internal partial class TextUtils
 
             if (m_showParametersName)
             {
-                if (isArcLength)
+                if (obtainedFromRadiusConstraint)
                 {
                     dim = ReinforcementUtilities.BendingDetailInternals.CreateRadialDimension(
                         m_view, m_doc.GetElement(options.m_radialDimTypeId) as DimensionType, arc, pArc, dimensionText);
@@ -549,16 +547,16 @@ internal partial class TextUtils
           Arc arc, IList<SegmentInfo> allSegments, int segIdx, BendingDiameterDimOptions options,
         BendingDetailAnnotationGeometryCollector collector)
     {
-        bool isArcLength;
+        bool obtainedFromRadiusConstraint;
         string content;
         string content2;
         getArcRadiusFromShapeParamFormatted(allSegments[segIdx],
-            !options.m_radial, out isArcLength, out content, out content2);
+            !options.m_radial, out obtainedFromRadiusConstraint, out content, out content2);
 
         var radial = options.m_radial;
         if (m_showParametersName)
         {
-            radial = isArcLength;
+            radial = obtainedFromRadiusConstraint;
         }
 
         var width = arc.Radius;
@@ -606,7 +604,7 @@ internal partial class TextUtils
             IList<Curve> barCurves = new List<Curve>();
             var offsetCurveIdx = allSegments[segIdx].curveIdx;
             barCurves.Add(m_curves[offsetCurveIdx]);
-            if (segIdx != 0 && allSegments[segIdx - 1].type == SegmentType.straightSegment)
+            if (segIdx != 0 && allSegments[segIdx - 1].type == SegmentType.hookAtStart)
             {
                 barCurves.Add(m_curves[offsetCurveIdx - 1]);
                 barCurves.Add(m_curves[offsetCurveIdx - 2]);
@@ -644,13 +642,13 @@ internal partial class TextUtils
 
         var p = arc.Evaluate(options.m_avoidArcHeightDimension ? 0.25 : 0.5, true); // 25 % of the arc
 
-        var centralProjectionCategory = BendingDetailAnnotationGeometryCollector.Categories.DiameterDimensionForArcBar;
+        var dimCategory = BendingDetailAnnotationGeometryCollector.Categories.DiameterDimensionForArcBar;
 
         var pOriginal = p;
-        collector.GetCorrectedRadialPtAndArc(m_doc, centralProjectionCategory,
+        collector.GetCorrectedRadialPtAndArc(m_doc, dimCategory,
             false, ref p, ref arc);
 
-        var diameterConstraint = collector.CreateRadialOffsetConstraint(centralProjectionCategory, arc, pOriginal);
+        var diameterConstraint = collector.CreateRadialOffsetConstraint(dimCategory, arc, pOriginal);
 
         var dirMove = (p - arc.Center).Normalize();
         var pMove = p - dirMove * width;
@@ -738,7 +736,7 @@ internal partial class TextUtils
         Diameter.SetGraphicsStyleId(textGeo1.GraphicsStyleId);
         lines.Add(Diameter);
 
-        collector.AppendDimension(centralProjectionCategory, null,
+        collector.AppendDimension(dimCategory, null,
                 diameterConstraint, new GeometryObject[]
             {
     ReinforcementUtilities.BendingDetailInternals.GroupGeometryObjects(lines)

@@ -12,8 +12,8 @@ namespace BendingDetails
     {
         void generateLinearDimensionForCurvesOutsideOfBarPlaneAtStart(SegmentInfo currentSeg, bool keepTextOutside, bool justText, double dimOffsetFromSettings, bool addHalfOfDiameterToOffset, bool hookOverlappedWithSegment, bool isA3dBar, bool curvesAreScaled, bool isForCrankAtStart, ElementId refLinesGStyleId, BendingDetailAnnotationGeometryCollector collector)
         {
-            bool bercAtStart = currentSeg.type == SegmentType.multiplanarStart || (currentSeg.type == SegmentType.hookAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true)) || (isForCrankAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
-            if (!m_show3dBarsAsIsometric && bercAtStart)
+            bool outOfPlaneAtStart = currentSeg.type == SegmentType.multiplanarStart || (currentSeg.type == SegmentType.hookAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true)) || (isForCrankAtStart && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
+            if (!m_show3dBarsAsIsometric && outOfPlaneAtStart)
             {
                 IList<GeometryObject> geoms = new List<GeometryObject>();
                 generateTextForOutOfPlaneCurve(currentSeg, ref geoms);
@@ -23,8 +23,8 @@ namespace BendingDetails
             IList<Curve> curves = new List<Curve>();
             Transform viewPlaneToSegmentIsometricTransform = Transform.Identity;
             {
-                XYZ viewIsometric;
-                (viewPlaneToSegmentIsometricTransform, curves, viewIsometric) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtStart, true, isA3dBar);
+                XYZ upDir;
+                (viewPlaneToSegmentIsometricTransform, curves, upDir) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtStart, true, isA3dBar);
 
                 for (int ii = 0; ii < curves.Count; ii++)
                     curves[ii] = curves[ii].CreateTransformed(viewPlaneToSegmentIsometricTransform);
@@ -48,7 +48,7 @@ namespace BendingDetails
                     ElementId.InvalidElementId,
                     ElementId.InvalidElementId) as Line;
 
-                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : viewIsometric;
+                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : upDir;
                 var categ = justText 
                     ? (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarLabel)
                     : (isForCrankAtStart ? BendingDetailAnnotationGeometryCollector.Categories.SegmentDimension : currentSeg.type == SegmentType.hookAtStart ? BendingDetailAnnotationGeometryCollector.Categories.HookDimension : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarDimension);
@@ -62,7 +62,7 @@ namespace BendingDetails
                                         addHalfOfDiameterToOffset,
                                         keepTextOutside,
                                         justText,
-                                        viewIsometric,
+                                        upDir,
                                         Transform.Identity,
                                         refLinesGStyleId,
                                         ref allGraphics);
@@ -98,8 +98,8 @@ namespace BendingDetails
 
         void generateLinearDimensionForCurvesOutsideOfBarPlaneAtEnd(SegmentInfo currentSeg, bool keepTextOutside, bool justText, double dimOffsetFromSettings, bool addHalfOfDiameterToOffset, bool hookOverlappedWithSegment, bool isA3dBar, bool curvesAreScaled, bool isForCrankAtEnd, ElementId refLinesGStyleId, BendingDetailAnnotationGeometryCollector collector)
         {
-            bool bercAtEnd = currentSeg.type == SegmentType.multiplanarEnd || currentSeg.type == SegmentType.multiplanarConnector || (currentSeg.type == SegmentType.hookAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false)) || (isForCrankAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
-            if (!m_show3dBarsAsIsometric && bercAtEnd)
+            bool outOfPlaneAtEnd = currentSeg.type == SegmentType.multiplanarEnd || currentSeg.type == SegmentType.multiplanarConnector || (currentSeg.type == SegmentType.hookAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false)) || (isForCrankAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
+            if (!m_show3dBarsAsIsometric && outOfPlaneAtEnd)
             {
                 IList<GeometryObject> geoms = new List<GeometryObject>();
                 generateTextForOutOfPlaneCurve(currentSeg, ref geoms);
@@ -109,8 +109,8 @@ namespace BendingDetails
             IList<Curve> curves = new List<Curve>();
             Transform viewPlaneToSegmentIsometricTransform = Transform.Identity;
             {
-                XYZ viewIsometric;
-                (viewPlaneToSegmentIsometricTransform, curves, viewIsometric) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtEnd, false, isA3dBar);
+                XYZ upDir;
+                (viewPlaneToSegmentIsometricTransform, curves, upDir) = computeModeltoViewTransformForBarTerminationOutOfPlane(currentSeg, isForCrankAtEnd, false, isA3dBar);
 
                 for (int ii = 0; ii < curves.Count; ii++)
                     curves[ii] = curves[ii].CreateTransformed(viewPlaneToSegmentIsometricTransform);
@@ -134,7 +134,7 @@ namespace BendingDetails
                     ElementId.InvalidElementId,
                     ElementId.InvalidElementId) as Line;
 
-                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : viewIsometric;
+                var dimLineDir = isA3dBar ? viewPlaneToSegmentIsometricTransform.BasisY : upDir;
 
                 var categ = justText
                     ? (isForCrankAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.SegmentLabel : currentSeg.type == SegmentType.hookAtEnd ? BendingDetailAnnotationGeometryCollector.Categories.HookLabel : BendingDetailAnnotationGeometryCollector.Categories.MultiplanarLabel)
@@ -149,7 +149,7 @@ namespace BendingDetails
                                         addHalfOfDiameterToOffset,
                                         keepTextOutside,
                                         justText,
-                                        viewIsometric,
+                                        upDir,
                                         Transform.Identity,
                                         refLinesGStyleId,
                                         ref allGraphics);
@@ -318,8 +318,8 @@ namespace BendingDetails
         {
             var der = allSegments[ii].curve.ComputeDerivatives((!bAtStart ? 1.0 : 0.0), true);
             var pos = der.Origin;
-            var der10 = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
-            var lnDir = der10.CrossProduct(m_centerlinesPlaneNormal).Normalize();
+            var outwardTangent = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
+            var lnDir = outwardTangent.CrossProduct(m_centerlinesPlaneNormal).Normalize();
             if (MathUtils.isLessOrAlmostEqualThan(lnDir.DotProduct(offsetDir), 0.0))
                 lnDir *= -1.0;
             var actualBarDiameter = m_barDiameter;
@@ -331,7 +331,7 @@ namespace BendingDetails
             }
             // offset the position with the corresponding fillet radius and half of dimater
             var offsetForReference = ((allSegments[bAtStart ? ii - 1 : ii + 1].curve as Arc).Radius);
-            pos = pos + der10 * offsetForReference + der10 * m_barDiameter / 2.0;
+            pos = pos + outwardTangent * offsetForReference + outwardTangent * m_barDiameter / 2.0;
             return Line.CreateBound(pos + lnDir * actualBarDiameter / 2.0, pos - lnDir * actualBarDiameter / 2.0);
         }
 
@@ -339,8 +339,8 @@ namespace BendingDetails
         {
             var der = allSegments[ii].curve.ComputeDerivatives((!bAtStart ? 1.0 : 0.0), true);
             var pos = der.Origin;
-            var der10 = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
-            var lnDir = der10.CrossProduct(m_centerlinesPlaneNormal).Normalize();
+            var outwardTangent = (der.BasisX * (bAtStart ? -1 : 1)).Normalize();
+            var lnDir = outwardTangent.CrossProduct(m_centerlinesPlaneNormal).Normalize();
             if (MathUtils.isLessOrAlmostEqualThan(lnDir.DotProduct(offsetDir), 0.0))
                 lnDir *= -1.0;
             var actualBarDiameter = m_barDiameter;
@@ -392,7 +392,7 @@ namespace BendingDetails
 
                 string textStart = ""; // first text
                 string textEnd = ""; // second text is the alternative measure units (case when document has both)
-                getParameterValueFormated(out textStart, out textEnd, paramId, false /*isarea*/, false /*omitZeroes*/, false /*omit zero inches*/, false /*fix dot*/);
+                getParameterValueFormated(out textStart, out textEnd, paramId, false /*double the value*/, false /*half the value*/, false /*radius symbol*/, false /*diameter symbol*/);
 
                 // now order by length values
                 bool bInsertedInList = false;
