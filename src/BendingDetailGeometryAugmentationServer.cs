@@ -56,7 +56,7 @@ namespace BendingDetails
     /// <summary>
     /// The vendor id.
     /// </summary>
-    private static readonly string VendorId = "JALRANIX";
+    private static readonly string VendorId = "ADSK";
 
     public Guid GetServerId() => GetLocalServerId();
 
