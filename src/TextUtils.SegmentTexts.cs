@@ -262,15 +262,15 @@ namespace BendingDetails
 
         XYZ vecPrev = (trPrev.BasisX).projectVectorOnPlane(m_viewNorm, m_viewCenter);
         dot = vecPrev.DotProduct(upDir);
-        bool upDir2gteater = MathUtils.isStrictlyGreatherThan(dot, 0);
+        bool upDirAlongPreviousSegment = MathUtils.isStrictlyGreatherThan(dot, 0);
         if (upDirGreater)
         {
-          if (upDir2gteater)
+          if (upDirAlongPreviousSegment)
           {
             upDir = upDir *-1; // invert the up vector because it is in the way of the previous one
           }
         }
-        else if (!upDir2gteater)
+        else if (!upDirAlongPreviousSegment)
         {
           upDir = upDir * -1;// invert the up vector because it is in the way of the previous one
         }
