@@ -174,7 +174,7 @@ namespace BendingDetails
 
             foreach (var line in lines)
             {
-                if (line.ToLower().Contains(key.ToLower()))
+                if (line.Split()[0].Equals(key, StringComparison.OrdinalIgnoreCase))
                 {
                     if (line.Length >= key.Length)
                     {
@@ -203,7 +203,7 @@ namespace BendingDetails
 
             foreach (var line in lines)
             {
-                if (line.ToLower().Contains(key.ToLower()))
+                if (line.Split()[0].Equals(key, StringComparison.OrdinalIgnoreCase))
                 {                
                     double.TryParse(line.Substring(key.Length).Trim(), out value);
                     return true;
