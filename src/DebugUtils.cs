@@ -205,8 +205,7 @@ namespace BendingDetails
             {
                 if (line.Split()[0].Equals(key, StringComparison.OrdinalIgnoreCase))
                 {                
-                    double.TryParse(line.Substring(key.Length).Trim(), out value);
-                    return true;
+                    return double.TryParse(line.Substring(key.Length).Trim(), out value);
                 }
             }
             return false;
