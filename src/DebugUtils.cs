@@ -151,7 +151,7 @@ namespace BendingDetails
             double loadedvalue = 0;
             if (LoadValue(key, out loadedvalue))
             {
-                return Convert.ToInt32(loadedvalue);
+                return loadedvalue;
             }
             return 5;
         }
