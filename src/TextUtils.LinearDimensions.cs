@@ -98,7 +98,7 @@ namespace BendingDetails
 
         void generateLinearDimensionForCurvesOutsideOfBarPlaneAtEnd(SegmentInfo currentSeg, bool keepTextOutside, bool justText, double dimOffsetFromSettings, bool addHalfOfDiameterToOffset, bool hookOverlappedWithSegment, bool isA3dBar, bool curvesAreScaled, bool isForCrankAtEnd, ElementId refLinesGStyleId, BendingDetailAnnotationGeometryCollector collector)
         {
-            bool outOfPlaneAtEnd = currentSeg.type == SegmentType.multiplanarEnd || currentSeg.type == SegmentType.multiplanarConnector || (currentSeg.type == SegmentType.hookAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false)) || (isForCrankAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(true));
+            bool outOfPlaneAtEnd = currentSeg.type == SegmentType.multiplanarEnd || currentSeg.type == SegmentType.multiplanarConnector || (currentSeg.type == SegmentType.hookAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false)) || (isForCrankAtEnd && isBarTerminationLinePerpendicularToCenterlinesPlane(false));
             if (!m_show3dBarsAsIsometric && outOfPlaneAtEnd)
             {
                 IList<GeometryObject> geoms = new List<GeometryObject>();
