@@ -306,7 +306,7 @@ namespace BendingDetails
             XYZ startXYZ = plane.evaluate(p0);
             XYZ endXYZ = plane.evaluate(p1);
 
-            return (endXYZ - startXYZ).Normalize();
+            return endXYZ - startXYZ;
         }
 
         /// <summary>
